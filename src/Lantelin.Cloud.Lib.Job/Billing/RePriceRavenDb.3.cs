@@ -1,0 +1,6 @@
+namespace Lantelin.Cloud.Lib.Job.Billing
+{
+    public partial class RePriceRavenDb
+    {
+    }
+}

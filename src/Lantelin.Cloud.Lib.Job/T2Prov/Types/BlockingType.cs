@@ -1,0 +1,9 @@
+namespace Lantelin.Cloud.Lib.Job.T2Prov.Types
+{
+	public enum BlockingType
+	{
+		BlockOutsideEU = 0,
+		BlockSat,
+		NoBlock
+	}
+}

@@ -1,0 +1,62 @@
+using System.Reflection;
+using Lantelin.Cloud.Lib.Job.CDR.Model;
+
+namespace Lantelin.Cloud.Lib.Job.CDR;
+
+public static class ConvertExtension {
+    public static double ConvertBytesToMegabytes(this long bytes){
+         return (bytes / 1024f) / 1024f;
+    }
+
+    public static double ConvertKilobytesToMegabytes(this long kilobytes){
+         return (kilobytes / 1024f);
+    }
+
+   public static double ConvertMegabytesToGigabytes(this double megabytes)
+   {
+        return megabytes / 1024.0;
+   }
+
+       public static T ConvertToEntity<T>(this string line, char separator = '|') where T : new()
+    {
+        T entity = new T();
+
+        var props = entity.GetType().GetProperties();
+        var parts = line.Split(separator);
+
+        try
+        {
+            foreach (var prop in entity.GetType().GetProperties())
+            {
+                var attrs = (RecordDetails)prop.GetCustomAttribute(typeof(RecordDetails));
+                if (attrs.separatedChar == null)
+                {
+                    if (prop.CanWrite)
+                        prop.SetValue(entity, parts[attrs.Fieldindex - 1]);
+                }
+                else
+                {
+                    var val = Convert.ToString(parts[attrs.Fieldindex - 1]);
+                    var valparts = val.Split(attrs.separatedChar);
+                    var DateRef = Activator.CreateInstance(prop.PropertyType);
+                    foreach (var DateProp in DateRef.GetType().GetProperties())
+                    {
+                        var attrsDate = (RecordDetails)DateProp.GetCustomAttribute(typeof(RecordDetails));
+                        if (DateProp.CanWrite)
+                            DateProp.SetValue(DateRef, valparts[attrsDate.Fieldindex - 1]);
+                    }
+                    if (prop.CanWrite)
+                        prop.SetValue(entity, DateRef);
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            throw;
+        }
+
+        return entity;
+    }
+
+
+}

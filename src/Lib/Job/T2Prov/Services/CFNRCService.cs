@@ -1,0 +1,67 @@
+using Lantelin.Cloud.Lib.Job.T2Prov.Services;
+using System.Xml.Serialization;
+
+namespace Lantelin.Cloud.Lib.Job.T2Prov.Services
+{
+    public class CFNRCService : BaseService
+    {
+        [XmlIgnore]
+        public readonly string ServiceSpecificationName = "CFNRC";
+
+        public CFNRCService(OrderTypes orderType = OrderTypes.Activate)
+        {
+            ServiceOrderType = orderType;
+        }
+
+        [XmlIgnore]
+        public string? MSISDN { get; set; }
+
+        public override DeliverServiceRequest GetRequest
+        {
+            get
+            {
+                switch (ServiceOrderType)
+                {
+                    case OrderTypes.Activate:
+                        Init(
+                                new()
+                                {
+                                    ServiceSpecificationName = ServiceSpecificationName,
+                                    ServiceCharacteristic = [
+                                        new ServiceInstanceCharacteristic()
+                                        {
+                                            Name = "MSISDN",
+                                            Value = MSISDN
+                                        },
+                                        AddIMSIorICC(),
+                                        new ServiceInstanceCharacteristic()
+                                        {
+                                            Name = "BSG",
+                                            Value = "speech"
+                                        }
+                                    ]
+                                }
+                        );
+                        break;
+                    default:
+                        Init(
+                                new()
+                                {
+                                    ServiceSpecificationName = ServiceSpecificationName,
+                                    ServiceCharacteristic = [
+                                        new ServiceInstanceCharacteristic()
+                                        {
+                                            Name = "MSISDN",
+                                            Value = MSISDN
+                                        },
+                                        AddIMSIorICC()
+                                    ]
+                                }
+                        );
+                        break;
+                }
+                return Request;
+            }
+        }
+    }
+}

@@ -1,0 +1,77 @@
+using Lantelin.Cloud.Lib.Job.T2Prov.Services;
+using System.Xml.Serialization;
+
+namespace Lantelin.Cloud.Lib.Job.T2Prov.Services
+{
+    public class IMSILinkService : BaseService
+    {
+        [XmlIgnore]
+        public readonly string ServiceSpecificationName = "IMSILink";
+
+        public IMSILinkService(OrderTypes orderType = OrderTypes.Activate)
+        {
+            if (orderType is OrderTypes.Modify)
+            {
+                throw new Exception("Modify is not supported");
+            }
+            ServiceOrderType = orderType;
+        }
+
+        [XmlIgnore]
+        public string? MSISDN { get; set; }
+
+        [XmlIgnore]
+        public string? SLAVEIMSI { get; set; }
+
+        [XmlIgnore]
+        public string? SLAVEICCID { get; set; }
+
+        public override DeliverServiceRequest GetRequest
+        {
+            get
+            {
+                switch (ServiceOrderType)
+                {
+                    case OrderTypes.Activate:
+                        Init(
+                                new()
+                                {
+                                    ServiceSpecificationName = ServiceSpecificationName,
+                                    ServiceCharacteristic = [
+                                        new ServiceInstanceCharacteristic()
+                                        {
+                                            Name = "MSISDN",
+                                            Value = MSISDN
+                                        },
+                                        AddIMSIorICC(),
+                                        new ServiceInstanceCharacteristic()
+                                        {
+                                            Name = "SLAVEIMSI",
+                                            Value = SLAVEIMSI
+                                        }
+                                    ]
+                                }
+                        );
+                        break;
+                    default:
+                        Init(
+                                new()
+                                {
+                                    ServiceSpecificationName = ServiceSpecificationName,
+                                    ServiceCharacteristic = [
+                                        new ServiceInstanceCharacteristic()
+                                        {
+                                            Name = "MSISDN",
+                                            Value = MSISDN
+                                        },
+                                        AddIMSIorICC()
+                                    ]
+                                }
+                        );
+                        break;
+                }
+                return Request;
+            }
+        }
+    }
+}
