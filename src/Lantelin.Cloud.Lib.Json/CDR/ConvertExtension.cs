@@ -1,5 +1,4 @@
 using System.Reflection;
-using Lantelin.Cloud.Lib.Job.CDR.Model;
 
 namespace Lantelin.Cloud.Lib.Job.CDR;
 
@@ -37,7 +36,7 @@ public static class ConvertExtension {
                 else
                 {
                     var val = Convert.ToString(parts[attrs.Fieldindex - 1]);
-                    var valparts = val.Split(attrs.separatedChar);
+                    var valparts = val.Split(attrs.separatedChar, StringSplitOptions.None);
                     var DateRef = Activator.CreateInstance(prop.PropertyType);
                     foreach (var DateProp in DateRef.GetType().GetProperties())
                     {

@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.Serialization;
+using Lantelin.Cloud.Core;
 
 namespace Lantelin.Cloud.Lib.Job.T2Prov
 {
@@ -286,7 +287,7 @@ namespace Lantelin.Cloud.Lib.Job.T2Prov
                 }
                 else
                 {
-                    HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(@"https://mobileprovisioning.tele2.net/mobsoap/v1/DeliverServiceWS");
+                    HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(Startup.AppSettings.T2ProvUrl);
 
 
                     webRequest.Headers.Add("SOAPAction", "T2_TIP_C_Service_Services_Canonical_Service_DeliverService_v01_webService_DeliverServiceWS_Binder_handleRequest");
@@ -294,7 +295,7 @@ namespace Lantelin.Cloud.Lib.Job.T2Prov
                     webRequest.Accept = "text/xml";
                     webRequest.Method = "POST";
 
-                    string username = "<PROD_USERNAME>", password = "<PROD_PASSWORD>";
+                    string username = Startup.AppSettings.T2ProvUsername, password = Startup.AppSettings.T2ProvPassword;
                     var auth = Convert.ToBase64String(System.Text.Encoding.GetEncoding("ISO-8859-1").GetBytes(username + ":" + password));
 
                     webRequest.Headers.Add("Authorization", "Basic " + auth);
