@@ -1,6 +1,12 @@
 using Hangfire;
+using Hangfire.Console.Extensions;
 using Hangfire.PostgreSql;
 using Lantelin.Cloud.Core;
+using Lantelin.Cloud.Lib.Database.RavenDb;
+using Lantelin.Cloud.Lib.Job.DataProcess;
+using Lantelin.Cloud.Lib.Job.T2Prov.Jobs;
+using Lantelin.Cloud.Lib.Mqtt;
+using Lantelin.Cloud.Lib.MsSql;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -17,9 +23,22 @@ namespace Lantelin.Cloud.Worker
             var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { Args = args, ContentRootPath = AppContext.BaseDirectory });
             builder.Configuration.GetSection("AppSettings").Bind(Startup.AppSettings);
             var settings = Startup.AppSettings;
+            RavenService.Initialize(settings.ConnectionString);
 
-            builder.Services.AddHangfire(c => c.UsePostgreSqlStorage(o => o.UseNpgsqlConnection(settings.ConnectionString)));
+            builder.Services.AddHangfire(c => c.UsePostgreSqlStorage(o => o.UseNpgsqlConnection(settings.ConnectionString),
+                new PostgreSqlStorageOptions { QueuePollInterval = TimeSpan.FromSeconds(1) }));
             builder.Services.AddHangfireServer(o => o.Queues = Queues);
+
+            builder.Services.AddTransient<UnitiService>();
+            builder.Services.AddSingleton(new MqttClientService(settings.MqttHost, settings.MqttPort));
+            builder.Services.AddSingleton<IProgressBarFactory, ProgressBarFactory>();
+            builder.Services.AddTransient<Provisioning>();
+            builder.Services.AddTransient<Customer>();
+            builder.Services.AddTransient<Number>();
+            builder.Services.AddTransient<InboundRule>();
+            builder.Services.AddTransient<ANr>();
+            builder.Services.AddTransient<User>();
+            builder.Services.AddTransient<RecordClean>();
 
             return builder.Build();
         }

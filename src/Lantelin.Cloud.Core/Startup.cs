@@ -17,5 +17,31 @@ namespace Lantelin.Cloud.Core
         public string T2ProvUsername { get; set; } = "<PROD_USERNAME>";
 
         public string T2ProvPassword { get; set; } = "<PROD_PASSWORD>";
+
+        public string SmscHost { get; set; } = "127.0.0.1";
+
+        public int SmscPort { get; set; } = 2775;
+
+        public string SmscSystemId { get; set; } = "lantelin";
+
+        public string SmscPassword { get; set; } = "";
+
+        public string MqttHost { get; set; } = "127.0.0.1";
+
+        public int MqttPort { get; set; } = 1883;
+
+        public string SmtpHost { get; set; } = "127.0.0.1";
+
+        public int SmtpPort { get; set; } = 2525;
+
+        public string SmtpFrom { get; set; } = "noreply@operator.example";
+
+        public string NasHost { get; set; } = "nas.example";
+
+        public string NasUser { get; set; } = "admin";
+
+        public string NasPassword { get; set; } = "<sftp-password>";
+
+        public string NasPath { get; set; } = "/mnt/Storage/voicemail";
     }
 }

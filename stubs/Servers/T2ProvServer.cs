@@ -17,6 +17,12 @@ namespace Stubs.Servers
 
         public T2ProvServer(int port) => _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
 
+        public bool IsActive(string msisdn, string spec)
+        {
+            lock (_active)
+                return _active.Contains($"{msisdn}/{spec}");
+        }
+
         public void Start()
         {
             _listener.Start();

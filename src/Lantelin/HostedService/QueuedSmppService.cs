@@ -1,6 +1,5 @@
 using Lantelin.Cloud.Lib.Job.Common;
 using Lantelin.Cloud.Lib.Mqtt;
-using Lantelin.Cloud.Model;
 using JamaaTech.Smpp.Net.Client;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;

@@ -7,7 +7,6 @@ using CloudDAL.Adapter54.HelperClasses;
 using CloudDAL.Adapter54.RelationClasses;
 using SD.LLBLGen.Pro.ORMSupportClasses;
 using Hangfire;
-using Lantelin.Cloud.Lib.Job.Configuration;
 using Lantelin.Cloud.Core;
 using Lantelin.Cloud.Core.Results;
 using Lantelin.Cloud.Lib.Database.Model;

@@ -1,0 +1,24 @@
+using Lantelin.Cloud.Core.Class;
+using Lantelin.Cloud.Core.Types;
+
+namespace Lantelin.Cloud.Core.Extensions
+{
+    public static class ConvertExtensions
+    {
+        public static decimal ConvertGigabytesToMegabytes(this int gigabytes) => gigabytes * 1024m;
+
+        public static decimal? ConvertGigabytesToMegabytes(this int? gigabytes) => gigabytes * 1024m;
+
+        public static decimal ConvertMegabytesToGigabytes(this decimal megabytes) => megabytes / 1024m;
+    }
+
+    public static class LicenseExtensions
+    {
+        // The products a licence type includes (Adapter 19: the data adapter).
+        public static IEnumerable<LicenseProductItem> GetProducts(this LicenseType licenseType) => licenseType switch
+        {
+            LicenseType.SharedData => [new LicenseProductItem { Name = LicenseProduct.Data, Adapter = 19, Count = 10 }],
+            _ => []
+        };
+    }
+}

@@ -1,0 +1,9 @@
+namespace Lantelin.Cloud.Core.Tools
+{
+    public static class Template
+    {
+        // Replaces each {key} of the template with its value.
+        public static string Render(string template, Dictionary<string, object> values)
+            => values.Aggregate(template, (text, value) => text.Replace("{" + value.Key + "}", Convert.ToString(value.Value)));
+    }
+}
