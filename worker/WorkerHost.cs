@@ -4,6 +4,11 @@ using Hangfire.PostgreSql;
 using Lantelin.Cloud.Core;
 using Lantelin.Cloud.Lib.Database.RavenDb;
 using Lantelin.Cloud.Lib.Job.DataProcess;
+using Lantelin.Cloud.Lib.Job.Fax;
+using Lantelin.Cloud.Lib.Job.Mail;
+using Lantelin.Cloud.Lib.Job.PBX;
+using Lantelin.Cloud.Lib.Job.Smpp;
+using Lantelin.Cloud.Lib.Job.Smpp.Service;
 using Lantelin.Cloud.Lib.Job.T2Prov.Jobs;
 using Lantelin.Cloud.Lib.Mqtt;
 using Lantelin.Cloud.Lib.MsSql;
@@ -39,6 +44,15 @@ namespace Lantelin.Cloud.Worker
             builder.Services.AddTransient<ANr>();
             builder.Services.AddTransient<User>();
             builder.Services.AddTransient<RecordClean>();
+            builder.Services.AddTransient<CloseExtension>();
+            builder.Services.AddTransient<AgentStatus>();
+            builder.Services.AddTransient<SendFax>();
+            SmppBackGroundQueue.Queue = new SmppBackgroundQueue();
+            builder.Services.AddSingleton(SmppBackGroundQueue.Queue);
+            builder.Services.AddSingleton<MessageReceived>();
+            builder.Services.AddHostedService<QueuedSmppService>();
+            builder.Services.AddTransient<SmppMessage>();
+            builder.Services.AddTransient<Email>();
 
             return builder.Build();
         }

@@ -21,4 +21,12 @@ namespace Lantelin.Cloud.Core.Extensions
             _ => []
         };
     }
+
+    public static class StringExtensions
+    {
+        public static string Truncate(this string value, int maxLength, bool ellipsis = false) =>
+            value == null || value.Length <= maxLength ? value : ellipsis ? value[..(maxLength - 3)] + "..." : value[..maxLength];
+
+        public static bool IsDigitsOnly(this string value) => value.All(char.IsDigit);
+    }
 }

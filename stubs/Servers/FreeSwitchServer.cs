@@ -156,7 +156,7 @@ namespace Stubs.Servers
         {
             if (words.Length < 3)
                 return "-ERR USAGE: originate <call url> <exten>|&<application_name>(<app_args>)\n";
-            if (!Regex.IsMatch(words[1], @"(^|\})sofia/gateway/[^/\s]+/\+?\d+$"))
+            if (!Regex.IsMatch(words[1], @"(^|\})sofia/gateway/[^/\s]+/\+?\d{1,15}$"))
                 return "-ERR NO_ROUTE_DESTINATION\n";
             return $"+OK {Guid.NewGuid()}\n";
         }

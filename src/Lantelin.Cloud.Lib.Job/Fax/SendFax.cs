@@ -1,3 +1,4 @@
+using Lantelin.Cloud.Core;
 using Lantelin.Cloud.Core.Results;
 using Lantelin.Cloud.Lib.Database.Core;
 using Lantelin.Cloud.Lib.MsSql;
@@ -20,8 +21,6 @@ using SixLabors.ImageSharp.Memory;
 using SixLabors.ImageSharp.PixelFormats;
 using SixLabors.ImageSharp.Processing;
 using SixLabors.ImageSharp.Processing.Processors;
-using Syncfusion.Pdf;
-using Syncfusion.Pdf.Graphics;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -46,7 +45,7 @@ public class SendFax
 
 	private readonly MqttClientService _mqttClient;
 
-	private string nas_path = "/mnt/Storage/voicemail";
+	private string nas_path = Startup.AppSettings.NasPath;
 
 	private string freeswitch_path = "/usr/local/freeswitch/storage/voicemail";
 
@@ -72,7 +71,7 @@ public class SendFax
                 CloudDAL.Adapter54.EntityClasses.CustomerEntity customer = (await _unitiService.Get<CloudDAL.Adapter54.EntityClasses.CustomerEntity>((Expression<Func<CloudDAL.Adapter54.EntityClasses.CustomerEntity, bool>>)((CloudDAL.Adapter54.EntityClasses.CustomerEntity _) => _.CustomerId == entity.FaxAccount.CustomerId), (Func<IPathEdgeRootParser<CloudDAL.Adapter54.EntityClasses.CustomerEntity>, IPathEdgeRootParser<CloudDAL.Adapter54.EntityClasses.CustomerEntity>>)((IPathEdgeRootParser<CloudDAL.Adapter54.EntityClasses.CustomerEntity> p) => p.Prefetch((Expression<Func<CloudDAL.Adapter54.EntityClasses.CustomerEntity, object>>)((CloudDAL.Adapter54.EntityClasses.CustomerEntity s) => s.Server)))))?.Data;
                 string destinationAddress = customer.Server.Ipaddress;
 
-                using (SftpClient sftp = new("nas.example", "admin", "<sftp-password>"))
+                using (SftpClient sftp = new(Startup.AppSettings.NasHost, Startup.AppSettings.NasUser, Startup.AppSettings.NasPassword))
                 {
                     sftp.Connect();
                     if (cType.Contains("pdf"))
@@ -129,7 +128,7 @@ public class SendFax
 				CloudDAL.Adapter54.EntityClasses.CustomerEntity CustomerEntity = (await _unitiService.Get<CloudDAL.Adapter54.EntityClasses.CustomerEntity>((Expression<Func<CloudDAL.Adapter54.EntityClasses.CustomerEntity, bool>>)((CloudDAL.Adapter54.EntityClasses.CustomerEntity _) => _.CustomerId == entity.FaxAccount.CustomerId), (Func<IPathEdgeRootParser<CloudDAL.Adapter54.EntityClasses.CustomerEntity>, IPathEdgeRootParser<CloudDAL.Adapter54.EntityClasses.CustomerEntity>>)((IPathEdgeRootParser<CloudDAL.Adapter54.EntityClasses.CustomerEntity> p) => p.Prefetch((Expression<Func<CloudDAL.Adapter54.EntityClasses.CustomerEntity, object>>)((CloudDAL.Adapter54.EntityClasses.CustomerEntity s) => s.Server)))))?.Data;
 				string defaultGateway = $"{{origination_caller_id_number={callerNumber},ignore_early_media=true,fax_header='{SanitizeChannelVariable(entity.FaxAccount.Header)}',fax_ident='{SanitizeChannelVariable(entity.FaxAccount.Ident)}',FaxMessageId={entity.FaxMessageId}}}sofia/gateway/system.Tele2Proxy/";
 				string destinationAddress = CustomerEntity.Server.Ipaddress;
-                using SftpClient sftp = new SftpClient("nas.example","admin", "<sftp-password>");
+                using SftpClient sftp = new SftpClient(Startup.AppSettings.NasHost, Startup.AppSettings.NasUser, Startup.AppSettings.NasPassword);
                 sftp.Connect();
                 if (entity.BlobStorage.FileType == "PDF")
                 {
@@ -364,26 +363,5 @@ public class SendFax
             _logger.LogError(ex, "Convert");
             throw;
         }
-    }
-
-    private byte[] GetPDF(Stream file)
-    {
-        PdfDocument doc = new PdfDocument();
-        PdfTiffImage item = new PdfTiffImage(file);
-        int frameCount = item.FrameCount;
-        for (int page = 0; page < frameCount; page++)
-        {
-            PdfSection pdfSection = doc.Sections.Add();
-            pdfSection.PageSettings.Margins.All = 0f;
-            item.ActiveFrame = page;
-            Syncfusion.Drawing.SizeF sizef = new PdfUnitConverter().ConvertFromPixels(item.PhysicalDimension, PdfGraphicsUnit.Point);
-            pdfSection.PageSettings.Orientation = ((sizef.Width > sizef.Height) ? PdfPageOrientation.Landscape : PdfPageOrientation.Portrait);
-            pdfSection.PageSettings.Size = sizef;
-            pdfSection.Pages.Add().Graphics.DrawImage(item, Syncfusion.Drawing.PointF.Empty, sizef);
-        }
-        MemoryStream memoryStream = new MemoryStream();
-        doc.Save(memoryStream);
-        doc.Close(completely: true);
-        return memoryStream.ToArray();
     }
 }

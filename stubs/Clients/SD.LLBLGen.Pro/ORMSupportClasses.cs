@@ -122,7 +122,9 @@ namespace SD.LLBLGen.Pro.ORMSupportClasses
             if (filter == null)
                 return FetchEntities<T>(where, args);
             Translate(filter.Body, filter.Parameters[0], where, args);
-            return FetchEntities<T>(where, args).Where(filter.Compile()).ToList();
+            var match = filter.Compile();
+            // A row whose navigation in the predicate is missing matches nothing, as with a join in SQL.
+            return FetchEntities<T>(where, args).Where(row => { try { return match(row); } catch (NullReferenceException) { return false; } }).ToList();
         }
 
         internal List<T> FetchEntities<T>(List<string> where, List<object> args) where T : EntityBase2, new()
