@@ -3,6 +3,7 @@ using Hangfire.Console.Extensions;
 using Hangfire.PostgreSql;
 using Lantelin.Cloud.Core;
 using Lantelin.Cloud.Lib.Database.RavenDb;
+using Lantelin.Cloud.Lib.Job.Billing;
 using Lantelin.Cloud.Lib.Job.DataProcess;
 using Lantelin.Cloud.Lib.Job.Fax;
 using Lantelin.Cloud.Lib.Job.Mail;
@@ -44,6 +45,9 @@ namespace Lantelin.Cloud.Worker
             builder.Services.AddTransient<ANr>();
             builder.Services.AddTransient<User>();
             builder.Services.AddTransient<RecordClean>();
+            builder.Services.AddTransient<DataUsage>();
+            builder.Services.AddTransient<MatchAnr>();
+            builder.Services.AddTransient<RePrice>();
             builder.Services.AddTransient<CloseExtension>();
             builder.Services.AddTransient<AgentStatus>();
             builder.Services.AddTransient<SendFax>();

@@ -1,11 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Lantelin.Cloud.Core.Data.M2M;
 using Lantelin.Cloud.Core.Extensions;
-using Lantelin.Cloud.Core.Helpers;
-using Lantelin.Cloud.Core.Filters;
-using Lantelin.Cloud.Core.Lib.Mqtt;
 using Lantelin.Cloud.Core.Types;
 using Lantelin.Cloud.Lib.MsSql;
 using Hangfire;
@@ -16,23 +12,13 @@ using System;
 using Hangfire.Server;
 using Newtonsoft.Json.Linq;
 using Renci.SshNet;
-using Lantelin.Cloud.Core.Logger;
 using CloudDAL.Adapter54.EntityClasses;
-using Lantelin.Cloud.Job.Database.Repositories;
 using CloudDAL.Adapter54;
-using Organization;
-using ConnectionSettings;
-using LinqMetaData;
-using Lantelin.Cloud.Job.Services;
-using RavenDB.M2M.Services;
-using RavenDB.M2M;
 using SD.LLBLGen.Pro.LinqSupportClasses;
 using Lantelin.Cloud.Core.Results;
-using Lantelin.Cloud.Job.DataModel.BSS;
 
 namespace Lantelin.Cloud.Lib.Job.Billing
 {
-    [Queue("billing")]
     public partial class DataUsage
     {
         private enum SharedDataResult

@@ -17,7 +17,20 @@ namespace CloudDAL.Adapter54.EntityClasses
         public bool AutomaticExtension { get => GetValue<bool>(); set => SetValue(value); }
         public string StartText { get => GetValue<string>(); set => SetValue(value); }
         public DateTime? TerminatedFrom { get => GetValue<DateTime?>(); set => SetValue(value); }
+        public bool Running { get => GetValue<bool>(); set => SetValue(value); }
+        public DateTime StartDate { get => GetValue<DateTime>(); set => SetValue(value); }
+        public DateTime? EndDate { get => GetValue<DateTime?>(); set => SetValue(value); }
         public AgreementProductEntity AgreementProduct => GetSingle<AgreementProductEntity>(nameof(AgreementProductId), AgreementProductId);
+        public List<AgreementItemEntity> Product => GetMulti<AgreementItemEntity>(nameof(AgreementId), AgreementId);
+    }
+
+    public partial class AgreementItemEntity : CommonEntityBase
+    {
+        public int AgreementItemId { get => GetValue<int>(); set => SetValue(value); }
+        public int AgreementId { get => GetValue<int>(); set => SetValue(value); }
+        public Lantelin.Cloud.Core.Class.LicenseProduct Name { get => GetValue<Lantelin.Cloud.Core.Class.LicenseProduct>(); set => SetValue(value); }
+        public int Value { get => GetValue<int>(); set => SetValue(value); }
+        public decimal Price { get => GetValue<decimal>(); set => SetValue(value); }
     }
 
     public partial class AgreementProductEntity : CommonEntityBase
@@ -84,6 +97,7 @@ namespace CloudDAL.Adapter54.EntityClasses
         public int BillingCostRoamingId { get => GetValue<int>(); set => SetValue(value); }
         public string Country { get => GetValue<string>(); set => SetValue(value); }
         public string Region { get => GetValue<string>(); set => SetValue(value); }
+        public int FourthDay { get => GetValue<int>(); set => SetValue(value); }
     }
 
     public partial class BillingDataEntity : CommonEntityBase
@@ -110,6 +124,12 @@ namespace CloudDAL.Adapter54.EntityClasses
         public string RoamingRegion { get => GetValue<string>(); set => SetValue(value); }
         public int? CustomerId { get => GetValue<int?>(); set => SetValue(value); }
         public int? UserId { get => GetValue<int?>(); set => SetValue(value); }
+        public string A_Party_Mcc { get => GetValue<string>(); set => SetValue(value); }
+        public string B_Party_Mcc { get => GetValue<string>(); set => SetValue(value); }
+        public int InCall { get => GetValue<int>(); set => SetValue(value); }
+        public int OutCall { get => GetValue<int>(); set => SetValue(value); }
+        public int InSms { get => GetValue<int>(); set => SetValue(value); }
+        public int OutSms { get => GetValue<int>(); set => SetValue(value); }
     }
 
     public partial class BillingOfflEntity : CommonEntityBase
@@ -166,6 +186,9 @@ namespace CloudDAL.Adapter54.EntityClasses
         public string Country { get => GetValue<string>(); set => SetValue(value); }
         public int PriceType { get => GetValue<int>(); set => SetValue(value); }
         public decimal? Value { get => GetValue<decimal?>(); set => SetValue(value); }
+        public decimal Price { get => GetValue<decimal>(); set => SetValue(value); }
+        public decimal PriceCall { get => GetValue<decimal>(); set => SetValue(value); }
+        public decimal PriceSms { get => GetValue<decimal>(); set => SetValue(value); }
     }
 
     public partial class BillingRpsZonesPriceEntity : CommonEntityBase
@@ -174,6 +197,9 @@ namespace CloudDAL.Adapter54.EntityClasses
         public string Region { get => GetValue<string>(); set => SetValue(value); }
         public int PriceType { get => GetValue<int>(); set => SetValue(value); }
         public decimal? Value { get => GetValue<decimal?>(); set => SetValue(value); }
+        public decimal Price { get => GetValue<decimal>(); set => SetValue(value); }
+        public decimal PriceCall { get => GetValue<decimal>(); set => SetValue(value); }
+        public decimal PriceSms { get => GetValue<decimal>(); set => SetValue(value); }
     }
 
     public partial class BillingSmsEntity : CommonEntityBase
@@ -406,6 +432,15 @@ namespace CloudDAL.Adapter54.EntityClasses
         public string CountryCode { get => GetValue<string>(); set => SetValue(value); }
         public short Mcc { get => GetValue<short>(); set => SetValue(value); }
         public string Mnc { get => GetValue<string>(); set => SetValue(value); }
+        public short RoamingPlmnidCode { get => GetValue<short>(); set => SetValue(value); }
+        public int? RoamingRegionId { get => GetValue<int?>(); set => SetValue(value); }
+        public RoamingRegionEntity RoamingRegion => GetSingle<RoamingRegionEntity>(nameof(RoamingRegionId), RoamingRegionId);
+    }
+
+    public partial class RoamingRegionEntity : CommonEntityBase
+    {
+        public int RoamingRegionId { get => GetValue<int>(); set => SetValue(value); }
+        public string Name { get => GetValue<string>(); set => SetValue(value); }
     }
 
     public partial class ScheduleJobEntity : CommonEntityBase
@@ -432,7 +467,24 @@ namespace CloudDAL.Adapter54.EntityClasses
         public DateTime FromDate { get => GetValue<DateTime>(); set => SetValue(value); }
         public DateTime? ToDate { get => GetValue<DateTime?>(); set => SetValue(value); }
         public string DataLimitedProfile { get => GetValue<string>(); set => SetValue(value); }
+        public bool? FupBilling { get => GetValue<bool?>(); set => SetValue(value); }
+        public decimal? UsagePercentage { get => GetValue<decimal?>(); set => SetValue(value); }
+        public int? FupResetCount { get => GetValue<int?>(); set => SetValue(value); }
+        public decimal? BillingUsa { get => GetValue<decimal?>(); set => SetValue(value); }
+        public decimal? BusinessUsa { get => GetValue<decimal?>(); set => SetValue(value); }
+        public decimal? BillingUsed { get => GetValue<decimal?>(); set => SetValue(value); }
         public UserEntity User => GetSingle<UserEntity>(nameof(UserId), UserId);
+        public List<ServiceLicenseEntity> License => GetMulti<ServiceLicenseEntity>(nameof(ServiceId), ServiceId);
+        public CustomerLicenseEntity CustomerLicense => GetSingle<CustomerLicenseEntity>(nameof(CustomerLicenseEntity.CustomerId), User?.CustomerId);
+    }
+
+    public partial class ServiceLicenseEntity : CommonEntityBase
+    {
+        public int ServiceLicenseId { get => GetValue<int>(); set => SetValue(value); }
+        public int ServiceId { get => GetValue<int>(); set => SetValue(value); }
+        public Lantelin.Cloud.Core.Class.LicenseProduct ProductName { get => GetValue<Lantelin.Cloud.Core.Class.LicenseProduct>(); set => SetValue(value); }
+        public decimal Price { get => GetValue<decimal>(); set => SetValue(value); }
+        public DateTime? BillingEnd { get => GetValue<DateTime?>(); set => SetValue(value); }
     }
 
     public partial class ServiceDefaultEntity : CommonEntityBase
@@ -441,6 +493,14 @@ namespace CloudDAL.Adapter54.EntityClasses
         public int? UserId { get => GetValue<int?>(); set => SetValue(value); }
         public short? BillShockLimit { get => GetValue<short?>(); set => SetValue(value); }
         public string BlockAllType { get => GetValue<string>(); set => SetValue(value); }
+        public Lantelin.Cloud.Core.Types.ServiceType? Type { get => GetValue<Lantelin.Cloud.Core.Types.ServiceType?>(); set => SetValue(value); }
+        public int? SpeedReduction { get => GetValue<int?>(); set => SetValue(value); }
+        public int BillShockSms { get => GetValue<int>(); set => SetValue(value); }
+        public int BillShockMinutes { get => GetValue<int>(); set => SetValue(value); }
+        public int BillShockMb { get => GetValue<int>(); set => SetValue(value); }
+        public decimal? BusinessData { get => GetValue<decimal?>(); set => SetValue(value); }
+        public int? RestDataForDownload { get => GetValue<int?>(); set => SetValue(value); }
+        public int? AcceptableMaxLimit { get => GetValue<int?>(); set => SetValue(value); }
     }
 
     public partial class ServiceStateEntity : CommonEntityBase
@@ -474,6 +534,17 @@ namespace CloudDAL.Adapter54.EntityClasses
         public bool? BillshockWarning { get => GetValue<bool?>(); set => SetValue(value); }
         public int? BillshockReset { get => GetValue<int?>(); set => SetValue(value); }
         public DateTime? BillShockLastReset { get => GetValue<DateTime?>(); set => SetValue(value); }
+        public Lantelin.Cloud.Core.Types.ServiceType? Type { get => GetValue<Lantelin.Cloud.Core.Types.ServiceType?>(); set => SetValue(value); }
+        public int? BillShockReduceLimit { get => GetValue<int?>(); set => SetValue(value); }
+        public int? BillShockReduceLimitRequest { get => GetValue<int?>(); set => SetValue(value); }
+        public decimal? BillShockBusinessDefaultData { get => GetValue<decimal?>(); set => SetValue(value); }
+        public int? BillShockMinutes { get => GetValue<int?>(); set => SetValue(value); }
+        public int? BillShockSms { get => GetValue<int?>(); set => SetValue(value); }
+        public int? BillShockMb { get => GetValue<int?>(); set => SetValue(value); }
+        public int? BillShockRestDataForDownload { get => GetValue<int?>(); set => SetValue(value); }
+        public int? AcceptableMaxLimit { get => GetValue<int?>(); set => SetValue(value); }
+        public decimal? BillingResetFee { get => GetValue<decimal?>(); set => SetValue(value); }
+        public DateTime? Created { get => GetValue<DateTime?>(); set => SetValue(value); }
         public UserEntity User => GetSingle<UserEntity>(nameof(UserId), UserId);
     }
 
@@ -485,6 +556,7 @@ namespace CloudDAL.Adapter54.EntityClasses
         public int Reserved { get => GetValue<int>(); set => SetValue(value); }
         public int MaxAllowed { get => GetValue<int>(); set => SetValue(value); }
         public bool AllowPurchase { get => GetValue<bool>(); set => SetValue(value); }
+        public bool Roaming { get => GetValue<bool>(); set => SetValue(value); }
         public UserEntity User => GetSingle<UserEntity>(nameof(UserId), UserId);
     }
 

@@ -10,6 +10,11 @@ namespace Lantelin.Cloud.Core.Extensions
         public static decimal? ConvertGigabytesToMegabytes(this int? gigabytes) => gigabytes * 1024m;
 
         public static decimal ConvertMegabytesToGigabytes(this decimal megabytes) => megabytes / 1024m;
+
+        public static double ConvertBytesToMegabytes(this long bytes) => bytes / 1024d / 1024d;
+
+        // Rounds a byte count up to whole kilobytes.
+        public static long Round1024(this long bytes) => (bytes + 1023) / 1024 * 1024;
     }
 
     public static class LicenseExtensions

@@ -10,6 +10,7 @@ namespace Lantelin.Cloud.Core.Results
     public class Result<T>
     {
         public T Data { get; set; }
+        public T Value => Data;
         public ResultType ResultType { get; protected set; }
     }
 

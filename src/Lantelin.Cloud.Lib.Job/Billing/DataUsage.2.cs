@@ -1,39 +1,30 @@
 using Hangfire;
 using System.Text.Encodings.Web;
 
-using Lantelin.Cloud.Core.Extenzions;
+using Lantelin.Cloud.Core.Extensions;
 using CloudDAL.Adapter54.EntityClasses;
 using Microsoft.Extensions.Logging;
 using Lantelin.Cloud.Lib.MsSql;
 using Hangfire.Console.Extensions;
-using Lantelin.Cloud.Lib.Job.SmppService;
 using System.Threading;
 using System.Threading.Tasks;
 using System;
 using Renci.SshNet.Security;
-using Lantelin.Cloud.Core.Logger;
 using System.Data.SqlTypes;
 using System.Threading.Tasks.Dataflow;
 using Lantelin.Cloud.Lib.Database.Model.CDR;
 using SD.LLBLGen.Pro.ORMSupportClasses;
 using System.Collections.Generic;
-using MQTTnet.Client;
 using CloudDAL.Adapter54.DaoClasses;
-using Microsoft.Data.SqlClient;
-using Lantelin.Cloud.Lib.Database.RavenDB;
-using Lantelin.Cloud.Core.Segment;
-using Lantelin.Cloud.Core.AllClasses;
 using SD.LLBLGen.Pro.LinqSupportClasses;
-using Lantelin.Cloud.Lib.Database.Model.DTOs;
 using Lantelin.Cloud.Core.Types;
-using static Lantelin.Cloud.Lib.Job.SmppService.SMPPService;
 using System.Security.Policy;
 
 namespace Lantelin.Cloud.Lib.Job.Billing
 {
     [Queue("billing")]
     [AutomaticRetry(OnAttemptsExceeded = AttemptsExceededAction.Delete)]
-    public class RePrice
+    public partial class RePrice
     {
         public bool _processing;
         
@@ -55,7 +46,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
        
         public async Task ReCountUsage(CancellationToken token, int? CustomerId, DateTime? date = null)
         {
-
+            await ReCountUsage(null, token, CustomerId, date);
            
         }
 
@@ -65,7 +56,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
         }
         public async Task RePriced(CancellationToken token, int? CustomerId, DateTime? Start = null, DateTime? End = null)
         {               
-            
+            await MyInvoker(CustomerId, Start, End, token);
         }
 
 

@@ -69,8 +69,6 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                                 updateEntity.Month = DateTime.Now.Month;
                             }
 
-                            int ServiceUsageId = updateEntity.ServiceUsageId;
-
                             double ReturnBytes = Math.Round(thrid.Sum(_ => _.PsBytesReturn).ConvertBytesToMegabytes(), 2);
                             double RomingBytes = Math.Round(first.Sum(_ => _.PsBytesReturn).ConvertBytesToMegabytes(), 2);
                             double WarningBytes = Math.Round(second.Sum(_ => _.PsBytesReturn).ConvertBytesToMegabytes(), 2);
@@ -122,6 +120,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                             updateEntity.AvailableData = BucketMB + SharedDataMB;
 
                             await _unitiService.Save(updateEntity, false, true, false, "System");
+                            int ServiceUsageId = updateEntity.ServiceUsageId;
 
                             Result<List<ServiceUsageEntity>?> Usages = await _unitiService.GetAll<ServiceUsageEntity>(_ => _.UserId == UserId && _.Year == DateTime.Now.Year && _.Month == DateTime.Now.Month);
 

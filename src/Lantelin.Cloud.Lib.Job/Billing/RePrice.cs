@@ -1,11 +1,6 @@
 using System.Collections;
 using Common.Logging;
 using Lantelin.Cloud.Core;
-using Lantelin.Cloud.Core.Util;
-using Lantelin.Cloud.Lib.Database.Core.Entity;
-using Lantelin.Cloud.Lib.Database.Model.EntityClasses;
-using Lantelin.Cloud.Lib.Database.Model.FactoryClasses;
-using Lantelin.Cloud.Lib.Database.Model.HelperClasses;
 using Hangfire;
 using Hangfire.Console;
 using Hangfire.Server;
@@ -13,9 +8,7 @@ using SD.LLBLGen.Pro.ORMSupportClasses;
 
 namespace Lantelin.Cloud.Lib.Job.Billing
 {
-    [Queue("billing")]
-    [AutomaticRetry(OnAttemptsExceeded = AttemptsExceededAction.Delete)]
-    public class RePrice
+    public partial class RePrice
     {
     }
 }

@@ -169,7 +169,7 @@ namespace SD.LLBLGen.Pro.ORMSupportClasses
 
         static string Table(Type type) => type.Name[..^6] == "User" ? "\"user\"" : type.Name[..^6];
 
-        static object To(object value, Type type) => value == null || type.IsInstanceOfType(value) ? value : Convert.ChangeType(value, Nullable.GetUnderlyingType(type) ?? type);
+        static object To(object value, Type type) => value == null || type.IsInstanceOfType(value) ? value : type.IsEnum ? Enum.ToObject(type, value) : Convert.ChangeType(value, Nullable.GetUnderlyingType(type) ?? type);
 
         NpgsqlCommand Command(string sql, IEnumerable<object> args)
         {
@@ -177,7 +177,7 @@ namespace SD.LLBLGen.Pro.ORMSupportClasses
                 _connection.Open();
             var command = new NpgsqlCommand(sql, _connection) { CommandTimeout = CommandTimeOut };
             foreach (var arg in args)
-                command.Parameters.Add(new NpgsqlParameter { Value = arg ?? DBNull.Value });
+                command.Parameters.Add(new NpgsqlParameter { Value = arg is Enum ? Convert.ToInt32(arg) : arg ?? DBNull.Value });
             return command;
         }
 

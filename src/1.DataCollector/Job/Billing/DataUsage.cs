@@ -3,7 +3,6 @@ using CloudDAL.Adapter54.EntityClasses;
 using Lantelin.Cloud.Core.Class;
 using Lantelin.Cloud.Core.Results;
 using Lantelin.Cloud.Core.Types;
-using Lantelin.Cloud.Lib.Job.Billing.Class;
 using Lantelin.Cloud.Lib.MsSql;
 using Hangfire;
 using Microsoft.Extensions.Logging;
@@ -14,11 +13,11 @@ namespace Lantelin.Cloud.Lib.Job.Billing;
 [Queue("billing")]
 public partial class DataUsage {
     public bool _processing;
-    private MinetraService _minetraService;
+    private UnitiService _minetraService, _unitiService;
     private readonly ILogger _logger;
 
-    public DataUsage(MinetraService minetraService, ILogger<DataUsage> logger) {
-        _minetraService = minetraService;
+    public DataUsage(UnitiService minetraService, ILogger<DataUsage> logger) {
+        _minetraService = _unitiService = minetraService;
         _logger = logger;
     }
 
@@ -44,7 +43,7 @@ public partial class DataUsage {
 
     #region Calculate FUP data usage
 
-    public async Task CalculateUsage(int UserId) {
+    public async Task CalculateFupUsage(int UserId) {
         var data = await _minetraService.GetAll<BillingDataEntity>(_ => _.UserId == UserId && _.Created >= DateTime.Now.AddMinutes(-60));
         long DataUp = 0;
         long DataDown = 0;
@@ -74,10 +73,10 @@ public partial class DataUsage {
                     ServiceId = serviceResult.Data.ServiceId,
                     BillShockReduceLimit = serviceDefaultBusiness.SpeedReduction,
                     BillShockReduceLimitRequest = null,
-                    BillShockLimit =
+                    BillshockLimit = (short)(
                         serviceDefaultBusiness.BillShockSms *
                         serviceDefaultBusiness.BillShockMinutes *
-                        serviceDefaultBusiness.BillShockMb,
+                        serviceDefaultBusiness.BillShockMb),
                     BillShockBusinessDefaultData = serviceDefaultBusiness.BusinessData,
                     BillShockMinutes = serviceDefaultBusiness.BillShockMinutes,
                     BillShockSms = serviceDefaultBusiness.BillShockSms,
@@ -105,10 +104,10 @@ public partial class DataUsage {
                             ServiceId = serviceResult.Data.ServiceId,
                             BillShockReduceLimit = serviceDefaultFup.SpeedReduction,
                             BillShockReduceLimitRequest = null,
-                            BillShockLimit =
+                            BillshockLimit = (short)(
                                 serviceDefaultFup.BillShockSms *
                                 serviceDefaultFup.BillShockMinutes *
-                                serviceDefaultFup.BillShockMb,
+                                serviceDefaultFup.BillShockMb),
                             BillShockBusinessDefaultData = serviceDefaultFup.BusinessData,
                             BillShockMinutes = serviceDefaultFup.BillShockMinutes,
                             BillShockSms = serviceDefaultFup.BillShockSms,
@@ -125,7 +124,7 @@ public partial class DataUsage {
                 /*AGREGAT*/
                 var serviceAgreements = await _minetraService.GetAllAsPaging<AgreementEntity>(
                     a => a.ServiceId == serviceResult.Data.ServiceId &&
-                         a.Running && a.ServiceType == ServiceType.Fup,
+                         a.Running && a.ServiceType == ServiceType.Fup.ToString(),
                     p => p.Prefetch(a => a.AgreementProduct));
                 var agreements = serviceAgreements.Data.Where(a => a.EndDate == null || a.EndDate > DateTime.Now)
                     .ToList();
@@ -134,10 +133,10 @@ public partial class DataUsage {
                             -a.Product.Single(p => p.Name == LicenseProduct.RenewAfterMonth)
                                 .Value) &&
                         (a.EndDate == null || a.EndDate > DateTime.Today)) {
-                        CostAgreeget = Math.Round(a.AgreementProduct.First(p => p.ProductName == LicenseProduct.DataPackageBasic).Price -
-                                                  a.AgreementProduct.First(p => p.ProductName == LicenseProduct.DataPackageDiscount).Price,2);
+                        CostAgreeget = Math.Round(a.Product.First(p => p.Name == LicenseProduct.DataPackageBasic).Price -
+                                                  a.Product.First(p => p.Name == LicenseProduct.DataPackageDiscount).Price,2);
                     } else {
-                        CostAgreeget = a.AgreementProduct.First(p => p.ProductName == LicenseProduct.DataPackageDiscount).Price;
+                        CostAgreeget = a.Product.First(p => p.Name == LicenseProduct.DataPackageDiscount).Price;
                     }
                     CostFixAgreeget = 0;
                 }
@@ -212,7 +211,7 @@ public partial class DataUsage {
                 // Kontrola resetu na zaciatku obdobia
                 if (usageEntity.BillShockLastReset == null || MaxDate >= usageEntity.BillShockLastReset.Value.AddMonths(1)) {
                     if (usageEntity.BillShockReduceLimit != serviceDefault.SpeedReduction) {
-                        var result = await _minetraService.Save(new ServiceUsageEntity() {
+                        var result = await _minetraService.Save(new ServiceUsageEntity() { IsNew = false,
                             ServiceUsageId = usageEntity.ServiceUsageId,
                             BillShockReduceLimitRequest = serviceDefault.SpeedReduction,
                         });

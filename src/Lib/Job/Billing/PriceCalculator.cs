@@ -1,10 +1,8 @@
 using CloudDAL.Adapter54.EntityClasses;
 using CloudDAL.Adapter54.HelperClasses;
-using Lantelin.Cloud.Core.Cdr;
 using Lantelin.Cloud.Core.Results;
 using Lantelin.Cloud.Core.Types;
 using Lantelin.Cloud.Lib.Database.Model.CDR;
-using Lantelin.Cloud.Lib.Database.Model.Core;
 using Lantelin.Cloud.Lib.MsSql;
 using Microsoft.Extensions.Logging;
 using PhoneNumbers;

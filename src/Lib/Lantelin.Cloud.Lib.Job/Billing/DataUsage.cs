@@ -3,16 +3,8 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 
 using Lantelin.Cloud.Core;
-using Lantelin.Cloud.Core.Identifiers;
-using Lantelin.Cloud.Core.Logging;
 using Lantelin.Cloud.Core.Results;
-using Lantelin.Cloud.Core.Serialization;
-using Lantelin.Cloud.Lib.BaseBillingAdapter.Cenia;
-using Lantelin.Cloud.Lib.Database.Core.Queries;
-using Lantelin.Cloud.Lib.GT06.Common.Components;
 using Lantelin.Cloud.Lib.MsSql;
-using Lantelin.Cloud.Lib.Services.GT06.Common.DataServices;
-using Lantelin.Cloud.Lib.Services.GT06.Services.Customer;
 
 using Hangfire;
 
@@ -24,7 +16,6 @@ using SD.LLBLGen.Pro.ORMSupportClasses;
 
 namespace Lantelin.Cloud.Lib.Job.Billing
 {
-    [Queue("billing")]
     public partial class DataUsage
     {
 
@@ -60,17 +51,17 @@ namespace Lantelin.Cloud.Lib.Job.Billing
 
                 var cenaDownlink = await this.Cena(
                     zaznamData,
-                    Convert.ToDouble(zaznamData.Downlink / 1024),
-                    Convert.ToDouble(zaznamData.Downlink) / Convert.ToDouble(zaznamData.Uplink),
+                    Convert.ToDouble(zaznamData.DataDown / 1024),
+                    Convert.ToDouble(zaznamData.DataDown) / Convert.ToDouble(zaznamData.DataUp),
                     vaha);
 
                 var cenaUplink = await this.Cena(
                     zaznamData,
-                        Convert.ToDouble(zaznamData.Uplink / 1024),
-                        Convert.ToDouble(zaznamData.Downlink) / Convert.ToDouble(zaznamData.Uplink),
+                        Convert.ToDouble(zaznamData.DataUp / 1024),
+                        Convert.ToDouble(zaznamData.DataDown) / Convert.ToDouble(zaznamData.DataUp),
                         vaha);
 
-                zaznamData.Cost = Startup.AppSettings.Vat ? decimal.Round((cenaDownlink + cenaUplink) / ((decimal)1.2)) : decimal.Round(cenaDownlink + cenaUplink);
+                zaznamData.Cost = (double)(Startup.AppSettings.Vat ? decimal.Round((cenaDownlink + cenaUplink) / ((decimal)1.2)) : decimal.Round(cenaDownlink + cenaUplink));
 
 
                 _ = DataServices.Update(zaznamData);
