@@ -4,6 +4,7 @@ using Hangfire.PostgreSql;
 using Lantelin.Cloud.Core;
 using Lantelin.Cloud.Lib.Database.RavenDb;
 using Lantelin.Cloud.Lib.Job.Billing;
+using Lantelin.Cloud.Lib.Job.CDR;
 using Lantelin.Cloud.Lib.Job.DataProcess;
 using Lantelin.Cloud.Lib.Job.Fax;
 using Lantelin.Cloud.Lib.Job.Mail;
@@ -47,7 +48,9 @@ namespace Lantelin.Cloud.Worker
             builder.Services.AddTransient<RecordClean>();
             builder.Services.AddTransient<DataUsage>();
             builder.Services.AddTransient<MatchAnr>();
+            builder.Services.AddTransient<Function>();
             builder.Services.AddTransient<RePrice>();
+            builder.Services.AddTransient<RePriceRavenDb>();
             builder.Services.AddTransient<CloseExtension>();
             builder.Services.AddTransient<AgentStatus>();
             builder.Services.AddTransient<SendFax>();
@@ -58,7 +61,15 @@ namespace Lantelin.Cloud.Worker
             builder.Services.AddTransient<SmppMessage>();
             builder.Services.AddTransient<Email>();
 
-            return builder.Build();
+            var host = builder.Build();
+            var recurring = host.Services.GetRequiredService<IRecurringJobManager>();
+            recurring.AddOrUpdate<DataUsage>("DataUsage.CalculateUsage", x => x.CalculateUsage(CancellationToken.None), Cron.Hourly());
+            recurring.AddOrUpdate<RecordClean>("RecordClean.Clean", x => x.Clean(CancellationToken.None), Cron.Daily(1));
+            recurring.AddOrUpdate<MatchAnr>("MatchAnr.ReMatch", x => x.ReMatch(CancellationToken.None), Cron.Daily(2));
+            recurring.AddOrUpdate<RePrice>("RePrice.RePriced", x => x.RePriced(CancellationToken.None), Cron.Daily(3));
+            recurring.AddOrUpdate<RePriceRavenDb>("RePriceRavenDb.RePriced", x => x.RePriced(CancellationToken.None), Cron.Daily(4));
+            recurring.AddOrUpdate<Function>("Function.ReProcess", x => x.ReProcess(CancellationToken.None, null, null), Cron.Daily(5));
+            return host;
         }
     }
 }

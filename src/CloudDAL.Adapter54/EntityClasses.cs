@@ -20,6 +20,10 @@ namespace CloudDAL.Adapter54.EntityClasses
         public bool Running { get => GetValue<bool>(); set => SetValue(value); }
         public DateTime StartDate { get => GetValue<DateTime>(); set => SetValue(value); }
         public DateTime? EndDate { get => GetValue<DateTime?>(); set => SetValue(value); }
+        public int UserGroupNumber { get => GetValue<int>(); set => SetValue(value); }
+        public string DomainName { get => GetValue<string>(); set => SetValue(value); }
+        public DateTime? DateFrom { get => GetValue<DateTime?>(); set => SetValue(value); }
+        public DateTime? DateTo { get => GetValue<DateTime?>(); set => SetValue(value); }
         public AgreementProductEntity AgreementProduct => GetSingle<AgreementProductEntity>(nameof(AgreementProductId), AgreementProductId);
         public List<AgreementItemEntity> Product => GetMulti<AgreementItemEntity>(nameof(AgreementId), AgreementId);
     }
@@ -46,6 +50,8 @@ namespace CloudDAL.Adapter54.EntityClasses
         public string PriceIntervalType { get => GetValue<string>(); set => SetValue(value); }
         public bool AutomaticExtension { get => GetValue<bool>(); set => SetValue(value); }
         public string StartText { get => GetValue<string>(); set => SetValue(value); }
+        public bool Bundled { get => GetValue<bool>(); set => SetValue(value); }
+        public int UserNum { get => GetValue<int>(); set => SetValue(value); }
     }
 
     public partial class AnrEntity : CommonEntityBase
@@ -90,6 +96,19 @@ namespace CloudDAL.Adapter54.EntityClasses
         public int? CustomerId { get => GetValue<int?>(); set => SetValue(value); }
         public int? UserId { get => GetValue<int?>(); set => SetValue(value); }
         public DateTime? IsPriced { get => GetValue<DateTime?>(); set => SetValue(value); }
+    }
+
+    public partial class BillingCallLocalEntity : CommonEntityBase
+    {
+        public int BillingCallLocalId { get => GetValue<int>(); set => SetValue(value); }
+        public int PoolId { get => GetValue<int>(); set => SetValue(value); }
+        public int UserId { get => GetValue<int>(); set => SetValue(value); }
+        public string SipUsername { get => GetValue<string>(); set => SetValue(value); }
+        public string UUID { get => GetValue<string>(); set => SetValue(value); }
+        public string B_Party_Number { get => GetValue<string>(); set => SetValue(value); }
+        public int Duration { get => GetValue<int>(); set => SetValue(value); }
+        public DateTime StartCall { get => GetValue<DateTime>(); set => SetValue(value); }
+        public double? Price { get => GetValue<double?>(); set => SetValue(value); }
     }
 
     public partial class BillingCostRoamingEntity : CommonEntityBase
@@ -277,6 +296,27 @@ namespace CloudDAL.Adapter54.EntityClasses
         public decimal? MaxVolym { get => GetValue<decimal?>(); set => SetValue(value); }
     }
 
+    public partial class BucketUsageEntity : CommonEntityBase
+    {
+        public int BucketUsageId { get => GetValue<int>(); set => SetValue(value); }
+        public int PoolId { get => GetValue<int>(); set => SetValue(value); }
+        public int UserId { get => GetValue<int>(); set => SetValue(value); }
+        public int Year { get => GetValue<int>(); set => SetValue(value); }
+        public int Month { get => GetValue<int>(); set => SetValue(value); }
+        public List<BucketAvalableEntity> BucketAvalables => GetMulti<BucketAvalableEntity>(nameof(BucketUsageId), BucketUsageId);
+    }
+
+    public partial class BucketAvalableEntity : CommonEntityBase
+    {
+        public int BucketAvalableId { get => GetValue<int>(); set => SetValue(value); }
+        public int BucketUsageId { get => GetValue<int>(); set => SetValue(value); }
+        public string ServiceType { get => GetValue<string>(); set => SetValue(value); }
+        public int Year { get => GetValue<int>(); set => SetValue(value); }
+        public int Month { get => GetValue<int>(); set => SetValue(value); }
+        public decimal UsedQty { get => GetValue<decimal>(); set => SetValue(value); }
+        public DateTime? Updated { get => GetValue<DateTime?>(); set => SetValue(value); }
+    }
+
     public partial class CallCenterAgentEntity : CommonEntityBase
     {
         public int CallCenterAgentId { get => GetValue<int>(); set => SetValue(value); }
@@ -337,6 +377,7 @@ namespace CloudDAL.Adapter54.EntityClasses
         public string ChangeBy { get => GetValue<string>(); set => SetValue(value); }
         public DateTime? ChangeDate { get => GetValue<DateTime?>(); set => SetValue(value); }
         public ServerEntity Server => GetSingle<ServerEntity>(nameof(ServerId), ServerId);
+        public static RelationClasses.CustomerRelations Relations => new();
     }
 
     public partial class CustomerLicenseEntity : CommonEntityBase
@@ -473,6 +514,10 @@ namespace CloudDAL.Adapter54.EntityClasses
         public decimal? BillingUsa { get => GetValue<decimal?>(); set => SetValue(value); }
         public decimal? BusinessUsa { get => GetValue<decimal?>(); set => SetValue(value); }
         public decimal? BillingUsed { get => GetValue<decimal?>(); set => SetValue(value); }
+        public Lantelin.Cloud.Core.Types.ServiceType? Type { get => GetValue<Lantelin.Cloud.Core.Types.ServiceType?>(); set => SetValue(value); }
+        public string CountryCode { get => GetValue<string>(); set => SetValue(value); }
+        public string State { get => GetValue<string>(); set => SetValue(value); }
+        public string Ico { get => GetValue<string>(); set => SetValue(value); }
         public UserEntity User => GetSingle<UserEntity>(nameof(UserId), UserId);
         public List<ServiceLicenseEntity> License => GetMulti<ServiceLicenseEntity>(nameof(ServiceId), ServiceId);
         public CustomerLicenseEntity CustomerLicense => GetSingle<CustomerLicenseEntity>(nameof(CustomerLicenseEntity.CustomerId), User?.CustomerId);

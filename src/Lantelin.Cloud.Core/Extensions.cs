@@ -33,5 +33,14 @@ namespace Lantelin.Cloud.Core.Extensions
             value == null || value.Length <= maxLength ? value : ellipsis ? value[..(maxLength - 3)] + "..." : value[..maxLength];
 
         public static bool IsDigitsOnly(this string value) => value.All(char.IsDigit);
+
+        public static string OrDefault(this string value, string defaultValue) => string.IsNullOrEmpty(value) ? defaultValue : value;
+    }
+
+    public static class EnumExtensions
+    {
+        // The [Description] text of an enum value, else its name.
+        public static string GetEnumDescription(this Enum value) =>
+            value.GetType().GetField(value.ToString())?.GetCustomAttributes(typeof(System.ComponentModel.DescriptionAttribute), false) is [System.ComponentModel.DescriptionAttribute d] ? d.Description : value.ToString();
     }
 }

@@ -1,5 +1,6 @@
 using System.Linq.Expressions;
 using CloudDAL.Adapter54.DatabaseSpecific;
+using CloudDAL.Adapter54.EntityClasses;
 using Lantelin.Cloud.Core.Results;
 using SD.LLBLGen.Pro.LinqSupportClasses;
 using SD.LLBLGen.Pro.ORMSupportClasses;
@@ -9,6 +10,11 @@ namespace Lantelin.Cloud.Lib.MsSql
     // The product's data service. Predicates run on the rows read (equality tests go to SQL); the audit arguments are accepted and not used.
     public class UnitiService
     {
+        public EntityRepository<AgreementEntity> Agreement => new(this);
+        public EntityRepository<BucketUsageEntity> BucketUsage => new(this);
+        public EntityRepository<BucketAvalableEntity> BucketAvalable => new(this);
+        public EntityRepository<BillingCallLocalEntity> BillingCallLocal => new(this);
+
         public async Task<Result<T>> Get<T>(Expression<Func<T, bool>> predicate, Func<IPathEdgeRootParser<T>, IPathEdgeRootParser<T>> prefetchPath = null) where T : EntityBase2, new()
         {
             var entity = Fetch(predicate, prefetchPath, rows => rows.Take(1)).FirstOrDefault();
@@ -79,6 +85,25 @@ namespace Lantelin.Cloud.Lib.MsSql
                 path.Fetch(rows);
             }
             return rows;
+        }
+    }
+
+    // One table through the service, as the repository-style callers use it.
+    public class EntityRepository<T>(UnitiService service) where T : EntityBase2, new()
+    {
+        public Task<Result<List<T>>> GetAll(CancellationToken token, Func<IPathEdgeRootParser<T>, IPathEdgeRootParser<T>> prefetchPath = null) => service.GetAll(null, prefetchPath);
+
+        public Task<Result<List<T>>> GetAll(Func<IPathEdgeRootParser<T>, IPathEdgeRootParser<T>> prefetchPath, CancellationToken token) => service.GetAll(null, prefetchPath);
+
+        public Task<Result<List<T>>> GetAll(Expression<Func<T, bool>> predicate, CancellationToken token, Func<IPathEdgeRootParser<T>, IPathEdgeRootParser<T>> prefetchPath = null) => service.GetAll(predicate, prefetchPath);
+
+        public Task<Result<T>> Update(T entity, CancellationToken token) => service.Save(entity);
+
+        public async Task<Result<List<T>>> UpdateMultipleAvaloble(List<T> entities, CancellationToken token)
+        {
+            foreach (var entity in entities)
+                await service.Save(entity);
+            return new SuccessResult<List<T>>(entities);
         }
     }
 }

@@ -14,7 +14,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
 {
     [Queue("billing")]
     [AutomaticRetry(OnAttemptsExceeded = AttemptsExceededAction.Delete)]
-    public class RePriceRavenDb
+    public partial class RePriceRavenDb
     {
         public bool _processing = false;
         private UnitiService _unitiService;
@@ -46,7 +46,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
             {
                 var r_bucket = await _unitiService.BucketUsage.GetAll(a => a.PoolId == serv.UserGroupNumber && a.Year == End.Year && a.Month == End.Month, token, p => p);
 
-                foreach(var s in serv.AgreementProduct)
+                foreach(var s in new[] { serv.AgreementProduct })
                 {
                     if (!s.Bundled)
                     {
@@ -134,7 +134,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
 
                     if (ReSync.HasValue)
                     {
-                        var user = s.AgreementProduct.Where(a => a.Bundled).FirstOrDefault();
+                        var user = new[] { s.AgreementProduct }.Where(a => a.Bundled).FirstOrDefault();
 
                         var bucket = r_bucket.Data.Where(a => a.UserId == user.UserNum).FirstOrDefault();
 

@@ -553,7 +553,7 @@ namespace Lantelin.Cloud.Lib.Job.CDR
                 else if (coreCdr.RecordType == "MSC")
                 {
                     MscEntity? msc = JsonSerializer.Deserialize<MscEntity>(coreCdr.Cdr);
-                    string UnicId = String.Join('-', msc.CDR_CALL_ID, msc.CDR_SEQ_NUMBER, msc.CDR_PARTIAL_SEQ_NO);
+                    string UnicId = String.Join('-', msc.CDR_CALL_ID, msc.CDR_SEQ_NUMBER, msc.CALL_DATE, msc.CALL_TIME);
 
                     if (String.IsNullOrEmpty(UnicId)) return new NotFoundCommand<bool>();
 
@@ -583,7 +583,7 @@ namespace Lantelin.Cloud.Lib.Job.CDR
                 else if (coreCdr.RecordType == "OFFL")
                 {
                     OfflEntity? msc = JsonSerializer.Deserialize<OfflEntity>(coreCdr.Cdr);
-                    string UnicId = String.Join('-', msc.CDR_CALL_ID, msc.CDR_SEQ_NUMBER, msc.CDR_PARTIAL_SEQ_NO);
+                    string UnicId = String.Join('-', msc.CDR_CALL_ID, msc.CDR_SEQ_NUMBER, msc.OFFL_PROVIDER_TRANS_ID, msc.CALL_DATE, msc.CALL_TIME);
 
                     if (String.IsNullOrEmpty(UnicId)) return new NotFoundCommand<bool>();
 

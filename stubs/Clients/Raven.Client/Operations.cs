@@ -56,6 +56,12 @@ namespace Raven.Client.Documents.Operations
             return documents;
         }
 
+        public static T Load<T>(string connectionString, string id)
+        {
+            using var connection = Open(connectionString);
+            return Command(connection, "select data::text from ravendocuments where id = $1", id).ExecuteScalar() is string json ? JsonSerializer.Deserialize<T>(json, Json) : default;
+        }
+
         public static void Save(string connectionString, IEnumerable<(string Id, object Document, DateTime? Expires)> documents, IEnumerable<(string Id, string[] Path, object Value)> patches)
         {
             using var connection = Open(connectionString);

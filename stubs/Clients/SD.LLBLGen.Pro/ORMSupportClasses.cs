@@ -18,7 +18,7 @@ namespace SD.LLBLGen.Pro.ORMSupportClasses
         Type RealDataType { get; }
     }
 
-    internal class EntityField2 : IEntityField2
+    public partial class EntityField2 : IEntityField2
     {
         internal EntityField2(PropertyInfo property, int fieldIndex)
         {

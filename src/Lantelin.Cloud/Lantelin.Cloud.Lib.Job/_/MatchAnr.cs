@@ -1204,7 +1204,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
             _processing = true;
             try
             {
-                var result = await _unitiService.Get<CloudDAL.Adapter54.EntityClasses.CoreCdrEntity>(_ => _.CoreCdrId == CoreCdrId && (_.Status == null || _.Status == Core.Types.CdrStatus.Ok.ToString() || _.Status == Core.Types.CdrStatus.NA.ToString()));
+                var result = await _unitiService.Get<CloudDAL.Adapter54.EntityClasses.CoreCdrEntity>(_ => _.CoreCdrId == CoreCdrId && (_.Status == null || _.Status == Core.Types.CdrStatus.Parsed.ToString() || _.Status == Core.Types.CdrStatus.Ok.ToString() || _.Status == Core.Types.CdrStatus.NA.ToString()));
                 CloudDAL.Adapter54.EntityClasses.CoreCdrEntity coreCdr = result?.Data;
                 if (coreCdr != null)
                 {

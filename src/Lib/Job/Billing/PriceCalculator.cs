@@ -666,6 +666,39 @@ namespace Lantelin.Cloud.Lib.Job.Billing
             return PriceCalculator.CallType.NX;
         }
 
+        // The agreement whose product prices a pool's call: with one product per agreement, the pool's own.
+        public AgreementEntity GetAgrProduct(AgreementEntity agreement, BillingCallLocalEntity call, string sipUri) => agreement;
+
+        // A bundled product counts the call's minutes in the user's bucket of the month; any other gets the call's price.
+        public async Task<ProcessPriceResult> ProcessPrice(BillingCallLocalEntity call, Result<List<BucketUsageEntity>> buckets, BucketUsageEntity user, AgreementProductEntity product, CancellationToken token, ProcessProgressBar process)
+        {
+            if (user == null)
+                return ProcessPriceResult.ServiceNotFound;
+            var bucket = user.BucketAvalables.FirstOrDefault(b => b.ServiceType == product.ServiceType && b.Year == call.StartCall.Year && b.Month == call.StartCall.Month);
+            var bundled = product.Bundled && bucket != null;
+            if (bundled)
+            {
+                bucket.UsedQty += (decimal)Math.Ceiling(call.Duration / 60d);
+                bucket.Updated = DateTime.Now;
+                await _unitiService.Save(bucket);
+                call.Price = 0;
+            }
+            else
+            {
+                try
+                {
+                    var debit = await GetPrice(null, util.Value.Parse("+" + call.B_Party_Number, "SE"), call.Duration, 0, 0);
+                    call.Price = debit.StartFee + debit.Fee;
+                }
+                catch (Exception)
+                {
+                    return ProcessPriceResult.Unpriced;
+                }
+            }
+            await _unitiService.Save(call);
+            return bundled ? ProcessPriceResult.Bundled : ProcessPriceResult.Priced;
+        }
+
         public class Debit
         {
             public double StartFee { get; set; }

@@ -13,7 +13,7 @@ using Hangfire.Console.Progress;
 using Hangfire.Server;
 using Microsoft.Extensions.Logging;
 using PhoneNumbers;
-using PriceCalculator;
+using Lantelin.Cloud.Core.Types;
 using Raven.Client.Documents.Session;
 using SD.LLBLGen.Pro.ORMSupportClasses;
 using SD.LLBLGen.Pro.QuerySpec.Adapter;
@@ -22,7 +22,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Lantelin.Cloud.Lib.Database.Model.Billing;
 
 namespace Lantelin.Cloud.Lib.Job.Billing;
 

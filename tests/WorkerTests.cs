@@ -1,0 +1,19 @@
+using Hangfire;
+using Hangfire.Storage;
+
+namespace Lantelin.Cloud.Tests
+{
+    [Collection("worker")]
+    public class WorkerTests(WorkerFixture fixture)
+    {
+        [Fact]
+        public void ServerListensOnTheQueuesWithTheRecurringJobs()
+        {
+            Assert.Contains(JobStorage.Current.GetMonitoringApi().Servers(), s => s.Queues.Order().SequenceEqual(["billing", "dataprocess", "default"]));
+
+            using var connection = JobStorage.Current.GetConnection();
+            var recurring = connection.GetRecurringJobs().Select(j => $"{j.Job.Type.Name}.{j.Job.Method.Name}").ToList();
+            Assert.Equal(["DataUsage.CalculateUsage", "Function.ReProcess", "MatchAnr.ReMatch", "RePrice.RePriced", "RePriceRavenDb.RePriced", "RecordClean.Clean"], recurring.Order(StringComparer.Ordinal));
+        }
+    }
+}
