@@ -45,20 +45,18 @@ namespace Lantelin.Cloud.Tests
     {
         readonly UnitiService db = fixture.Job<UnitiService>();
 
-        async Task<T> Insert<T>(T entity) where T : EntityBase2, new() => (await db.Save(entity)).Data;
-
         async Task<UserEntity> NewUser()
         {
-            var server = await Insert(new ServerEntity { Ipaddress = "127.0.0.1" });
-            var customer = await Insert(new CustomerEntity { DomainName = $"cc{Guid.NewGuid():N}.example", ServerId = server.ServerId });
-            return await Insert(new UserEntity { CustomerId = customer.CustomerId, Extension = Random.Shared.Next(100, 999).ToString(), Enabled = true });
+            var server = await fixture.Insert(new ServerEntity { Ipaddress = "127.0.0.1" });
+            var customer = await fixture.Insert(new CustomerEntity { DomainName = $"cc{Guid.NewGuid():N}.example", ServerId = server.ServerId });
+            return await fixture.Insert(new UserEntity { CustomerId = customer.CustomerId, Extension = Random.Shared.Next(100, 999).ToString(), Enabled = true });
         }
 
         [Fact]
         public async Task LoginAndLogout()
         {
             var user = await NewUser();
-            var agent = await Insert(new CallCenterAgentEntity { UserId = user.UserId, Status = "Logged Out" });
+            var agent = await fixture.Insert(new CallCenterAgentEntity { UserId = user.UserId, Status = "Logged Out" });
             string name = $"{user.Extension}@{user.Customer.DomainName}";
             await using var mqtt = await MqttProbe.Subscribe($"agent/{user.CustomerId}/agent-status-change/{user.UserId}");
 
@@ -86,14 +84,14 @@ namespace Lantelin.Cloud.Tests
         {
             var user = await NewUser();
             string domain = user.Customer.DomainName, name = $"{user.Extension}@{domain}";
-            await Insert(new SharedDataEntity { UserId = user.UserId, Enabled = true });
-            var services = await Task.WhenAll(new[] { 1, 2 }.Select(_ => Insert(new ServiceEntity { UserId = user.UserId, ServiceType = "Mobile", Msisdn = "4670" + Random.Shared.Next(1000000, 9999999), FromDate = DateTime.Today })));
-            var product = await Insert(new AgreementProductEntity { Name = "Växel" });
-            var agreement = await Insert(new AgreementEntity { UserId = user.UserId, CustomerId = user.CustomerId, FromDate = DateTime.Today, AgreementProductId = product.AgreementProductId });
-            var queue = await Insert(new CallCenterQueueEntity { Name = "Support", CustomerId = user.CustomerId });
-            var agent = await Insert(new CallCenterAgentEntity { UserId = user.UserId, Status = "Available" });
-            await Insert(new CallCenterTierEntity { CallCenterQueueId = queue.CallCenterQueueId, CallCenterAgentId = agent.CallCenterAgentId });
-            await Insert(new ScheduleJobEntity { EntityName = nameof(UserEntity), PrimaryKey = user.UserId.ToString(), JobId = "9" });
+            await fixture.Insert(new SharedDataEntity { UserId = user.UserId, Enabled = true });
+            var services = await Task.WhenAll(new[] { 1, 2 }.Select(_ => fixture.Insert(new ServiceEntity { UserId = user.UserId, ServiceType = "Mobile", Msisdn = "4670" + Random.Shared.Next(1000000, 9999999), FromDate = DateTime.Today })));
+            var product = await fixture.Insert(new AgreementProductEntity { Name = "Växel" });
+            var agreement = await fixture.Insert(new AgreementEntity { UserId = user.UserId, CustomerId = user.CustomerId, FromDate = DateTime.Today, AgreementProductId = product.AgreementProductId });
+            var queue = await fixture.Insert(new CallCenterQueueEntity { Name = "Support", CustomerId = user.CustomerId });
+            var agent = await fixture.Insert(new CallCenterAgentEntity { UserId = user.UserId, Status = "Available" });
+            await fixture.Insert(new CallCenterTierEntity { CallCenterQueueId = queue.CallCenterQueueId, CallCenterAgentId = agent.CallCenterAgentId });
+            await fixture.Insert(new ScheduleJobEntity { EntityName = nameof(UserEntity), PrimaryKey = user.UserId.ToString(), JobId = "9" });
             string queueName = $"cc_{queue.CallCenterQueueId}@{domain}";
             fixture.FreeSwitch.Api($"callcenter_config agent add {name} callback");
             fixture.FreeSwitch.Api($"callcenter_config tier add {queueName} {name} 1 1");

@@ -38,8 +38,6 @@ namespace Lantelin.Cloud.Tests
 
         static string Id() => Random.Shared.NextInt64(1_000_000_000, 9_999_999_999).ToString();
 
-        async Task<T> Insert<T>(T entity) where T : EntityBase2, new() => (await db.Save(entity)).Data;
-
         async Task<CoreCdrEntity> Core(string id) => (await db.Get<CoreCdrEntity>(_ => _.CdrCallId.StartsWith(id + "-"))).Data;
 
         async Task<List<object>> Billing(int coreCdrId) => [.. (await db.GetAll<BillingCallEntity>(_ => _.CoreCdrId == coreCdrId)).Data,
@@ -88,16 +86,16 @@ namespace Lantelin.Cloud.Tests
             {
                 await function.LineToDB(line, 1);
                 var first = await Core(id);
-                copies.Add((first, await Insert(new CoreCdrEntity { Cdr = first.Cdr, CdrCallId = first.CdrCallId, RecordType = first.RecordType, Created = DateTime.Now })));
+                copies.Add((first, await fixture.Insert(new CoreCdrEntity { Cdr = first.Cdr, CdrCallId = first.CdrCallId, RecordType = first.RecordType, Created = DateTime.Now })));
                 return copies[^1].Copy;
             }
             string id;
             var ggsn = await Copy(id = Id(), GgsnLine(id));
-            await Insert(JsonSerializer.Deserialize<GgsnEntity>(ggsn.Cdr).ToBilling(ggsn));
+            await fixture.Insert(JsonSerializer.Deserialize<GgsnEntity>(ggsn.Cdr).ToBilling(ggsn));
             var msc = await Copy(id = Id(), Line<MscEntity>('|', ("RECORD_TYPE", "MSC"), ("CDR_CALL_ID", id)));
-            await Insert(JsonSerializer.Deserialize<MscEntity>(msc.Cdr).ToBilling(msc));
+            await fixture.Insert(JsonSerializer.Deserialize<MscEntity>(msc.Cdr).ToBilling(msc));
             var offl = await Copy(id = Id(), Line<OfflEntity>('|', ("RECORD_TYPE", "OFFL"), ("CDR_CALL_ID", id)));
-            await Insert((BillingOfflEntity)JsonSerializer.Deserialize<OfflEntity>(offl.Cdr).ToBilling(offl));
+            await fixture.Insert((BillingOfflEntity)JsonSerializer.Deserialize<OfflEntity>(offl.Cdr).ToBilling(offl));
 
             await function.ReProcess(CancellationToken.None);
 

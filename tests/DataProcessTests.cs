@@ -18,23 +18,21 @@ namespace Lantelin.Cloud.Tests
         static AuditInfo Audit(object key, params (string Name, object Value)[] changes) =>
             new() { PrimaryKeyValue = key?.ToString(), Changes = changes.Select(c => new AuditChange { Name = c.Name, NewValue = c.Value }).ToList() };
 
-        async Task<T> Insert<T>(T entity) where T : EntityBase2, new() => (await db.Save(entity)).Data;
-
-        async Task<int> ScheduledFor<T>(int key) => (await Insert(new ScheduleJobEntity { EntityName = typeof(T).Name, PrimaryKey = key.ToString(), JobId = "7" })).ScheduleJobId;
+        async Task<int> ScheduledFor<T>(int key) => (await fixture.Insert(new ScheduleJobEntity { EntityName = typeof(T).Name, PrimaryKey = key.ToString(), JobId = "7" })).ScheduleJobId;
 
         async Task AssertUnscheduled(int scheduleJobId) => Assert.False((await db.Any<ScheduleJobEntity>(_ => _.ScheduleJobId == scheduleJobId)).Data);
 
         [Fact]
         public async Task SaveByKeyAndNew()
         {
-            var customer = await Insert(new CustomerEntity { DomainName = "a.example" });
+            var customer = await fixture.Insert(new CustomerEntity { DomainName = "a.example" });
             int job = await ScheduledFor<CustomerEntity>(customer.CustomerId);
             await fixture.Job<Customer>().Save(Audit(customer.CustomerId, ("DomainName", "b.example")), "tester");
             var saved = (await db.Get<CustomerEntity>(_ => _.CustomerId == customer.CustomerId)).Data;
             Assert.Equal(("b.example", "tester"), (saved.DomainName, saved.ChangeBy));
             await AssertUnscheduled(job);
 
-            var user = await Insert(new UserEntity { CustomerId = customer.CustomerId, Extension = "100", Enabled = true });
+            var user = await fixture.Insert(new UserEntity { CustomerId = customer.CustomerId, Extension = "100", Enabled = true });
             job = await ScheduledFor<UserEntity>(user.UserId);
             await fixture.Job<User>().Save(Audit(user.UserId, ("Enabled", false), ("Extension", "200")), "tester");
             var savedUser = (await db.Get<UserEntity>(_ => _.UserId == user.UserId)).Data;
@@ -59,7 +57,7 @@ namespace Lantelin.Cloud.Tests
             await fixture.Job<ANr>().Save(Audit(null, ("Anr", anr), ("CustomerId", 42)), "tester");
             Assert.Equal(42, Assert.Single((await db.GetAll<AnrEntity>(_ => _.Anr == anr)).Data).CustomerId);
 
-            var number = await Insert(new NumberEntity { Anr = Msisdn() });
+            var number = await fixture.Insert(new NumberEntity { Anr = Msisdn() });
             await fixture.Job<Number>().Save(Audit(null, ("Anr", number.Anr), ("AssignedToCustomerId", 42)), "tester");
             Assert.Equal(42, Assert.Single((await db.GetAll<NumberEntity>(_ => _.Anr == number.Anr)).Data).AssignedToCustomerId);
 
@@ -73,12 +71,12 @@ namespace Lantelin.Cloud.Tests
         [Fact]
         public async Task CleanRemovesOldRecordsOnly()
         {
-            var oldDiversion = await Insert(new DiversionEntity { Recurrence = false, DateTimeTo = DateTime.Now.AddDays(-20) });
-            var diversion = await Insert(new DiversionEntity { Recurrence = false, DateTimeTo = DateTime.Now.AddDays(-1) });
-            var oldCdr = await Insert(new CoreCdrEntity { CdrCallId = "old", Created = DateTime.Now.AddMonths(-13) });
-            var cdr = await Insert(new CoreCdrEntity { CdrCallId = "new", Created = DateTime.Now.AddMonths(-11) });
-            var oldCall = await Insert(new CallHistoryEntity { StartStamp = DateTime.Now.AddMonths(-25) });
-            var call = await Insert(new CallHistoryEntity { StartStamp = DateTime.Now.AddMonths(-23) });
+            var oldDiversion = await fixture.Insert(new DiversionEntity { Recurrence = false, DateTimeTo = DateTime.Now.AddDays(-20) });
+            var diversion = await fixture.Insert(new DiversionEntity { Recurrence = false, DateTimeTo = DateTime.Now.AddDays(-1) });
+            var oldCdr = await fixture.Insert(new CoreCdrEntity { CdrCallId = "old", Created = DateTime.Now.AddMonths(-13) });
+            var cdr = await fixture.Insert(new CoreCdrEntity { CdrCallId = "new", Created = DateTime.Now.AddMonths(-11) });
+            var oldCall = await fixture.Insert(new CallHistoryEntity { StartStamp = DateTime.Now.AddMonths(-25) });
+            var call = await fixture.Insert(new CallHistoryEntity { StartStamp = DateTime.Now.AddMonths(-23) });
 
             await fixture.Job<RecordClean>().Clean(CancellationToken.None);
 
@@ -93,11 +91,11 @@ namespace Lantelin.Cloud.Tests
         [Fact]
         public async Task BlockAndUnblockCustomer()
         {
-            var customer = await Insert(new CustomerEntity { DomainName = "block.example" });
-            var user = await Insert(new UserEntity { CustomerId = customer.CustomerId, Enabled = true });
+            var customer = await fixture.Insert(new CustomerEntity { DomainName = "block.example" });
+            var user = await fixture.Insert(new UserEntity { CustomerId = customer.CustomerId, Enabled = true });
             var services = new[] { Msisdn(), Msisdn() }.Select(m => new ServiceEntity { UserId = user.UserId, Msisdn = m, Imsi = "2400" + m, FromDate = DateTime.Now.AddDays(-1) }).ToList();
             foreach (var service in services)
-                await Insert(service);
+                await fixture.Insert(service);
             bool Active() => services.All(s => fixture.T2.IsActive(s.Msisdn, "MobileService"));
 
             await fixture.Job<Customer>().UnBlock(customer.CustomerId);
@@ -118,7 +116,7 @@ namespace Lantelin.Cloud.Tests
         [Fact]
         public async Task SetLteChangesTheProfile()
         {
-            var service = await Insert(new ServiceEntity { Msisdn = Msisdn(), Imsi = "240071112223334", FromDate = DateTime.Now });
+            var service = await fixture.Insert(new ServiceEntity { Msisdn = Msisdn(), Imsi = "240071112223334", FromDate = DateTime.Now });
 
             await fixture.Job<Provisioning>().SetLTE(service.ServiceId, LTEService.TemplateType.BlockedTo64K);
 

@@ -27,23 +27,21 @@ namespace Lantelin.Cloud.Tests
 
         public void Dispose() => fixture.Smsc.Submitted -= sent.Enqueue;
 
-        async Task<T> Insert<T>(T entity) where T : EntityBase2, new() => (await db.Save(entity)).Data;
-
         // A subscriber with a month's data bucket of bucketMb (no agreement when 0).
         async Task<ServiceEntity> Subscriber(int bucketMb)
         {
-            var user = await Insert(new UserEntity { CustomerId = (await Insert(new CustomerEntity { DomainName = "data.example" })).CustomerId, Enabled = true });
-            var service = await Insert(new ServiceEntity { UserId = user.UserId, Msisdn = DataProcessTests.Msisdn(), Imsi = "24007" + Random.Shared.Next(100000000, 999999999), FromDate = DateTime.Now.AddMonths(-1) });
+            var user = await fixture.Insert(new UserEntity { CustomerId = (await fixture.Insert(new CustomerEntity { DomainName = "data.example" })).CustomerId, Enabled = true });
+            var service = await fixture.Insert(new ServiceEntity { UserId = user.UserId, Msisdn = DataProcessTests.Msisdn(), Imsi = "24007" + Random.Shared.Next(100000000, 999999999), FromDate = DateTime.Now.AddMonths(-1) });
             if (bucketMb > 0)
             {
-                var bucket = await Insert(new BucketItemEntity { BucketId = Random.Shared.Next(), ItemType = "Data", MaxVolym = bucketMb });
-                var product = await Insert(new AgreementProductEntity { BucketId = bucket.BucketId, ServiceType = "Mobil" });
-                await Insert(new AgreementEntity { UserId = user.UserId, CustomerId = user.CustomerId, ServiceType = "Mobil", FromDate = DateTime.Now.AddMonths(-1), AgreementProductId = product.AgreementProductId, ServiceId = service.ServiceId });
+                var bucket = await fixture.Insert(new BucketItemEntity { BucketId = Random.Shared.Next(), ItemType = "Data", MaxVolym = bucketMb });
+                var product = await fixture.Insert(new AgreementProductEntity { BucketId = bucket.BucketId, ServiceType = "Mobil" });
+                await fixture.Insert(new AgreementEntity { UserId = user.UserId, CustomerId = user.CustomerId, ServiceType = "Mobil", FromDate = DateTime.Now.AddMonths(-1), AgreementProductId = product.AgreementProductId, ServiceId = service.ServiceId });
             }
             return service;
         }
 
-        Task<BillingDataEntity> Data(ServiceEntity service, long bytes, string zone = null) => Insert(new BillingDataEntity { UserId = service.UserId, A_Party_Imsi = service.Imsi,
+        Task<BillingDataEntity> Data(ServiceEntity service, long bytes, string zone = null) => fixture.Insert(new BillingDataEntity { UserId = service.UserId, A_Party_Imsi = service.Imsi,
             SubRecordType = "EPDP", Created = DateTime.Now, PsBytesReturn = bytes, DataDown = bytes, Roaming = zone != null, RoamingCountry = zone, RoamingRegion = zone });
 
         async Task<ServiceUsageEntity> Usage(ServiceEntity service) => (await db.Get<ServiceUsageEntity>(_ => _.ServiceId == service.ServiceId && _.Year == DateTime.Now.Year && _.Month == DateTime.Now.Month)).Data;
@@ -88,7 +86,7 @@ namespace Lantelin.Cloud.Tests
         {
             var service = await Subscriber(0);
             string zone = "Zone " + service.Msisdn;
-            await Insert(new BillingRpsZonesPriceEntity { Region = zone, Price = 600 });
+            await fixture.Insert(new BillingRpsZonesPriceEntity { Region = zone, Price = 600 });
             await Data(service, MB, zone);
             await CalculateUsage(service);
 
@@ -104,9 +102,9 @@ namespace Lantelin.Cloud.Tests
         {
             var service = await Subscriber(0);
             int customerId = (await db.Get<UserEntity>(_ => _.UserId == service.UserId)).Data.CustomerId;
-            await Insert(new SharedDataEntity { UserId = service.UserId.Value, Enabled = true, Reserved = 1, MaxAllowed = 1 });
-            await Insert(new CustomerLicenseEntity { CustomerId = customerId, LicenseRows = "[{\"LicenseType\":0,\"Count\":1}]" });
-            await Insert(new ServiceUsageEntity { UserId = service.UserId, Year = DateTime.Now.Year, Month = DateTime.Now.Month, AvailableData = 1024, UsagePercentage = 0 });
+            await fixture.Insert(new SharedDataEntity { UserId = service.UserId.Value, Enabled = true, Reserved = 1, MaxAllowed = 1 });
+            await fixture.Insert(new CustomerLicenseEntity { CustomerId = customerId, LicenseRows = "[{\"LicenseType\":0,\"Count\":1}]" });
+            await fixture.Insert(new ServiceUsageEntity { UserId = service.UserId, Year = DateTime.Now.Year, Month = DateTime.Now.Month, AvailableData = 1024, UsagePercentage = 0 });
             await Data(service, 2048 * MB);
             await CalculateUsage(service);
 
@@ -117,7 +115,7 @@ namespace Lantelin.Cloud.Tests
         }
 
         async Task<ServiceDefaultEntity> Default(ServiceType type) => (await db.Get<ServiceDefaultEntity>(_ => _.Type == type)).Data
-            ?? await Insert(new ServiceDefaultEntity { Type = type, SpeedReduction = 64, BillShockSms = 2, BillShockMinutes = 3, BillShockMb = 50, BusinessData = 1024 });
+            ?? await fixture.Insert(new ServiceDefaultEntity { Type = type, SpeedReduction = 64, BillShockSms = 2, BillShockMinutes = 3, BillShockMb = 50, BusinessData = 1024 });
 
         [Fact]
         public async Task FupUsageCreatesTheBusinessAndFupRowsAndRequestsTheSpeedReduction()
@@ -128,7 +126,7 @@ namespace Lantelin.Cloud.Tests
             service.FupBilling = true;
             service.UsagePercentage = 100;
             await db.Save(service);
-            var today = await Insert(new ServiceUsageEntity { ServiceId = service.ServiceId, Created = DateTime.Today });
+            var today = await fixture.Insert(new ServiceUsageEntity { ServiceId = service.ServiceId, Created = DateTime.Today });
             await Data(service, MB);
 
             await fixture.Job<DataUsage>().CalculateFupUsage(service.UserId.Value);
@@ -146,10 +144,10 @@ namespace Lantelin.Cloud.Tests
         {
             short mcc = (short)Random.Shared.Next(1000, 30000);
             string country = "Land " + mcc;
-            await Insert(new RoamingPlmnidEntity { Plmnid = "P" + mcc, Country = country, CountryCode = "LL", Mcc = mcc, Mnc = "01" });
-            await Insert(new BillingCostRoamingEntity { Country = country, Region = "Region " + mcc, FourthDay = 50 });
-            await Insert(new BillingRpsCountryPriceEntity { Country = country, PriceType = (int)RPSPriceType.RoamingData, Value = 4 });
-            var row = await Insert(new BillingDataEntity { Roaming = true, RoamingCarrier = "X" + mcc, Mcc = mcc.ToString(), Mnc = "01", DataDown = 3 * MB, DataUp = MB, Created = DateTime.Now });
+            await fixture.Insert(new RoamingPlmnidEntity { Plmnid = "P" + mcc, Country = country, CountryCode = "LL", Mcc = mcc, Mnc = "01" });
+            await fixture.Insert(new BillingCostRoamingEntity { Country = country, Region = "Region " + mcc, FourthDay = 50 });
+            await fixture.Insert(new BillingRpsCountryPriceEntity { Country = country, PriceType = (int)RPSPriceType.RoamingData, Value = 4 });
+            var row = await fixture.Insert(new BillingDataEntity { Roaming = true, RoamingCarrier = "X" + mcc, Mcc = mcc.ToString(), Mnc = "01", DataDown = 3 * MB, DataUp = MB, Created = DateTime.Now });
 
             // CalculateRoamingDataCost is private and nothing calls it.
             var cost = await (Task<decimal>)typeof(DataUsage).GetMethod("CalculateRoamingDataCost", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(fixture.Job<DataUsage>(), [new List<BillingDataEntity> { row }]);

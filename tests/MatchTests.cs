@@ -13,15 +13,13 @@ namespace Lantelin.Cloud.Tests
         readonly UnitiService db = fixture.Job<UnitiService>();
         readonly string date = DateTime.Now.ToString("yyyyMMdd");
 
-        async Task<T> Insert<T>(T entity) where T : EntityBase2, new() => (await db.Save(entity)).Data;
-
         async Task<UserEntity> User(string extension = null) =>
-            await Insert(new UserEntity { CustomerId = (await Insert(new CustomerEntity { DomainName = "match.example" })).CustomerId, Extension = extension, Enabled = true });
+            await fixture.Insert(new UserEntity { CustomerId = (await fixture.Insert(new CustomerEntity { DomainName = "match.example" })).CustomerId, Extension = extension, Enabled = true });
 
         // Matches a new CoreCdr row holding the CDR and returns the row as it is then.
         async Task<CoreCdrEntity> Match(string type, object cdr)
         {
-            var core = await Insert(new CoreCdrEntity { RecordType = type, Cdr = JsonSerializer.Serialize(cdr), CdrCallId = Guid.NewGuid().ToString(), Created = DateTime.Now });
+            var core = await fixture.Insert(new CoreCdrEntity { RecordType = type, Cdr = JsonSerializer.Serialize(cdr), CdrCallId = Guid.NewGuid().ToString(), Created = DateTime.Now });
             await fixture.Job<MatchAnr>().Match(core.CoreCdrId);
             return (await db.Get<CoreCdrEntity>(_ => _.CoreCdrId == core.CoreCdrId)).Data;
         }
@@ -33,7 +31,7 @@ namespace Lantelin.Cloud.Tests
             return (cdr, (await db.Get<BillingCallEntity>(_ => _.CoreCdrId == cdr.CoreCdrId)).Data);
         }
 
-        async Task<ServiceEntity> Service(UserEntity user) => await Insert(new ServiceEntity { UserId = user.UserId, Msisdn = DataProcessTests.Msisdn(),
+        async Task<ServiceEntity> Service(UserEntity user) => await fixture.Insert(new ServiceEntity { UserId = user.UserId, Msisdn = DataProcessTests.Msisdn(),
             Imsi = "24007" + Random.Shared.Next(100000000, 999999999), FromDate = DateTime.Now.AddMonths(-1) });
 
         [Fact]
@@ -43,19 +41,19 @@ namespace Lantelin.Cloud.Tests
             var (cdr, call) = await Call((await Service(user)).Msisdn);
             Assert.Equal(("Matched", "", user.CustomerId, user.UserId), (cdr.Status, cdr.ErrText, call.CustomerId, (int?)call.UserId));
 
-            var anr = await Insert(new AnrEntity { Anr = DataProcessTests.Msisdn(), FromDate = DateTime.Now.AddMonths(-1), CustomerId = user.CustomerId });
+            var anr = await fixture.Insert(new AnrEntity { Anr = DataProcessTests.Msisdn(), FromDate = DateTime.Now.AddMonths(-1), CustomerId = user.CustomerId });
             var smsCdr = await Match("SMSC", new SmscEntity { SUB_RECORD_TYPE = "SMO", A_PARTY_NUMBER_NORM = anr.Anr, B_PARTY_NUMBER_NORM = "46701234567", CALL_DATE = date, CALL_TIME = "000001",
                 CALL_DATE_FINAL = date, CALL_TIME_FINAL = "000002", SMSC_SMS_MESSAGE_LENGTH = "10", CHARGE_EXCL_VAT = "0", NODE_ID = "SMSC1" });
             var sms = (await db.Get<BillingSmsEntity>(_ => _.CoreCdrId == smsCdr.CoreCdrId)).Data;
             Assert.Equal(("Matched", anr.CustomerId, null), (smsCdr.Status, sms.CustomerId, sms.UserId));
 
-            var number = await Insert(new NumberEntity { Anr = DataProcessTests.Msisdn(), AssignedToCustomerId = user.CustomerId });
+            var number = await fixture.Insert(new NumberEntity { Anr = DataProcessTests.Msisdn(), AssignedToCustomerId = user.CustomerId });
             (cdr, call) = await Call(number.Anr);
             Assert.Equal(("Matched", user.CustomerId, null), (cdr.Status, call.CustomerId, call.UserId));
 
             var agent = await User("123");
             string fixedNumber = "468" + Random.Shared.Next(1000000, 9999999);
-            await Insert(new InboundRuleEntity { IncomingNumber = "0" + fixedNumber[2..], Transfertype = "extension", CustomerId = agent.CustomerId, Number = "{\"Transfertype\":\"extension\",\"Number\":\"123\"}" });
+            await fixture.Insert(new InboundRuleEntity { IncomingNumber = "0" + fixedNumber[2..], Transfertype = "extension", CustomerId = agent.CustomerId, Number = "{\"Transfertype\":\"extension\",\"Number\":\"123\"}" });
             (cdr, call) = await Call(fixedNumber);
             Assert.Equal(("Matched", agent.CustomerId, agent.UserId), (cdr.Status, call.CustomerId, (int?)call.UserId));
 

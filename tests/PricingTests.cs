@@ -29,18 +29,16 @@ namespace Lantelin.Cloud.Tests
 
         static PhoneNumber Phone(string number) => PhoneNumberUtil.GetInstance().Parse("+" + number, "SE");
 
-        async Task<T> Insert<T>(T entity) where T : EntityBase2, new() => (await db.Save(entity)).Data;
-
         async Task Code(string code, string destination, BillingTrafficZoneEntity zone = null) =>
-            await Insert(new TrafficDestinationCodeEntity { Code = code, Destination = destination, BillingTrafficZoneId = zone?.BillingTrafficZoneId });
+            await fixture.Insert(new TrafficDestinationCodeEntity { Code = code, Destination = destination, BillingTrafficZoneId = zone?.BillingTrafficZoneId });
 
         // Price plan 1 (the one PriceCalculator reads) gets message prices and a mobile price list whose main list holds one destination group.
         async Task<string> Plan()
         {
-            var main = await Insert(new BillingPricelistEntity());
-            var list = await Insert(new BillingPricelistEntity { MainPricelistId = main.PricelistId });
+            var main = await fixture.Insert(new BillingPricelistEntity());
+            var list = await fixture.Insert(new BillingPricelistEntity { MainPricelistId = main.PricelistId });
             var group = "G" + Id();
-            await Insert(new BillingPriceListDestinationEntity { BillingPriceListId = main.PricelistId, ProductCode = "MM", DestinationGroup = group, StartFee = 0.3m, Fee = 0.7m });
+            await fixture.Insert(new BillingPriceListDestinationEntity { BillingPriceListId = main.PricelistId, ProductCode = "MM", DestinationGroup = group, StartFee = 0.3m, Fee = 0.7m });
             var plan = (await db.Get<PricePlanEntity>(p => p.Id == 1)).Data ?? new PricePlanEntity();
             (plan.MobilePricelistId, plan.Sms_N, plan.Sms_I, plan.Mms) = (list.PricelistId, 0.5m, 1.5m, 2m);
             await db.Save(plan);
@@ -54,11 +52,11 @@ namespace Lantelin.Cloud.Tests
             int customer = Id(), withFee = Id();
             string from = Number("4670"), own = Number("4670"), chained = Number("4670"), abroad = Number("479"), unknown = Number("4676");
             await Code(own, "D" + own);
-            await Insert(new BillingPriceListDestinationEntity { CustomerId = customer, ProductCode = "MM", DestinationGroup = "D" + own, StartFee = 1, Fee = 2, Description = "Own" });
+            await fixture.Insert(new BillingPriceListDestinationEntity { CustomerId = customer, ProductCode = "MM", DestinationGroup = "D" + own, StartFee = 1, Fee = 2, Description = "Own" });
             await Code(chained, planGroup);
-            var zone = await Insert(new BillingTrafficZoneEntity { Name = "Z" + abroad, StartFee = 0.2m, Fee = 3, FeeWithAgreement = 1 });
+            var zone = await fixture.Insert(new BillingTrafficZoneEntity { Name = "Z" + abroad, StartFee = 0.2m, Fee = 3, FeeWithAgreement = 1 });
             await Code(abroad, "Norway", zone);
-            var agreement = await Insert(new AgreementEntity { CustomerId = withFee, AgreementProductId = 19, ServiceType = "Voice", FromDate = DateTime.Now.AddDays(-1) });
+            var agreement = await fixture.Insert(new AgreementEntity { CustomerId = withFee, AgreementProductId = 19, ServiceType = "Voice", FromDate = DateTime.Now.AddDays(-1) });
             var calc = new PriceCalculator(db, NullLogger.Instance);
             Task<PriceCalculator.Debit> Price(string to, int customer, double cost = 0) => calc.GetPrice(Phone(from), Phone(to), 90, cost, customer);
 
@@ -81,8 +79,8 @@ namespace Lantelin.Cloud.Tests
         {
             await Plan();
             string country = "C" + Id(), region = "R" + Id();
-            await Insert(new BillingRpsCountryPriceEntity { Country = country, PriceType = (int)RPSPriceType.SmsFee, Value = 0.8m });
-            await Insert(new BillingRpsZonesPriceEntity { Region = region, PriceType = (int)RPSPriceType.SmsFee, Value = 0.6m });
+            await fixture.Insert(new BillingRpsCountryPriceEntity { Country = country, PriceType = (int)RPSPriceType.SmsFee, Value = 0.8m });
+            await fixture.Insert(new BillingRpsZonesPriceEntity { Region = region, PriceType = (int)RPSPriceType.SmsFee, Value = 0.6m });
             var calc = new PriceCalculator(db, NullLogger.Instance);
             PhoneNumber from = Phone(Number("4670")), home = Phone(Number("4670")), abroad = Phone(Number("479"));
 
@@ -107,8 +105,8 @@ namespace Lantelin.Cloud.Tests
             await Plan();
             string country = "C" + Id(), from = Number("4670"), nordic = Number("479"), other = Number("4930");
             foreach (var (type, value) in new[] { (RPSPriceType.Duration, 0.4m), (RPSPriceType.SweDuration, 0.5m), (RPSPriceType.OutStart, 0.25m), (RPSPriceType.INStart, 0.75m), (RPSPriceType.INDuration, 2m) })
-                await Insert(new BillingRpsCountryPriceEntity { Country = country, PriceType = (int)type, Value = value });
-            await Code(nordic, "Norway", await Insert(new BillingTrafficZoneEntity { Name = "Norden", StartFee = 0.1m, Fee = 0.9m, FeeWithAgreement = 0.9m }));
+                await fixture.Insert(new BillingRpsCountryPriceEntity { Country = country, PriceType = (int)type, Value = value });
+            await Code(nordic, "Norway", await fixture.Insert(new BillingTrafficZoneEntity { Name = "Norden", StartFee = 0.1m, Fee = 0.9m, FeeWithAgreement = 0.9m }));
             var calc = new PriceCalculator(db, NullLogger.Instance);
             Task<PriceCalculator.Debit> Price(string subType, string to) => calc.GetRoamingPrice(Phone(from), Phone(to),
                 new BillingCallEntity { RoamingSubType = subType, B_Party_Number = to, RoamingCountry = country, RoamingRegion = "EU/EES", Duration = 90, CustomerId = Id() });
@@ -130,19 +128,19 @@ namespace Lantelin.Cloud.Tests
             int customer = Id(), user = Id(), bucket = Id(), cdr = Id();
             string from = Number("4670"), to = Number("4670"), mex = Number("4670");
             await Code(to, "D" + to);
-            await Insert(new BillingPriceListDestinationEntity { CustomerId = customer, ProductCode = "MM", DestinationGroup = "D" + to, StartFee = 0.5m, Fee = 1 });
-            var product = await Insert(new AgreementProductEntity { BucketId = bucket });
-            await Insert(new AgreementEntity { CustomerId = customer, UserId = user, AgreementProductId = product.AgreementProductId, ServiceType = "MobileVoice", FromDate = DateTime.Now.AddMonths(-2) });
+            await fixture.Insert(new BillingPriceListDestinationEntity { CustomerId = customer, ProductCode = "MM", DestinationGroup = "D" + to, StartFee = 0.5m, Fee = 1 });
+            var product = await fixture.Insert(new AgreementProductEntity { BucketId = bucket });
+            await fixture.Insert(new AgreementEntity { CustomerId = customer, UserId = user, AgreementProductId = product.AgreementProductId, ServiceType = "MobileVoice", FromDate = DateTime.Now.AddMonths(-2) });
             foreach (var (type, max) in new[] { ("Vol", 3m), ("HostedVoice", 10m), ("SMS", 2m) })
-                await Insert(new BucketItemEntity { BucketId = bucket, ItemType = type, MaxVolym = max });
-            await Insert(new ServiceEntity { UserId = user, Msisdn = mex, FromDate = DateTime.Now.AddMonths(-2) });
+                await fixture.Insert(new BucketItemEntity { BucketId = bucket, ItemType = type, MaxVolym = max });
+            await fixture.Insert(new ServiceEntity { UserId = user, Msisdn = mex, FromDate = DateTime.Now.AddMonths(-2) });
             var start = DateTime.Today.AddHours(1);
             List<BillingCallEntity> calls = [];
             foreach (var (b, minutes, seconds) in new[] { (to, 0, 60), (to, 0, 30), (to, 60, 120), (mex, 120, 60) })
-                calls.Add(await Insert(new BillingCallEntity { CoreCdrId = cdr + calls.Count, SubRecordType = "MOC", A_Party_Number = from, B_Party_Number = b,
+                calls.Add(await fixture.Insert(new BillingCallEntity { CoreCdrId = cdr + calls.Count, SubRecordType = "MOC", A_Party_Number = from, B_Party_Number = b,
                     StartCall = start.AddMinutes(minutes), Duration = seconds, Cost = 0.05, CustomerId = customer, UserId = user, Count = 1 }));
             for (int i = 4; i < 6; i++)
-                await Insert(new BillingSmsEntity { CoreCdrId = cdr + i, Type = "SMS", SrcNumber = from, DstNumber = to, CallDate = start.AddMinutes(i), MessageLength = 100, Cost = 0.1, CustomerId = customer, UserId = user });
+                await fixture.Insert(new BillingSmsEntity { CoreCdrId = cdr + i, Type = "SMS", SrcNumber = from, DstNumber = to, CallDate = start.AddMinutes(i), MessageLength = 100, Cost = 0.1, CustomerId = customer, UserId = user });
 
             BackgroundJob.Enqueue<RePrice>(r => r.RePriced(CancellationToken.None));
             await fixture.Drain();

@@ -28,8 +28,6 @@ namespace Lantelin.Cloud.Tests
 
         static string Number() => "4670" + Random.Shared.Next(1000000, 9999999);
 
-        async Task<T> Insert<T>(T entity) where T : EntityBase2, new() => (await db.Save(entity)).Data;
-
         // Price plan 1, the one PriceCalculator reads: a home SMS costs 0.5.
         async Task Plan()
         {
@@ -44,8 +42,8 @@ namespace Lantelin.Cloud.Tests
             await Plan();
             int customer = Id(), user = Id(), cdr = Id();
             string from = Number(), to = Number();
-            var zone = await Insert(new BillingTrafficZoneEntity { Name = "Z" + to, StartFee = 0.5m, Fee = 1, FeeWithAgreement = 1 });
-            await Insert(new TrafficDestinationCodeEntity { Code = to, Destination = "D" + to, BillingTrafficZoneId = zone.BillingTrafficZoneId });
+            var zone = await fixture.Insert(new BillingTrafficZoneEntity { Name = "Z" + to, StartFee = 0.5m, Fee = 1, FeeWithAgreement = 1 });
+            await fixture.Insert(new TrafficDestinationCodeEntity { Code = to, Destination = "D" + to, BillingTrafficZoneId = zone.BillingTrafficZoneId });
             var start = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
             RavenService.StoreEntity(new BucketUsage { Id = $"BucketUsages/{user}", CustomerId = customer, UserId = user, BucketAvalables = [new() { Year = start.Year, Month = start.Month, MaxCallMinutes = 2, MaxSMS = 1 }] });
             var calls = Enumerable.Range(0, 2).Select(i => new BillingCall { CoreCdrId = $"{cdr + i}", SubRecordType = "MOC", A_Party_Number = from, B_Party_Number = to,
@@ -82,14 +80,14 @@ namespace Lantelin.Cloud.Tests
         {
             int pool = Id(), user = Id();
             var at = DateTime.Now.AddMinutes(-1);
-            var product = await Insert(new AgreementProductEntity { Bundled = true, UserNum = user, ServiceType = "Voice" });
+            var product = await fixture.Insert(new AgreementProductEntity { Bundled = true, UserNum = user, ServiceType = "Voice" });
             // Active only while the test runs: a later run of the jobs must not meet a pool without buckets for its month.
-            await Insert(new AgreementEntity { CustomerId = Id(), ServiceType = "G0RoamingPlus", UserGroupNumber = pool, AgreementProductId = product.AgreementProductId, TerminatedFrom = DateTime.Now.AddMinutes(2) });
-            var usage = await Insert(new BucketUsageEntity { PoolId = pool, UserId = user, Year = at.Year, Month = at.Month });
+            await fixture.Insert(new AgreementEntity { CustomerId = Id(), ServiceType = "G0RoamingPlus", UserGroupNumber = pool, AgreementProductId = product.AgreementProductId, TerminatedFrom = DateTime.Now.AddMinutes(2) });
+            var usage = await fixture.Insert(new BucketUsageEntity { PoolId = pool, UserId = user, Year = at.Year, Month = at.Month });
             foreach (var (type, used) in new[] { ("Voice", 5m), ("UDR", 4m) })
-                await Insert(new BucketAvalableEntity { BucketUsageId = usage.BucketUsageId, ServiceType = type, Year = at.Year, Month = at.Month, UsedQty = used });
+                await fixture.Insert(new BucketAvalableEntity { BucketUsageId = usage.BucketUsageId, ServiceType = type, Year = at.Year, Month = at.Month, UsedQty = used });
             foreach (var seconds in new[] { 90, 30 })
-                await Insert(new BillingCallLocalEntity { PoolId = pool, UserId = user, SipUsername = $"{user}", UUID = $"{Guid.NewGuid()}", B_Party_Number = Number(), Duration = seconds, StartCall = at });
+                await fixture.Insert(new BillingCallLocalEntity { PoolId = pool, UserId = user, SipUsername = $"{user}", UUID = $"{Guid.NewGuid()}", B_Party_Number = Number(), Duration = seconds, StartCall = at });
             async Task<decimal[]> Used() => (await db.GetAll<BucketAvalableEntity>(b => b.BucketUsageId == usage.BucketUsageId)).Data.OrderBy(b => b.BucketAvalableId).Select(b => b.UsedQty).ToArray();
             var job = fixture.Job<RePriceRavenDb>();
 
@@ -106,11 +104,11 @@ namespace Lantelin.Cloud.Tests
             var day = new DateTime(1950, 1, 1).AddDays(Random.Shared.Next(6000) * 3);
             async Task<UserCallRecord> Record(DateTime day, ServiceType type, string prefix, DateTime agreementFrom)
             {
-                var customer = await Insert(new CustomerEntity());
-                var user = await Insert(new UserEntity { CustomerId = customer.CustomerId });
-                await Insert(new ServiceEntity { UserId = user.UserId, Type = type, CountryCode = "46" });
-                var product = await Insert(new AgreementProductEntity());
-                await Insert(new AgreementEntity { CustomerId = customer.CustomerId, ServiceType = $"{type}", AgreementProductId = product.AgreementProductId,
+                var customer = await fixture.Insert(new CustomerEntity());
+                var user = await fixture.Insert(new UserEntity { CustomerId = customer.CustomerId });
+                await fixture.Insert(new ServiceEntity { UserId = user.UserId, Type = type, CountryCode = "46" });
+                var product = await fixture.Insert(new AgreementProductEntity());
+                await fixture.Insert(new AgreementEntity { CustomerId = customer.CustomerId, ServiceType = $"{type}", AgreementProductId = product.AgreementProductId,
                     DateFrom = agreementFrom, DateTo = day.AddHours(2), FromDate = agreementFrom, ToDate = day.AddHours(2) });
                 RavenService.StoreEntity(new UserAccount { Id = $"UserAccounts/{user.UserId}", CustomerId = customer.CustomerId, Currency = "SEK" });
                 var record = new UserCallRecord { StartTime = day.AddHours(1), Created = day.AddHours(1), Direction = CdrCallDirection.Outgoing, UserAccountId = $"UserAccounts/{user.UserId}",

@@ -29,13 +29,11 @@ namespace Lantelin.Cloud.Tests
 
         public void Dispose() => fixture.Smsc.Submitted -= sent.Enqueue;
 
-        async Task<T> Insert<T>(T entity) where T : EntityBase2, new() => (await db.Save(entity)).Data;
-
         async Task<ServiceUsageEntity> Subscriber()
         {
-            var user = await Insert(new UserEntity { CustomerId = (await Insert(new CustomerEntity { DomainName = "sms.example" })).CustomerId, Enabled = true });
-            var service = await Insert(new ServiceEntity { UserId = user.UserId, ServiceType = "Data", Msisdn = DataProcessTests.Msisdn(), FromDate = DateTime.Now.AddDays(-1), DataLimitedProfile = "BlockedTo64K" });
-            return await Insert(new ServiceUsageEntity { ServiceId = service.ServiceId, UserId = user.UserId, Year = DateTime.Now.Year, Month = DateTime.Now.Month,
+            var user = await fixture.Insert(new UserEntity { CustomerId = (await fixture.Insert(new CustomerEntity { DomainName = "sms.example" })).CustomerId, Enabled = true });
+            var service = await fixture.Insert(new ServiceEntity { UserId = user.UserId, ServiceType = "Data", Msisdn = DataProcessTests.Msisdn(), FromDate = DateTime.Now.AddDays(-1), DataLimitedProfile = "BlockedTo64K" });
+            return await fixture.Insert(new ServiceUsageEntity { ServiceId = service.ServiceId, UserId = user.UserId, Year = DateTime.Now.Year, Month = DateTime.Now.Month,
                 MegabytesUsage = 1024, AvailableData = 4096, UsagePercentage = 25, BillshockLimit = 550, BillshockAmount = 600, BillshockReset = 0, BillshockBlocked = true });
         }
 
@@ -90,12 +88,12 @@ namespace Lantelin.Cloud.Tests
             Assert.Null(await Ask(DataProcessTests.Msisdn(), "DATA", 30));
 
             var product = (await db.Get<AgreementProductEntity>(_ => _.ServiceType == "Data" && _.ProductCode == "2gb")).Data
-                ?? await Insert(new AgreementProductEntity { Name = "Extra 2 GB", ServiceType = "Data", ProductCode = "2gb", Price = 99, StartText = "Extra 2 GB" });
+                ?? await fixture.Insert(new AgreementProductEntity { Name = "Extra 2 GB", ServiceType = "Data", ProductCode = "2gb", Price = 99, StartText = "Extra 2 GB" });
             Assert.Equal(SmppMessage.OrderConfirmed, await Ask(msisdn, "2 GB"));
             Assert.Equal(product.AgreementProductId, (await db.Get<AgreementEntity>(_ => _.ServiceId == usage.ServiceId)).Data.AgreementProductId);
             Assert.Equal(product.Price, RavenService.Get<BillingOffl>(_ => _.A_Party_Number == msisdn).ChargeExclVat);
 
-            await Insert(new ServiceDefaultEntity { UserId = usage.UserId });
+            await fixture.Insert(new ServiceDefaultEntity { UserId = usage.UserId });
             Assert.Equal(SmppMessage.BillShockReset, await Ask(msisdn, "MerSurf"));
             var reset = (await db.Get<ServiceUsageEntity>(_ => _.ServiceUsageId == usage.ServiceUsageId)).Data;
             Assert.Equal((1, false), (reset.BillshockReset, reset.BillshockBlocked));

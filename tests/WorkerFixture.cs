@@ -1,9 +1,11 @@
 using System.Net;
 using System.Net.Sockets;
 using Hangfire;
+using Lantelin.Cloud.Lib.MsSql;
 using Lantelin.Cloud.Worker;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using SD.LLBLGen.Pro.ORMSupportClasses;
 using Stubs.Servers;
 
 namespace Lantelin.Cloud.Tests
@@ -37,6 +39,8 @@ namespace Lantelin.Cloud.Tests
 
         /// <summary>A job class built by the worker's container, as Hangfire's activator builds it.</summary>
         public T Job<T>() => ActivatorUtilities.GetServiceOrCreateInstance<T>(Host.Services);
+
+        public async Task<T> Insert<T>(T entity) where T : EntityBase2, new() => (await Job<UnitiService>().Save(entity)).Data;
 
         /// <summary>Waits until the worker has run every enqueued job.</summary>
         public async Task Drain()

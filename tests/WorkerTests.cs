@@ -1,5 +1,6 @@
 using Hangfire;
 using Hangfire.Storage;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Lantelin.Cloud.Tests
 {
@@ -9,9 +10,10 @@ namespace Lantelin.Cloud.Tests
         [Fact]
         public void ServerListensOnTheQueuesWithTheRecurringJobs()
         {
-            Assert.Contains(JobStorage.Current.GetMonitoringApi().Servers(), s => s.Queues.Order().SequenceEqual(["billing", "dataprocess", "default"]));
+            var storage = fixture.Host.Services.GetRequiredService<JobStorage>();
+            Assert.Contains(storage.GetMonitoringApi().Servers(), s => s.Queues.Order().SequenceEqual(["billing", "dataprocess", "default"]));
 
-            using var connection = JobStorage.Current.GetConnection();
+            using var connection = storage.GetConnection();
             var recurring = connection.GetRecurringJobs().Select(j => $"{j.Job.Type.Name}.{j.Job.Method.Name}").ToList();
             Assert.Equal(["DataUsage.CalculateUsage", "Function.ReProcess", "MatchAnr.ReMatch", "RePrice.RePriced", "RePriceRavenDb.RePriced", "RecordClean.Clean"], recurring.Order(StringComparer.Ordinal));
         }
