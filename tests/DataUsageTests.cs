@@ -41,8 +41,8 @@ namespace Lantelin.Cloud.Tests
             return service;
         }
 
-        Task<BillingDataEntity> Data(ServiceEntity service, long bytes, string zone = null) => fixture.Insert(new BillingDataEntity { UserId = service.UserId, A_Party_Imsi = service.Imsi,
-            SubRecordType = "EPDP", Created = DateTime.Now, PsBytesReturn = bytes, DataDown = bytes, Roaming = zone != null, RoamingCountry = zone, RoamingRegion = zone });
+        Task<BillingDataEntity> Data(ServiceEntity service, long bytes, string zone = null, string mcc = null) => fixture.Insert(new BillingDataEntity { UserId = service.UserId, A_Party_Imsi = service.Imsi,
+            SubRecordType = "EPDP", Created = DateTime.Now, PsBytesReturn = bytes, DataDown = bytes, Roaming = zone != null, RoamingCountry = zone, RoamingRegion = zone, A_Party_Mcc = mcc });
 
         async Task<ServiceUsageEntity> Usage(ServiceEntity service) => (await db.Get<ServiceUsageEntity>(_ => _.ServiceId == service.ServiceId && _.Year == DateTime.Now.Year && _.Month == DateTime.Now.Month)).Data;
 
@@ -88,6 +88,7 @@ namespace Lantelin.Cloud.Tests
             string zone = "Zone " + service.Msisdn;
             await fixture.Insert(new BillingRpsZonesPriceEntity { Region = zone, Price = 600 });
             await Data(service, MB, zone);
+            await Data(service, MB, zone, "208");
             await CalculateUsage(service);
 
             var usage = await Usage(service);

@@ -160,9 +160,17 @@ namespace Lantelin.Cloud.Tests
             foreach (var call in calls)
                 Assert.NotNull((await db.Get<BillingCallEntity>(c => c.BillingCallId == call.BillingCallId)).Data.IsPriced);
 
+            BucketAvalable Month() => RavenService.Get<BucketUsage>(u => u.UserId == user).BucketAvalables.Single(b => b.IsDataFromMonth(start));
+            for (int run = 0; run < 2; run++)
+            {
+                BackgroundJob.Enqueue<RePrice>(r => r.RePriced(CancellationToken.None));
+                await fixture.Drain();
+                Assert.Equal(2, Month().UsedCallMinutes);
+            }
+
             BackgroundJob.Enqueue<RePrice>(r => r.ReCountUsage(CancellationToken.None, customer, start));
             await fixture.Drain();
-            var month = RavenService.Get<BucketUsage>(u => u.UserId == user).BucketAvalables.Single(b => b.IsDataFromMonth(start));
+            var month = Month();
             Assert.Equal((10, 2, 2, 1), (month.MaxCallMinutes, month.MaxSMS, month.UsedCallMinutes, month.UsedSMS));
         }
     }

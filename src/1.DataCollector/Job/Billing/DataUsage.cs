@@ -244,7 +244,7 @@ public partial class DataUsage {
         decimal price = 0;
         foreach (var item in data) {
             if (item.A_Party_Mcc == "208") {
-                price = 0;
+                continue;
             } else if (item.Roaming) {
                 if (item.RoamingCountry == null && item.B_Party_Mcc != null) {
                     short mcc = Convert.ToInt16(item.B_Party_Mcc);

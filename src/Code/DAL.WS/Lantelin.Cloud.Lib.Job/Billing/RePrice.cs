@@ -91,6 +91,7 @@ public partial class RePrice
 				{
 					bucket.MaxCallMinutes = (int)maxMinutesVolym[serv.UserId.GetValueOrDefault()];
 					bucket.MaxSMS = (int)maxVolym[serv.UserId.GetValueOrDefault()];
+					bucket.UsedCallMinutes = 0;
 				}
 
 				var calls = await _unitiService.GetAll<BillingTrafficEntity>(_ =>
