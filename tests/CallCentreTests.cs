@@ -7,7 +7,6 @@ using Lantelin.Cloud.Lib.Job.PBX;
 using Lantelin.Cloud.Lib.Job.T2Prov.Jobs;
 using Lantelin.Cloud.Lib.MsSql;
 using MQTTnet;
-using SD.LLBLGen.Pro.ORMSupportClasses;
 
 namespace Lantelin.Cloud.Tests
 {

@@ -8,7 +8,6 @@ using Lantelin.Cloud.Lib.Database.RavenDb;
 using Lantelin.Cloud.Lib.Job.CDR;
 using Lantelin.Cloud.Lib.Job.CDR.EntityClass;
 using Lantelin.Cloud.Lib.MsSql;
-using SD.LLBLGen.Pro.ORMSupportClasses;
 using static Lantelin.Cloud.Lib.Job.CDR.Function;
 
 namespace Lantelin.Cloud.Tests
@@ -18,8 +17,8 @@ namespace Lantelin.Cloud.Tests
     {
         readonly UnitiService db = fixture.Job<UnitiService>();
 
-        public static string GgsnLine(string callId, string imsi = "240071234567890", string msisdn = "46701234567") => string.Join('|',
-            "GGSN", "GPRS", "ERIC", "GGSN01", "R8", "1001", callId, "F", "0", imsi, imsi, msisdn, "3520990000000", "240", "07",
+        public static string GgsnLine(string callId) => string.Join('|',
+            "GGSN", "GPRS", "ERIC", "GGSN01", "R8", "1001", callId, "F", "0", "240071234567890", "240071234567890", "46701234567", "3520990000000", "240", "07",
             "240", "07", "0001", "1234", "0000", "5678", "T2SE", "T2", DateTime.Now.ToString("yyyyMMdd"), DateTime.Now.ToString("HHmmss"),
             "2048000", "1024000", "3072000", "600", "10.0.0.1", "GGSN-A", "SGSN-B", "internet", "0800",
             $"{DateTime.Now:yyyyMMddHHmmss};42;1024000;2048000;600;7", "12.50", "10.00", "2.50", "SEK", "25");

@@ -4,7 +4,6 @@ using Lantelin.Cloud.Lib.Job.T2Prov.Jobs;
 using Lantelin.Cloud.Lib.Job.T2Prov.Services;
 using Lantelin.Cloud.Lib.MsSql;
 using Lantelin.Cloud.Lib.MsSql.Audit.ShowDiff;
-using SD.LLBLGen.Pro.ORMSupportClasses;
 
 namespace Lantelin.Cloud.Tests
 {

@@ -6,7 +6,6 @@ using Lantelin.Cloud.Core.Types;
 using Lantelin.Cloud.Lib.Job.Billing;
 using Lantelin.Cloud.Lib.MsSql;
 using MimeKit;
-using SD.LLBLGen.Pro.ORMSupportClasses;
 
 namespace Lantelin.Cloud.Tests
 {

@@ -3,7 +3,6 @@ using CloudDAL.Adapter54.EntityClasses;
 using Lantelin.Cloud.Lib.Job.Billing;
 using Lantelin.Cloud.Lib.Job.CDR.EntityClass;
 using Lantelin.Cloud.Lib.MsSql;
-using SD.LLBLGen.Pro.ORMSupportClasses;
 
 namespace Lantelin.Cloud.Tests
 {

@@ -7,7 +7,6 @@ using Lantelin.Cloud.Lib.Job.Billing;
 using Lantelin.Cloud.Lib.MsSql;
 using Microsoft.Extensions.Logging.Abstractions;
 using PhoneNumbers;
-using SD.LLBLGen.Pro.ORMSupportClasses;
 
 namespace Lantelin.Cloud.Tests
 {

@@ -8,7 +8,7 @@ using Lantelin.Cloud.Lib.Database.RavenDB.Constants;
 using Lantelin.Cloud.Lib.Job.Billing;
 using Lantelin.Cloud.Lib.MsSql;
 using Microsoft.Extensions.Logging.Abstractions;
-using SD.LLBLGen.Pro.ORMSupportClasses;
+using static Lantelin.Cloud.Tests.DataProcessTests;
 
 namespace Lantelin.Cloud.Tests
 {
@@ -26,8 +26,6 @@ namespace Lantelin.Cloud.Tests
 
         static int Id() => Random.Shared.Next(1_000_000, 1_000_000_000);
 
-        static string Number() => "4670" + Random.Shared.Next(1000000, 9999999);
-
         // Price plan 1, the one PriceCalculator reads: a home SMS costs 0.5.
         async Task Plan()
         {
@@ -41,7 +39,7 @@ namespace Lantelin.Cloud.Tests
         {
             await Plan();
             int customer = Id(), user = Id(), cdr = Id();
-            string from = Number(), to = Number();
+            string from = Msisdn(), to = Msisdn();
             var zone = await fixture.Insert(new BillingTrafficZoneEntity { Name = "Z" + to, StartFee = 0.5m, Fee = 1, FeeWithAgreement = 1 });
             await fixture.Insert(new TrafficDestinationCodeEntity { Code = to, Destination = "D" + to, BillingTrafficZoneId = zone.BillingTrafficZoneId });
             var start = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
@@ -87,7 +85,7 @@ namespace Lantelin.Cloud.Tests
             foreach (var (type, used) in new[] { ("Voice", 5m), ("UDR", 4m) })
                 await fixture.Insert(new BucketAvalableEntity { BucketUsageId = usage.BucketUsageId, ServiceType = type, Year = at.Year, Month = at.Month, UsedQty = used });
             foreach (var seconds in new[] { 90, 30 })
-                await fixture.Insert(new BillingCallLocalEntity { PoolId = pool, UserId = user, SipUsername = $"{user}", UUID = $"{Guid.NewGuid()}", B_Party_Number = Number(), Duration = seconds, StartCall = at });
+                await fixture.Insert(new BillingCallLocalEntity { PoolId = pool, UserId = user, SipUsername = $"{user}", UUID = $"{Guid.NewGuid()}", B_Party_Number = Msisdn(), Duration = seconds, StartCall = at });
             async Task<decimal[]> Used() => (await db.GetAll<BucketAvalableEntity>(b => b.BucketUsageId == usage.BucketUsageId)).Data.OrderBy(b => b.BucketAvalableId).Select(b => b.UsedQty).ToArray();
             var job = fixture.Job<RePriceRavenDb>();
 
@@ -112,7 +110,7 @@ namespace Lantelin.Cloud.Tests
                     DateFrom = agreementFrom, DateTo = day.AddHours(2), FromDate = agreementFrom, ToDate = day.AddHours(2) });
                 RavenService.StoreEntity(new UserAccount { Id = $"UserAccounts/{user.UserId}", CustomerId = customer.CustomerId, Currency = "SEK" });
                 var record = new UserCallRecord { StartTime = day.AddHours(1), Created = day.AddHours(1), Direction = CdrCallDirection.Outgoing, UserAccountId = $"UserAccounts/{user.UserId}",
-                    PhoneNumberStripped = prefix + Number(), OtherPartyNumberStripped = "+" + Number(), DestinationProviderCountryCode = "46", Duration = 90 };
+                    PhoneNumberStripped = prefix + Msisdn(), OtherPartyNumberStripped = "+" + Msisdn(), DestinationProviderCountryCode = "46", Duration = 90 };
                 RavenService.StoreEntity(record);
                 return record;
             }

@@ -9,7 +9,6 @@ using Lantelin.Cloud.Lib.Job.Smpp;
 using Lantelin.Cloud.Lib.MsSql;
 using MimeKit;
 using MQTTnet;
-using SD.LLBLGen.Pro.ORMSupportClasses;
 
 namespace Lantelin.Cloud.Tests
 {

@@ -1,18 +1,17 @@
 using Lantelin.Cloud.Lib.Job.T2Prov;
 using Lantelin.Cloud.Lib.Job.T2Prov.Services;
 using static Lantelin.Cloud.Lib.Job.T2Prov.T2ProvService;
+using static Lantelin.Cloud.Tests.DataProcessTests;
 
 namespace Lantelin.Cloud.Tests
 {
     [Collection("worker")]
     public class T2ProvTests
     {
-        static string NewMsisdn() => "4670" + Random.Shared.Next(1000000, 9999999);
-
         [Fact]
         public void ActivationWithTemplateThenCancellation()
         {
-            var service = new T2ProvService(NewMsisdn(), "240071234567890", null);
+            var service = new T2ProvService(Msisdn(), "240071234567890", null);
 
             var activated = service.LTE(ServiceTypes.Activate, LTEService.TemplateType.BlockedTo64K);
             Assert.Equal("SUCCESS", activated.StatusCode);
@@ -28,7 +27,7 @@ namespace Lantelin.Cloud.Tests
         [Fact]
         public void JoinedOrderAnswersEachService()
         {
-            var status = new T2ProvService(NewMsisdn(), null, "8946070000000000001").MEX(ServiceTypes.Activate);
+            var status = new T2ProvService(Msisdn(), null, "8946070000000000001").MEX(ServiceTypes.Activate);
 
             Assert.Equal("SUCCESS", status.StatusCode);
             Assert.Equal(2, status.ServiceInstanceOrderStatus.Count);
@@ -37,11 +36,11 @@ namespace Lantelin.Cloud.Tests
         [Fact]
         public void RefusalsFromTheCodeAndFromTheEndpoint()
         {
-            var own = new T2ProvService(NewMsisdn(), "240071234567890", null).IMSILink(ServiceTypes.Activate);
+            var own = new T2ProvService(Msisdn(), "240071234567890", null).IMSILink(ServiceTypes.Activate);
             Assert.Equal("FAILED", own.StatusCode);
             Assert.Equal("Missing IMSI or SLAVEIMSI", own.ServiceInstanceOrderStatus[0].StatusReason);
 
-            var remote = new T2ProvService(NewMsisdn(), null, null).MobileService(ServiceTypes.Activate);
+            var remote = new T2ProvService(Msisdn(), null, null).MobileService(ServiceTypes.Activate);
             Assert.Equal("FAILED", remote.StatusCode);
             Assert.Equal("Missing IMSI or ICCID", remote.ServiceInstanceOrderStatus[0].StatusReason);
         }

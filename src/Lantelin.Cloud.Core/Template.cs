@@ -2,7 +2,6 @@ namespace Lantelin.Cloud.Core.Tools
 {
     public static class Template
     {
-        // Replaces each {key} of the template with its value.
         public static string Render(string template, Dictionary<string, object> values)
             => values.Aggregate(template, (text, value) => text.Replace("{" + value.Key + "}", Convert.ToString(value.Value)));
     }

@@ -7,7 +7,7 @@ using SD.LLBLGen.Pro.ORMSupportClasses;
 
 namespace Lantelin.Cloud.Lib.MsSql
 {
-    // The product's data service. Predicates run on the rows read (equality tests go to SQL); the audit arguments are accepted and not used.
+    // The product's data service; the audit arguments are accepted and not used.
     public class UnitiService
     {
         public EntityRepository<AgreementEntity> Agreement => new(this);
@@ -45,7 +45,6 @@ namespace Lantelin.Cloud.Lib.MsSql
         public async Task<Result<int>> Count<T>(Expression<Func<T, bool>> predicate) where T : EntityBase2, new()
             => new SuccessResult<int>(Fetch(predicate, null, rows => rows).Count);
 
-        // INSERT for a new entity (its identity key is filled in), UPDATE of the changed fields otherwise.
         public async Task<Result<T>> Save<T>(T entity, bool refetch = false, bool recurse = false, bool ignoreAudit = false, string changeBy = "System") where T : EntityBase2, new()
         {
             using var adapter = new DataAccessAdapter();

@@ -22,7 +22,7 @@ namespace Stubs.Servers
         public FreeSwitchServer(int port) => _listener = new TcpListener(IPAddress.Loopback, port);
 
         public Dictionary<string, Dictionary<string, string>> Agents { get; } = new();
-        public List<(string Queue, string Agent, int Level, int Position)> Tiers { get; } = new();
+        public List<(string Queue, string Agent)> Tiers { get; } = new();
         public List<(string Command, string Reply)> Commands { get; } = new();
 
         public void Start()
@@ -130,27 +130,19 @@ namespace Stubs.Servers
                         return $"-ERR Invalid Agent {char.ToUpper(a[2][0])}{a[2][1..]}!\n";
                     agent[a[2]] = a[4];
                     return "+OK\n";
-                case ("agent", "list"):
-                    return List(AgentKeys.Prepend("name"), Agents.Select(p => AgentKeys.Select(k => p.Value[k]).Prepend(p.Key)));
                 case ("tier", "add") when a.Length >= 6:
                     if (!Agents.ContainsKey(a[3]))
                         return "-ERR Agent not found!\n";
                     if (Tiers.Any(t => t.Queue == a[2] && t.Agent == a[3]))
                         return "-ERR Tier already exist!\n";
-                    Tiers.Add((a[2], a[3], int.TryParse(a[4], out int level) ? level : 0, int.TryParse(a[5], out int position) ? position : 0));
+                    Tiers.Add((a[2], a[3]));
                     return "+OK\n";
                 case ("tier", "del") when a.Length >= 4:
                     return Tiers.RemoveAll(t => t.Queue == a[2] && t.Agent == a[3]) > 0 ? "+OK\n" : "-ERR Tier not found!\n";
-                case ("tier", "list"):
-                    return List(new[] { "queue", "agent", "state", "level", "position" }, Tiers.OrderBy(t => t.Level).ThenBy(t => t.Position)
-                        .Select(t => new[] { t.Queue, t.Agent, "Ready", t.Level.ToString(), t.Position.ToString() }));
                 default:
                     return "-ERR Invalid!\n";
             }
         }
-
-        static string List(IEnumerable<string> columns, IEnumerable<IEnumerable<string>> rows) =>
-            string.Concat(rows.Select((row, i) => (i == 0 ? string.Join("|", columns) + "\n" : "") + string.Join("|", row) + "\n")) + "+OK\n";
 
         static string Originate(string[] words)
         {

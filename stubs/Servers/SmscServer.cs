@@ -48,7 +48,7 @@ namespace Stubs.Servers
 
         public static async Task Inject(int port, string from, string to, string text)
         {
-            var client = new SmppClient { Name = Injector, Properties = { Port = port, SystemID = Injector } };
+            var client = new SmppClient { Properties = { Port = port, SystemID = Injector } };
             var bound = new TaskCompletionSource();
             client.ConnectionStateChanged += (_, e) =>
             {
@@ -72,7 +72,7 @@ namespace Stubs.Servers
                     uint response = pdu.CommandId | CommandId.Response;
                     switch (pdu.CommandId)
                     {
-                        case CommandId.BindReceiver or CommandId.BindTransmitter or CommandId.BindTransceiver:
+                        case CommandId.BindTransceiver:
                             int at = 0;
                             session.SystemId = pdu.ReadCString(ref at);
                             Console.WriteLine($"SMSC bind {session.SystemId}");

@@ -56,9 +56,6 @@ namespace Stubs.Servers
                         Save(from, to, mail);
                         await writer.WriteLineAsync("250 OK");
                         break;
-                    case "RSET" or "NOOP":
-                        await writer.WriteLineAsync("250 OK");
-                        break;
                     case "QUIT":
                         await writer.WriteLineAsync("221 Bye");
                         return;
@@ -73,11 +70,7 @@ namespace Stubs.Servers
         {
             string file = Path.Combine(Folder, $"{DateTime.Now:yyyyMMdd-HHmmss}-{Interlocked.Increment(ref _count)}.eml");
             File.WriteAllText(file, string.Join("\r\n", mail) + "\r\n", Encoding.Latin1);
-            var header = string.Join("\r\n", mail.TakeWhile(l => l != ""));
-            var subject = Regex.Replace(Regex.Match(header, @"^Subject:([^\r\n]*(\r\n[ \t][^\r\n]*)*)", RegexOptions.Multiline | RegexOptions.IgnoreCase).Groups[1].Value, @"\r\n", "").Trim();
-            subject = Regex.Replace(subject, @"=\?([^?]+)\?([BbQq])\?([^?]*)\?=\s*", m => Encoding.GetEncoding(m.Groups[1].Value).GetString(
-                m.Groups[2].Value is "B" or "b" ? Convert.FromBase64String(m.Groups[3].Value)
-                    : Encoding.Latin1.GetBytes(Regex.Replace(m.Groups[3].Value.Replace('_', ' '), "=([0-9A-Fa-f]{2})", h => ((char)Convert.ToByte(h.Groups[1].Value, 16)).ToString()))));
+            var subject = mail.TakeWhile(l => l != "").FirstOrDefault(l => l.StartsWith("Subject:", StringComparison.OrdinalIgnoreCase))?[8..].Trim();
             Console.WriteLine($"SMTP mail from {from} to {string.Join(", ", to)}: {subject} -> {file}");
         }
     }

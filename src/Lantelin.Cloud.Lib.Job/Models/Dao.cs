@@ -88,7 +88,6 @@ namespace Lantelin.Cloud.Lib.Job.Models
 
     public static class TaskExtensions
     {
-        // Waits for the task until the job is cancelled.
         public static Task OnCancelation(this Task task, IJobCancellationToken token) => task.WaitAsync(token.ShutdownToken);
     }
 }

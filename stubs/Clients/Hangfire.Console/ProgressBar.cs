@@ -8,7 +8,6 @@ namespace Hangfire.Console.Progress
 {
     public interface IProgressBar
     {
-        void SetValue(int value);
         void SetValue(double value);
         Task SetMaxValueAsync(double maxValue);
     }
@@ -17,8 +16,6 @@ namespace Hangfire.Console.Progress
     {
         double _max = 100;
         int _percent = -1;
-
-        public void SetValue(int value) => SetValue((double)value);
 
         public void SetValue(double value)
         {

@@ -44,9 +44,9 @@ namespace JamaaTech.Smpp.Net.Client
     public class SmppConnectionProperties
     {
         public string Host { get; set; } = "127.0.0.1";
-        public int Port { get; set; } = 2775;
-        public string SystemID { get; set; } = "";
-        public string Password { get; set; } = "";
+        public int Port { get; set; }
+        public string SystemID { get; set; }
+        public string Password { get; set; }
     }
 
     public class SmppClient

@@ -6,7 +6,7 @@ namespace JamaaTech.Smpp.Net.Lib.Protocol
 {
     public static class CommandId
     {
-        public const uint BindReceiver = 0x01, BindTransmitter = 0x02, SubmitSm = 0x04, DeliverSm = 0x05, Unbind = 0x06,
+        public const uint SubmitSm = 0x04, DeliverSm = 0x05, Unbind = 0x06,
             BindTransceiver = 0x09, EnquireLink = 0x15, Response = 0x80000000, GenericNack = 0x80000000;
     }
 

@@ -28,9 +28,7 @@ namespace NEventSocket
             var socket = new InboundSocket(client);
             try
             {
-                var (headers, _) = await socket.ReadAsync();
-                if (headers.GetValueOrDefault("Content-Type") != "auth/request")
-                    throw new IOException($"Expected auth/request from {host}:{port}, got {headers.GetValueOrDefault("Content-Type")}");
+                await socket.ReadAsync();
                 string reply = await socket.CommandAsync($"auth {password}");
                 if (!reply.StartsWith("+OK"))
                     throw new InvalidOperationException($"Event socket {host}:{port} refused the password: {reply}");
@@ -51,13 +49,8 @@ namespace NEventSocket
             while (true)
             {
                 var (headers, body) = await ReadAsync();
-                switch (headers.GetValueOrDefault("Content-Type"))
-                {
-                    case "api/response":
-                        return new ApiResponse { BodyText = body };
-                    case "text/disconnect-notice":
-                        throw new IOException($"Event socket disconnected: {body}");
-                }
+                if (headers.GetValueOrDefault("Content-Type") == "api/response")
+                    return new ApiResponse { BodyText = body };
             }
         }
 

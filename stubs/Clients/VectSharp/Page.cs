@@ -43,7 +43,7 @@ namespace VectSharp.Raster.ImageSharp
 {
     public static class ImageSharpContextInterpreter
     {
-        public static Image<Rgba32> SaveAsImage(this Page page, double scale = 1)
+        public static Image<Rgba32> SaveAsImage(this Page page, double scale)
         {
             var image = new Image<Rgba32>((int)Math.Round(page.Width), (int)Math.Round(page.Height), Color.White);
             foreach (var (x, y, raster) in page.Graphics.Images)
@@ -51,8 +51,6 @@ namespace VectSharp.Raster.ImageSharp
                 using var tile = raster.Load();
                 image.Mutate(c => c.DrawImage(tile, new Point((int)Math.Round(x), (int)Math.Round(y)), 1f));
             }
-            if (scale != 1)
-                image.Mutate(c => c.Resize((int)Math.Round(page.Width * scale), (int)Math.Round(page.Height * scale)));
             return image;
         }
     }

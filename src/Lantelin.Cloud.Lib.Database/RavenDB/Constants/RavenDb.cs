@@ -11,6 +11,5 @@ public static class RavenDb
 public enum CdrCallDirection
 {
     Unknown,
-    Incoming,
     Outgoing
 }
