@@ -95,6 +95,8 @@ namespace Lantelin.Cloud.Tests
             await fixture.Insert(JsonSerializer.Deserialize<MscEntity>(msc.Cdr).ToBilling(msc));
             var offl = await Copy(id = Id(), Line<OfflEntity>('|', ("RECORD_TYPE", "OFFL"), ("CDR_CALL_ID", id)));
             await fixture.Insert((BillingOfflEntity)JsonSerializer.Deserialize<OfflEntity>(offl.Cdr).ToBilling(offl));
+            var tapin = await Copy(id = Id(), Line<TapinEntity>('|', ("RECORD_TYPE", "TAPIN"), ("SUB_RECORD_TYPE", "MOC"), ("FILE_SEQUENCE_NUMBER", id)));
+            await fixture.Insert((BillingCallEntity)JsonSerializer.Deserialize<TapinEntity>(tapin.Cdr).ToBilling(tapin));
 
             await function.ReProcess(CancellationToken.None);
 

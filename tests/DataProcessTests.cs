@@ -121,6 +121,10 @@ namespace Lantelin.Cloud.Tests
 
             Assert.True(fixture.T2.IsActive(service.Msisdn, "LTE"));
             Assert.Equal("BlockedTo64K", (await db.Get<ServiceEntity>(_ => _.ServiceId == service.ServiceId)).Data.DataLimitedProfile);
+
+            var refused = await fixture.Insert(new ServiceEntity { Msisdn = Msisdn(), FromDate = DateTime.Now, DataLimitedProfile = "FullSpeed" });
+            await fixture.Job<Provisioning>().SetLTE(refused.ServiceId, LTEService.TemplateType.BlockedTo64K);
+            Assert.Equal("FullSpeed", (await db.Get<ServiceEntity>(_ => _.ServiceId == refused.ServiceId)).Data.DataLimitedProfile);
         }
     }
 }

@@ -93,7 +93,7 @@ namespace Lantelin.Cloud.Tests
             var usage = await Usage(service);
             Assert.Equal((600m, true, (short)550), (usage.BillshockAmount, usage.BillshockBlocked, usage.BillshockLimit));
             Assert.True(fixture.T2.IsActive(service.Msisdn, "RoamingResPS") && fixture.T2.IsActive(service.Msisdn, "RoamingAreaLTE"));
-            Assert.Contains("Surf utomlands är spärrad", Assert.Single(await Texts(service.Msisdn, 1)));
+            Assert.Contains("för 600 kr och nått din spärrgräns på 550 kr. Surf utomlands är spärrad", Assert.Single(await Texts(service.Msisdn, 1)));
             Assert.Contains(Directory.GetFiles(fixture.Smtp.Folder).Select(f => MimeMessage.Load(f)), m => m.Subject == "BillShock" && m.TextBody.Contains($"ServiceUsageId: {usage.ServiceUsageId} "));
         }
 

@@ -59,6 +59,9 @@ namespace Lantelin.Cloud.Tests
             string unknown = DataProcessTests.Msisdn();
             (cdr, call) = await Call(unknown);
             Assert.Equal(("NA", $"A-party not found ({unknown})", null), (cdr.Status, cdr.ErrText, call.CustomerId));
+            await fixture.Insert(new AnrEntity { Anr = unknown, FromDate = DateTime.Now.AddMonths(-1), CustomerId = user.CustomerId });
+            await fixture.Job<MatchAnr>().ReMatch(CancellationToken.None);
+            Assert.Equal("Matched", (await db.Get<CoreCdrEntity>(_ => _.CoreCdrId == cdr.CoreCdrId)).Data.Status);
         }
 
         [Fact]
@@ -67,10 +70,10 @@ namespace Lantelin.Cloud.Tests
             var user = await User();
             var service = await Service(user);
             var cdr = await Match("GGSN", new GgsnEntity { SUB_RECORD_TYPE = "EPDP", NODE_ID = "GGSN1", A_PARTY_NUMBER_NORM = service.Msisdn, A_PARTY_IMSI = service.Imsi, CHARGE_EXCL_VAT = "0",
-                GPRS_SERVICE_CONTAINER = new() { PACKAGE_VOLUME_UPLINK = "1000", PACKAGE_VOLUME_DOWNLINK = "2000", PACKAGE_FIRST_USAGE = date + "000001", PACKAGE_DURATION = "60" } });
+                GPRS_SERVICE_CONTAINER = new() { PACKAGE_VOLUME_UPLINK = $"{3 * 1024 * 1024}", PACKAGE_VOLUME_DOWNLINK = $"{10 * 1024 * 1024}", PACKAGE_FIRST_USAGE = date + "000001", PACKAGE_DURATION = "60" } });
             var data = (await db.Get<BillingDataEntity>(_ => _.CoreCdrId == cdr.CoreCdrId)).Data;
-            Assert.Equal(("Matched", user.CustomerId, user.UserId, 2000L), (cdr.Status, data.CustomerId, (int?)data.UserId, data.DataDown));
-            Assert.True((await db.Any<ServiceUsageEntity>(_ => _.ServiceId == service.ServiceId && _.Year == DateTime.Now.Year && _.Month == DateTime.Now.Month)).Data);
+            Assert.Equal(("Matched", user.CustomerId, user.UserId), (cdr.Status, data.CustomerId, (int?)data.UserId));
+            Assert.Equal(13m, (await db.Get<ServiceUsageEntity>(_ => _.ServiceId == service.ServiceId && _.Year == DateTime.Now.Year && _.Month == DateTime.Now.Month)).Data.MegabytesUsage);
         }
     }
 }

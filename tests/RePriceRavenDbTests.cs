@@ -93,6 +93,8 @@ namespace Lantelin.Cloud.Tests
             Assert.Equal([0m, 4m], await Used());
             await job.RePriced(CancellationToken.None, null, at.Year, at.Month, true);
             Assert.Equal([3m, 0m], await Used());
+            await job.RePriced(CancellationToken.None, null, at.Year, at.Month);
+            Assert.Equal([3m, 0m], await Used());
         }
 
         [Fact]

@@ -409,6 +409,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                                 updateEntity.BillshockBlocked = true;
                                 updateEntity.BillshockSent = true;
                                 updateEntity.BillshockWarning = true;
+                                await _unitiService.Save(updateEntity, false, true, false, "System");
 
                                 BackgroundJob.Enqueue<Provisioning>(_ => _.RoamingResPS(ServiceId, true, BlockingType.BlockOutsideEU));
                                 BackgroundJob.Enqueue<Provisioning>(_ => _.RoamingAreaLTE(ServiceId, true, BlockingType.BlockOutsideEU));
@@ -418,6 +419,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                             }
                             else if (updateEntity.BillshockAmount >= (decimal)(updateEntity.BillshockLimit * 0.8) && updateEntity.BillshockWarning == false)
                             {
+                                await _unitiService.Save(updateEntity, false, true, false, "System");
                                 BackgroundJob.Enqueue<SmppMessage>(_ => _.SendDataUsage(ServiceUsageId, Service.Data.Msisdn, SmppMessage.MessageTemplate.BillShock80Procent));
                                 BackgroundJob.Enqueue<Email>(_ => _.SendDataUsage(ServiceUsageId, "billing-alerts@provider.example", "BillShock", SmppMessage.MessageTemplate.BillShock80Procent));
                                 BackgroundJob.Enqueue<Email>(_ => _.SendDataUsage(ServiceUsageId, "billing-alerts@provider.example", "BillShock", SmppMessage.MessageTemplate.BillShock80Procent, new object[] { updateEntity.BillshockLimit }));

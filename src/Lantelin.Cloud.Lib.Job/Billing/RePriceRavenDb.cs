@@ -180,7 +180,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                         if (product.AgreementProduct.Bundled == false)
                             user = r_bucket.Data.Where(a => a.PoolId == call.PoolId).FirstOrDefault();
 
-                        var proces_out = await priceCalculator.ProcessPrice(call, r_bucket, user, product.AgreementProduct, token, process);
+                        var proces_out = call.Price != null && !reprocess ? ProcessPriceResult.DuplicateSkipped : await priceCalculator.ProcessPrice(call, r_bucket, user, product.AgreementProduct, token, process);
                         switch (proces_out)
                         {
                             case ProcessPriceResult.Bundled:

@@ -619,7 +619,7 @@ namespace Lantelin.Cloud.Lib.Job.CDR
                 else if (coreCdr.RecordType == "TAPIN")
                 {
                     TapinEntity? tapin = JsonSerializer.Deserialize<TapinEntity>(coreCdr.Cdr);
-                    string UniqId = String.Join('-', tapin.FILE_SEQUENCE_NUMBER.OrDefault("") + "-" + tapin.SUB_RECORD_TYPE.OrDefault("") + "-" + tapin.A_PARTY_FIRST_CID.OrDefault("") + "-" + tapin.A_PARTY_FIRST_LAC.OrDefault(""));
+                    string UniqId = coreCdr.CdrCallId.OrDefault(String.Join('-', tapin.FILE_SEQUENCE_NUMBER.OrDefault("") + "-" + tapin.SUB_RECORD_TYPE.OrDefault("") + "-" + tapin.A_PARTY_FIRST_CID.OrDefault("") + "-" + tapin.A_PARTY_FIRST_LAC.OrDefault("")));
                     
                     if (String.IsNullOrEmpty(UniqId)) return new NotFoundCommand<bool>();
 

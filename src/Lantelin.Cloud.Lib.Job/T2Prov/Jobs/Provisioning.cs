@@ -35,8 +35,9 @@ namespace Lantelin.Cloud.Lib.Job.T2Prov.Jobs
 
         public async Task SetLTE(int serviceId, LTEService.TemplateType template)
         {
-            var service = await Order(serviceId, nameof(T2ProvService.LTE), (t2, service) => t2.LTE(ServiceTypes.Modify, template));
-            if (service == null)
+            ServiceOrderStatus status = null;
+            var service = await Order(serviceId, nameof(T2ProvService.LTE), (t2, service) => status = t2.LTE(ServiceTypes.Modify, template));
+            if (service == null || status?.StatusCode is null or "FAILED")
                 return;
             service.DataLimitedProfile = template.ToString();
             await _unitiService.Save(service, false, false, true, "System");
@@ -54,7 +55,7 @@ namespace Lantelin.Cloud.Lib.Job.T2Prov.Jobs
 
         private async Task<ServiceEntity> Order(int serviceId, string order, Func<T2ProvService, ServiceEntity, ServiceOrderStatus> send)
         {
-            var service = (await _unitiService.Get<ServiceEntity>(_ => _.ServiceId == serviceId))?.Data;
+            var service = (await _unitiService.Get<ServiceEntity>(_ => _.ServiceId == serviceId, p => p.Prefetch<UserEntity>(s => s.User).SubPath(u => u.Prefetch(c => c.Customer))))?.Data;
             if (service == null)
             {
                 _logger.LogWarning("{Order}: service {ServiceId} not found", order, serviceId);

@@ -1062,7 +1062,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
 
             try
             {
-                int StartCoreCdrId = 5601990;
+                int StartCoreCdrId = 0;
 
                 var progress = progressBarFactory.Create("Rematching CDR", 0);
 
