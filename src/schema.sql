@@ -498,7 +498,8 @@ CREATE TABLE IF NOT EXISTS ServiceUsage (
     BillShockRestDataForDownload integer,
     AcceptableMaxLimit integer,
     BillingResetFee numeric,
-    Created timestamp
+    Created timestamp,
+    EXCLUDE (ServiceId WITH =, Year WITH =, Month WITH =) WHERE (Year <> 0)
 );
 
 CREATE TABLE IF NOT EXISTS SharedData (
