@@ -98,11 +98,17 @@ namespace Lantelin.Cloud.Tests
             var tapin = await Copy(id = Id(), Line<TapinEntity>('|', ("RECORD_TYPE", "TAPIN"), ("SUB_RECORD_TYPE", "MOC"), ("FILE_SEQUENCE_NUMBER", id)));
             await fixture.Insert((BillingCallEntity)JsonSerializer.Deserialize<TapinEntity>(tapin.Cdr).ToBilling(tapin));
 
+            // Outside the period cleaned: last month and this.
+            string old = Id();
+            for (int i = 0; i < 2; i++)
+                await fixture.Insert(new CoreCdrEntity { Cdr = "x", CdrCallId = old, Created = DateTime.Now.AddMonths(-3) });
+
             await function.ReProcess(CancellationToken.None);
 
             foreach (var (first, copy) in copies)
                 Assert.Equal((false, 0, true, 1), ((await db.Any<CoreCdrEntity>(_ => _.CoreCdrId == first.CoreCdrId)).Data, (await Billing(first.CoreCdrId)).Count,
                     (await db.Any<CoreCdrEntity>(_ => _.CoreCdrId == copy.CoreCdrId)).Data, (await Billing(copy.CoreCdrId)).Count));
+            Assert.Equal(2, (await db.Count<CoreCdrEntity>(_ => _.CdrCallId == old)).Data);
         }
 
         [Fact]

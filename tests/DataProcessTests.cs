@@ -31,11 +31,11 @@ namespace Lantelin.Cloud.Tests
             Assert.Equal(("b.example", "tester"), (saved.DomainName, saved.ChangeBy));
             await AssertUnscheduled(job);
 
-            var user = await fixture.Insert(new UserEntity { CustomerId = customer.CustomerId, Extension = "100", Enabled = true });
+            var user = await fixture.Insert(new UserEntity { CustomerId = customer.CustomerId, Extension = "100", Enabled = true, AllowPurchase = true });
             job = await ScheduledFor<UserEntity>(user.UserId);
-            await fixture.Job<User>().Save(Audit(user.UserId, ("Enabled", false), ("Extension", "200")), "tester");
+            await fixture.Job<User>().Save(Audit(user.UserId, ("Enabled", false), ("Extension", "200"), ("AllowPurchase", null)), "tester");
             var savedUser = (await db.Get<UserEntity>(_ => _.UserId == user.UserId)).Data;
-            Assert.Equal((false, "200", customer.CustomerId), (savedUser.Enabled, savedUser.Extension, savedUser.CustomerId));
+            Assert.Equal((false, "200", customer.CustomerId, (bool?)null), (savedUser.Enabled, savedUser.Extension, savedUser.CustomerId, savedUser.AllowPurchase));
             await AssertUnscheduled(job);
 
             string incoming = Msisdn();
@@ -43,8 +43,9 @@ namespace Lantelin.Cloud.Tests
             var rule = (await db.Get<InboundRuleEntity>(_ => _.IncomingNumber == incoming)).Data;
             Assert.Equal(customer.CustomerId, rule.CustomerId);
             job = await ScheduledFor<InboundRuleEntity>(rule.InboundRuleId);
-            await fixture.Job<InboundRule>().Save(Audit(rule.InboundRuleId, ("Number", "4681234567")), "tester");
-            Assert.Equal("4681234567", (await db.Get<InboundRuleEntity>(_ => _.InboundRuleId == rule.InboundRuleId)).Data.Number);
+            await fixture.Job<InboundRule>().Save(Audit(rule.InboundRuleId, ("Number", "4681234567"), ("CustomerId", "")), "tester");
+            var savedRule = (await db.Get<InboundRuleEntity>(_ => _.InboundRuleId == rule.InboundRuleId)).Data;
+            Assert.Equal(("4681234567", (int?)null), (savedRule.Number, savedRule.CustomerId));
             await AssertUnscheduled(job);
         }
 

@@ -91,7 +91,7 @@ namespace Lantelin.Cloud.Tests
             await CalculateUsage(service);
 
             var usage = await Usage(service);
-            Assert.Equal((600m, true, (short)550), (usage.BillshockAmount, usage.BillshockBlocked, usage.BillshockLimit));
+            Assert.Equal((600m, true, (short)550, 2m), (usage.BillshockAmount, usage.BillshockBlocked, usage.BillshockLimit, usage.EuRoaming));
             Assert.True(fixture.T2.IsActive(service.Msisdn, "RoamingResPS") && fixture.T2.IsActive(service.Msisdn, "RoamingAreaLTE"));
             Assert.Contains("för 600 kr och nått din spärrgräns på 550 kr. Surf utomlands är spärrad", Assert.Single(await Texts(service.Msisdn, 1)));
             Assert.Contains(Directory.GetFiles(fixture.Smtp.Folder).Select(f => MimeMessage.Load(f)), m => m.Subject == "BillShock" && m.TextBody.Contains($"ServiceUsageId: {usage.ServiceUsageId} "));
@@ -112,6 +112,24 @@ namespace Lantelin.Cloud.Tests
             Assert.Equal((1024m, 200m, true), (usage.AvailableData, usage.UsagePercentage, usage.BlockedSent));
             Assert.StartsWith("Hej. Företagets delade data är slut", Assert.Single(await Texts(service.Msisdn, 1)));
             Assert.Equal("BlockedTo64K", await Profile(service));
+        }
+
+        [Fact]
+        public async Task SharedDataPoolIsWhatEveryLicenceOfTheCustomerGives()
+        {
+            var service = await Subscriber(0);
+            int customerId = (await db.Get<UserEntity>(_ => _.UserId == service.UserId)).Data.CustomerId;
+            await fixture.Insert(new SharedDataEntity { UserId = service.UserId.Value, Enabled = true, Reserved = 1, MaxAllowed = 3 });
+            await fixture.Insert(new ServiceUsageEntity { UserId = service.UserId, Year = DateTime.Now.Year, Month = DateTime.Now.Month, AvailableData = 1024, UsagePercentage = 0 });
+            await Data(service, 2048 * MB);
+
+            // No licence row: nothing beyond the reserve.
+            await CalculateUsage(service);
+            Assert.Equal("BlockedTo64K", await Profile(service));
+
+            await fixture.Insert(new CustomerLicenseEntity { CustomerId = customerId, LicenseRows = "[{\"LicenseType\":0,\"Count\":3},{\"LicenseType\":0,\"Count\":3}]" });
+            await CalculateUsage(service);
+            Assert.Equal("HalfSpeed", await Profile(service));
         }
 
         async Task<ServiceDefaultEntity> Default(ServiceType type) => (await db.Get<ServiceDefaultEntity>(_ => _.Type == type)).Data

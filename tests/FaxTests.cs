@@ -67,6 +67,12 @@ namespace Lantelin.Cloud.Tests
             var tif = await NewFax("TIFF", tiff, "070-123 45 67");
             await fixture.Job<SendFax>().Send(tif.FaxMessageId);
             Assert.Equal(tiff, Uploaded(Originate(tif.FaxMessageId).Command));
+
+            var sent = await NewFax("TIFF", [], "070-765 43 21");
+            await fixture.Job<SendFax>().Send("image/tiff", Convert.ToBase64String(tiff), sent.FaxMessageId);
+            var (byContent, _) = Originate(sent.FaxMessageId);
+            Assert.Contains("sofia/gateway/system.Tele2Proxy/+46707654321 &txfax(", byContent);
+            Assert.Equal(tiff, Uploaded(byContent));
         }
 
         [Fact]

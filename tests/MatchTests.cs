@@ -16,9 +16,9 @@ namespace Lantelin.Cloud.Tests
             await fixture.Insert(new UserEntity { CustomerId = (await fixture.Insert(new CustomerEntity { DomainName = "match.example" })).CustomerId, Extension = extension, Enabled = true });
 
         // Matches a new CoreCdr row holding the CDR and returns the row as it is then.
-        async Task<CoreCdrEntity> Match(string type, object cdr)
+        async Task<CoreCdrEntity> Match(string type, object cdr, string subType = null)
         {
-            var core = await fixture.Insert(new CoreCdrEntity { RecordType = type, Cdr = JsonSerializer.Serialize(cdr), CdrCallId = Guid.NewGuid().ToString(), Created = DateTime.Now });
+            var core = await fixture.Insert(new CoreCdrEntity { RecordType = type, SubRecordType = subType, Cdr = JsonSerializer.Serialize(cdr), CdrCallId = Guid.NewGuid().ToString(), Created = DateTime.Now });
             await fixture.Job<MatchAnr>().Match(core.CoreCdrId);
             return (await db.Get<CoreCdrEntity>(_ => _.CoreCdrId == core.CoreCdrId)).Data;
         }
@@ -37,8 +37,13 @@ namespace Lantelin.Cloud.Tests
         public async Task CdrsGetCustomerAndUserFromWhatTheirNumberMatches()
         {
             var user = await User();
-            var (cdr, call) = await Call((await Service(user)).Msisdn);
+            var service = await Service(user);
+            var (cdr, call) = await Call(service.Msisdn);
             Assert.Equal(("Matched", "", user.CustomerId, user.UserId), (cdr.Status, cdr.ErrText, call.CustomerId, (int?)call.UserId));
+
+            var roamed = await Match("TAPIN", new TapinEntity { SUB_RECORD_TYPE = "MOC", A_PARTY_NUMBER_NORM = service.Msisdn, A_PARTY_IMSI = service.Imsi, B_PARTY_NUMBER_NORM = "46701234567",
+                CALL_DATE = date, CALL_TIME = "000001", CALL_DURATION_SEC = "60", CHARGE_EXCL_VAT = "0" }, "MOC");
+            Assert.Equal(("Matched", user.UserId), (roamed.Status, (int?)(await db.Get<BillingCallEntity>(_ => _.CoreCdrId == roamed.CoreCdrId)).Data?.UserId));
 
             var anr = await fixture.Insert(new AnrEntity { Anr = DataProcessTests.Msisdn(), FromDate = DateTime.Now.AddMonths(-1), CustomerId = user.CustomerId });
             var smsCdr = await Match("SMSC", new SmscEntity { SUB_RECORD_TYPE = "SMO", A_PARTY_NUMBER_NORM = anr.Anr, B_PARTY_NUMBER_NORM = "46701234567", CALL_DATE = date, CALL_TIME = "000001",

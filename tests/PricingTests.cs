@@ -106,6 +106,9 @@ namespace Lantelin.Cloud.Tests
             foreach (var (type, value) in new[] { (RPSPriceType.Duration, 0.4m), (RPSPriceType.SweDuration, 0.5m), (RPSPriceType.OutStart, 0.25m), (RPSPriceType.INStart, 0.75m), (RPSPriceType.INDuration, 2m) })
                 await fixture.Insert(new BillingRpsCountryPriceEntity { Country = country, PriceType = (int)type, Value = value });
             await Code(nordic, "Norway", await fixture.Insert(new BillingTrafficZoneEntity { Name = "Norden", StartFee = 0.1m, Fee = 0.9m, FeeWithAgreement = 0.9m }));
+            // A shorter Nordic code under the longer one of another zone: the longer one decides.
+            await Code(other[..5], "Norway", await fixture.Insert(new BillingTrafficZoneEntity { Name = "Norden" }));
+            await Code(other, "Germany", await fixture.Insert(new BillingTrafficZoneEntity { Name = "World" }));
             var calc = new PriceCalculator(db, NullLogger.Instance);
             Task<PriceCalculator.Debit> Price(string subType, string to) => calc.GetRoamingPrice(Phone(from), Phone(to),
                 new BillingCallEntity { RoamingSubType = subType, B_Party_Number = to, RoamingCountry = country, RoamingRegion = "EU/EES", Duration = 90, CustomerId = Id() });
@@ -118,6 +121,8 @@ namespace Lantelin.Cloud.Tests
             Assert.Equal((0.1, 1.8, "MOBRIN"), (debit.StartFee, debit.Fee, debit.Product));
             debit = await Price("MOC", other);
             Assert.Equal((0.75, 4.0, "MOBRIN", false), (debit.StartFee, debit.Fee, debit.Product, debit.NationalCall));
+            debit = await calc.GetRoamingPrice(Phone(from), Phone(other), new BillingCall { RoamingSubType = "MOC", B_Party_Number = other, RoamingCountry = country, RoamingRegion = "EU/EES", Duration = 90 });
+            Assert.Equal((0.75, 4.0), (debit.StartFee, debit.Fee));
         }
 
         [Fact]

@@ -98,6 +98,31 @@ namespace Lantelin.Cloud.Tests
         }
 
         [Fact]
+        public async Task ResyncOfAPastMonthKeepsToItsCallsAndACancelledRunFails()
+        {
+            int pool = Id(), user = Id();
+            var last = DateTime.Now.AddMonths(-1);
+            var product = await fixture.Insert(new AgreementProductEntity { Bundled = false, UserNum = user, ServiceType = "Voice" });
+            await fixture.Insert(new AgreementEntity { CustomerId = Id(), ServiceType = "G0RoamingPlus", UserGroupNumber = pool, AgreementProductId = product.AgreementProductId, TerminatedFrom = DateTime.Now.AddMinutes(2) });
+            // The pool's bucket of last month, none of the product's user.
+            await fixture.Insert(new BucketUsageEntity { PoolId = pool, UserId = Id(), Year = last.Year, Month = last.Month });
+            var calls = new List<BillingCallLocalEntity>();
+            foreach (var at in new[] { last, DateTime.Now.AddMinutes(-1) })
+                calls.Add(await fixture.Insert(new BillingCallLocalEntity { PoolId = pool, UserId = user, SipUsername = $"{user}", UUID = $"{Guid.NewGuid()}", B_Party_Number = Msisdn(), Duration = 60, StartCall = at }));
+            var job = fixture.Job<RePriceRavenDb>();
+
+            await job.ReCountUsage(CancellationToken.None, null, last);
+            await job.RePriced(CancellationToken.None, null, last.Year, last.Month, true);
+            var prices = new List<double?>();
+            foreach (var call in calls)
+                prices.Add((await db.Get<BillingCallLocalEntity>(c => c.BillingCallLocalId == call.BillingCallLocalId)).Data.Price);
+            Assert.NotNull(prices[0]);
+            Assert.Null(prices[1]);
+
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => job.RePriced(new CancellationToken(true), null, last.Year, last.Month, true));
+        }
+
+        [Fact]
         public async Task SetPricePricesTheRecordsOfCustomersWithAnAgreementInThePeriod()
         {
             await Plan();
@@ -111,7 +136,8 @@ namespace Lantelin.Cloud.Tests
                 await fixture.Insert(new AgreementEntity { CustomerId = customer.CustomerId, ServiceType = $"{type}", AgreementProductId = product.AgreementProductId,
                     DateFrom = agreementFrom, DateTo = day.AddHours(2), FromDate = agreementFrom, ToDate = day.AddHours(2) });
                 RavenService.StoreEntity(new UserAccount { Id = $"UserAccounts/{user.UserId}", CustomerId = customer.CustomerId, Currency = "SEK" });
-                var record = new UserCallRecord { StartTime = day.AddHours(1), Created = day.AddHours(1), Direction = CdrCallDirection.Outgoing, UserAccountId = $"UserAccounts/{user.UserId}",
+                // Created the day after the call.
+                var record = new UserCallRecord { StartTime = day.AddHours(1), Created = day.AddHours(25), Direction = CdrCallDirection.Outgoing, UserAccountId = $"UserAccounts/{user.UserId}",
                     PhoneNumberStripped = prefix + Msisdn(), OtherPartyNumberStripped = "+" + Msisdn(), DestinationProviderCountryCode = "46", Duration = 90 };
                 RavenService.StoreEntity(record);
                 return record;

@@ -31,7 +31,7 @@ namespace Lantelin.Cloud.Tests
         async Task<ServiceUsageEntity> Subscriber()
         {
             var user = await fixture.Insert(new UserEntity { CustomerId = (await fixture.Insert(new CustomerEntity { DomainName = "sms.example" })).CustomerId, Enabled = true });
-            var service = await fixture.Insert(new ServiceEntity { UserId = user.UserId, ServiceType = "Data", Msisdn = DataProcessTests.Msisdn(), FromDate = DateTime.Now.AddDays(-1), DataLimitedProfile = "BlockedTo64K" });
+            var service = await fixture.Insert(new ServiceEntity { UserId = user.UserId, ServiceType = "Data", Msisdn = DataProcessTests.Msisdn(), Imsi = "24007" + Random.Shared.Next(100000000, 999999999), FromDate = DateTime.Now.AddDays(-1), DataLimitedProfile = "BlockedTo64K" });
             return await fixture.Insert(new ServiceUsageEntity { ServiceId = service.ServiceId, UserId = user.UserId, Year = DateTime.Now.Year, Month = DateTime.Now.Month,
                 MegabytesUsage = 1024, AvailableData = 4096, UsagePercentage = 25, BillshockLimit = 550, BillshockAmount = 600, BillshockReset = 0, BillshockBlocked = true });
         }
@@ -100,6 +100,31 @@ namespace Lantelin.Cloud.Tests
             var jobs = JobStorage.Current.GetMonitoringApi().SucceededJobs(0, 500).Select(j => j.Value.Job).Where(j => j != null).ToList();
             Assert.Equal(2, jobs.Count(j => j.Method.Name is "RoamingResPS" or "RoamingAreaLTE" && (int)j.Args[0] == usage.ServiceId && (bool)j.Args[1] == false));
             Assert.NotNull(Mail($"Beställt merSurf ({msisdn}) Userid: {usage.UserId}"));
+        }
+
+        [Fact]
+        public async Task OrdersWithoutAUsageRowAndSpeedInTheWarningBand()
+        {
+            if ((await db.Get<AgreementProductEntity>(_ => _.ServiceType == "Data" && _.ProductCode == "1gb")).Data == null)
+            {
+                var bucket = await fixture.Insert(new BucketItemEntity { BucketId = Random.Shared.Next(), ItemType = "SharedData", MaxVolym = 1024 });
+                await fixture.Insert(new AgreementProductEntity { Name = "Extra 1 GB", ServiceType = "Data", ProductCode = "1gb", Price = 49, StartText = "Extra 1 GB", BucketId = bucket.BucketId });
+            }
+            var (ordering, resetting, throttled) = (await Subscriber(), await Subscriber(), await Subscriber());
+            await db.Delete(ordering);
+            await db.Delete(resetting);
+            await fixture.Insert(new ServiceDefaultEntity { UserId = resetting.UserId });
+
+            Assert.Equal(SmppMessage.OrderConfirmed, await Ask(await Msisdn(ordering), "1GB"));
+            Assert.Equal(SmppMessage.BillShockReset, await Ask(await Msisdn(resetting), "MERSURF"));
+            Assert.Equal(1, (await db.Get<ServiceUsageEntity>(_ => _.ServiceId == resetting.ServiceId && _.Year == DateTime.Now.Year && _.Month == DateTime.Now.Month)).Data.BillshockReset);
+
+            // 900 MB of the 1 GB ordered: between the warning and the block.
+            throttled.MegabytesUsage = 900;
+            await db.Save(throttled);
+            Assert.Equal(SmppMessage.OrderConfirmed, await Ask(await Msisdn(throttled), "1GB"));
+            await fixture.Drain();
+            Assert.Equal("HalfSpeed", (await db.Get<ServiceEntity>(_ => _.ServiceId == throttled.ServiceId)).Data.DataLimitedProfile);
         }
 
         [Fact]

@@ -39,6 +39,7 @@ namespace Lantelin.Cloud.Tests
             var own = new T2ProvService(Msisdn(), "240071234567890", null).IMSILink(ServiceTypes.Activate);
             Assert.Equal("FAILED", own.StatusCode);
             Assert.Equal("Missing IMSI or SLAVEIMSI", own.ServiceInstanceOrderStatus[0].StatusReason);
+            Assert.Equal("SUCCESS", new T2ProvService(Msisdn(), "240071234567890", null).IMSILink(ServiceTypes.Activate, SlaveICCID: "8946070000000000002").StatusCode);
 
             var remote = new T2ProvService(Msisdn(), null, null).MobileService(ServiceTypes.Activate);
             Assert.Equal("FAILED", remote.StatusCode);

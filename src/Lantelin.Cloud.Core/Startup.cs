@@ -43,5 +43,7 @@ namespace Lantelin.Cloud.Core
         public string NasPassword { get; set; } = "<sftp-password>";
 
         public string NasPath { get; set; } = "/mnt/Storage/voicemail";
+
+        public string FreeSwitchPassword { get; set; } = "ClueCon";
     }
 }

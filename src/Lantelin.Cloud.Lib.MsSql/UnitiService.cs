@@ -101,7 +101,8 @@ namespace Lantelin.Cloud.Lib.MsSql
         public async Task<Result<List<T>>> UpdateMultipleAvaloble(List<T> entities, CancellationToken token)
         {
             foreach (var entity in entities)
-                await service.Save(entity);
+                if ((await service.Save(entity)).ResultType != ResultType.Suceess)
+                    return new UnexpectedResult<List<T>>($"{typeof(T).Name} not saved");
             return new SuccessResult<List<T>>(entities);
         }
     }

@@ -79,6 +79,8 @@ namespace Stubs.Servers
                 return "Missing MSISDN";
             if (string.IsNullOrEmpty(values.GetValueOrDefault("IMSI")) && string.IsNullOrEmpty(values.GetValueOrDefault("ICCID")))
                 return "Missing IMSI or ICCID";
+            if (spec == "IMSILink" && type == "Activate" && string.IsNullOrEmpty(values.GetValueOrDefault("SLAVEIMSI")) && string.IsNullOrEmpty(values.GetValueOrDefault("SLAVEICCID")))
+                return "Missing SLAVEIMSI or SLAVEICCID";
             lock (_active)
             {
                 if (type == "Cancel")

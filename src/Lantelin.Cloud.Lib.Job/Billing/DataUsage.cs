@@ -47,7 +47,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                         string minDate = imsidatas.Min(_ => _.Created).ToShortDateString();
 
                         var MaxDate = imsidatas.Max(_ => _.Created);
-                        var first = imsidatas.Where(_ => _.Created.Equals(DateTime.Now.BeginningOfDay())).ToList();
+                        var first = imsidatas.Where(_ => _.Created.Date.Equals(DateTime.Now.BeginningOfDay())).ToList();
                         var second = imsidatas.Where(_ => _.Created >= DateTime.Now.FirstDayOfMonth().BeginningOfDay()).ToList();
                         var thrid = imsidatas.Where(_ => _.Created >= DateTime.UtcNow.FirstDayOfMonth().AddHours(-1)).ToList(); //Summertime fix
 
@@ -143,7 +143,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
 
                                 Result<CustomerLicenseEntity?> license = await _unitiService.Get<CustomerLicenseEntity>(_ => _.CustomerId == SharedData.Data.User.CustomerId);
 
-                                if (!string.IsNullOrEmpty(license.Data.LicenseRows))
+                                if (!string.IsNullOrEmpty(license.Data?.LicenseRows))
                                 {
                                     List<License> Licenses = JsonSerializer.Deserialize<List<License>>(license.Data.LicenseRows);
 
@@ -155,14 +155,14 @@ namespace Lantelin.Cloud.Lib.Job.Billing
 
                                             var extra = sharedData?.Data?.Count() ?? 0;
 
-                                            CustomerTotalReserved = (decimal)(lic.Count * extra).ConvertGigabytesToMegabytes();
+                                            CustomerTotalReserved += (decimal)(lic.Count * extra).ConvertGigabytesToMegabytes();
                                         }
                                         else
                                         {
                                             var SubProduct = lic.LicenseType.GetValueOrDefault().GetProducts().FirstOrDefault(_ => _.Adapter == 19);
 
                                             if (SubProduct != null)
-                                                CustomerTotalReserved = (decimal)SubProduct.Count.ConvertGigabytesToMegabytes();
+                                                CustomerTotalReserved += (decimal)SubProduct.Count.ConvertGigabytesToMegabytes();
                                         }
                                     }
 
@@ -437,6 +437,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
             catch (Exception ex)
             {
                 _logger.LogError(ex, "CalculateUsage");
+                _processing = false;
                 throw;
             }
 

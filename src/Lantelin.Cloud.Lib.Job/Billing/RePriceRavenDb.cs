@@ -39,7 +39,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
 
             var allAgrs = await _unitiService.Agreement.GetAll(token,(p)=> p.Prefetch(p=>p.AgreementProduct));
 
-            var ActiveSerRoaming = allAgrs.Data.Where(a => (a.ServiceType == ServiceType.G0RoamingPlus.ToString() || a.ServiceType==ServiceType.H1RoamingOrg.ToString()) && ( !a.TerminatedFrom.HasValue || a.TerminatedFrom >= DateTime.Now)).ToList();
+            var ActiveSerRoaming = allAgrs.Data.Where(a => (a.ServiceType == ServiceType.G0RoamingPlus.ToString() || a.ServiceType==ServiceType.H1RoamingOrg.ToString()) && ( !a.TerminatedFrom.HasValue || a.TerminatedFrom >= Start)).ToList();
 
 
             foreach(var serv in ActiveSerRoaming)
@@ -52,7 +52,9 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                     {
                         var user = r_bucket.Data.Where(a => a.UserId == s.UserNum).FirstOrDefault();
 
-                        var out_ = user.BucketAvalables.Where(a => a.ServiceType == s.ServiceType && a.Year == user.Year && a.Month == user.Month).FirstOrDefault();
+                        var out_ = user?.BucketAvalables.Where(a => a.ServiceType == s.ServiceType && a.Year == user.Year && a.Month == user.Month).FirstOrDefault();
+                        if (out_ == null)
+                            continue;
 
                         out_.UsedQty = 0;
 
@@ -113,7 +115,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
             if (ReSync.HasValue)
             {
                 ReSync = new DateTime(dateRange.Year, dateRange.Month, 1);
-                endrange = DateTime.Now;
+                endrange = End ?? DateTime.Now;
             }
 
             _logger.LogInformation($"Calculating prices for {dateRange.Year}-{dateRange.Month}==  created:{dateRange} (incremental:{reprocess})");
@@ -136,9 +138,9 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                     {
                         var user = new[] { s.AgreementProduct }.Where(a => a.Bundled).FirstOrDefault();
 
-                        var bucket = r_bucket.Data.Where(a => a.UserId == user.UserNum).FirstOrDefault();
+                        var bucket = r_bucket.Data.Where(a => a.UserId == user?.UserNum).FirstOrDefault();
 
-                        var avalableBiundle = bucket.BucketAvalables.Where(a => a.ServiceType != "UDR").ToList();
+                        var avalableBiundle = bucket?.BucketAvalables.Where(a => a.ServiceType != "UDR").ToList() ?? [];
 
                         foreach (var item in avalableBiundle)
                         {
@@ -148,7 +150,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
 
                         await _unitiService.BucketAvalable.UpdateMultipleAvaloble(avalableBiundle, token);
 
-                        var ava = bucket.BucketAvalables.Where(a => a.ServiceType == "UDR" && a.UsedQty > 0).ToList();
+                        var ava = bucket?.BucketAvalables.Where(a => a.ServiceType == "UDR" && a.UsedQty > 0).ToList() ?? [];
 
                         foreach (var a in ava)
                         {
@@ -230,6 +232,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
             catch(Exception ex)
             {
                 _logger.LogError($"Error in process price {ex.Message}");
+                throw;
             }
 
         }

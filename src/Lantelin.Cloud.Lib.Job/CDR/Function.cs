@@ -722,7 +722,7 @@ namespace Lantelin.Cloud.Lib.Job.CDR
                 adapter.CommandTimeOut = 240;
                 var metaData = new CloudDAL.Adapter54.Linq.LinqMetaData(adapter);
 
-                _rows = (await adapter.FetchQueryAsync<Duplicate>(@"SELECT CdrCallId, COUNT(*) as CountOf FROM CoreCdr GROUP BY CdrCallId HAVING COUNT(*) > 1")).ToList();
+                _rows = (await adapter.FetchQueryAsync<Duplicate>(@"SELECT CdrCallId, COUNT(*) as CountOf FROM CoreCdr WHERE Created BETWEEN @Start AND @End GROUP BY CdrCallId HAVING COUNT(*) > 1", new { Start, End })).ToList();
             }
 
             double p = 0;

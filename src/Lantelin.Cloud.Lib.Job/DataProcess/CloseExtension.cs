@@ -1,4 +1,5 @@
 using Lantelin.Cloud.Lib.Job.DataProcess;
+using Lantelin.Cloud.Core;
 using CloudDAL.Adapter54.EntityClasses;
 using Lantelin.Cloud.Lib.MsSql;
 using Lantelin.Cloud.Lib.Job.T2Prov.Jobs;
@@ -118,7 +119,7 @@ namespace Lantelin.Cloud.Lib.Job.DataProcess
                     _ = await _unitiService.Delete(tier, true, true, "System");
 
                     NEventSocket.Logging.Logger.Configure(new LoggerFactory());
-                    using (var socket = await InboundSocket.Connect(host, 8021, "ClueCon"))
+                    using (var socket = await InboundSocket.Connect(host, 8021, Startup.AppSettings.FreeSwitchPassword))
                     {
                         _ = await socket.SendApi($"callcenter_config tier del {queue_id} {agent_id}");
                     }

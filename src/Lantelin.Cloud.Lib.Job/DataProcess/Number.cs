@@ -47,7 +47,7 @@ namespace Lantelin.Cloud.Lib.Job.DataProcess
           {
             var change = Audit.Changes.FirstOrDefault(a => a.Name == field.Name);
             _logger.LogInformation($"Change {field.Name} from {change.OldValue} to {change.NewValue}");
-            entity.SetNewFieldValue(field.FieldIndex, Convert.ChangeType(Audit.Changes.FirstOrDefault(a => a.Name == field.Name).NewValue, Type.GetType(field.RealDataType.FullName)));
+            entity.SetNewFieldValue(field.FieldIndex, ChangeType(Audit.Changes.FirstOrDefault(a => a.Name == field.Name).NewValue, Type.GetType(field.RealDataType.FullName)));
           }
         }
 

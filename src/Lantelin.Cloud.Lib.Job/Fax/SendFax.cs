@@ -56,13 +56,13 @@ public class SendFax
 		_mqttClient = mqttClient;
 	}
 
-	public async Task Send(string cType, string Base64String)
+	public async Task Send(string cType, string Base64String, int FaxMessageId)
     {
         byte[] fileBytes = Convert.FromBase64String(Base64String);
         string filename = $"/fax/tmp/FAX-{Guid.NewGuid()}.tif";
         try
         {
-            Result<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity> faxMessage = await _unitiService.Get<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity>((Expression<Func<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity, bool>>)((CloudDAL.Adapter54.EntityClasses.FaxMessageEntity _) => _.FaxMessageId == 13), (Func<IPathEdgeRootParser<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity>, IPathEdgeRootParser<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity>>)((IPathEdgeRootParser<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity> p) => p.Prefetch<CloudDAL.Adapter54.EntityClasses.FaxAccountEntity>((Expression<Func<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity, object>>)((CloudDAL.Adapter54.EntityClasses.FaxMessageEntity s) => s.FaxAccount))));
+            Result<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity> faxMessage = await _unitiService.Get<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity>((Expression<Func<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity, bool>>)((CloudDAL.Adapter54.EntityClasses.FaxMessageEntity _) => _.FaxMessageId == FaxMessageId), (Func<IPathEdgeRootParser<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity>, IPathEdgeRootParser<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity>>)((IPathEdgeRootParser<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity> p) => p.Prefetch<CloudDAL.Adapter54.EntityClasses.FaxAccountEntity>((Expression<Func<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity, object>>)((CloudDAL.Adapter54.EntityClasses.FaxMessageEntity s) => s.FaxAccount))));
             CloudDAL.Adapter54.EntityClasses.FaxMessageEntity entity = faxMessage?.Data;
             if (entity != null)
             {
@@ -96,11 +96,16 @@ public class SendFax
 
                     NEventSocket.Logging.Logger.Configure(new LoggerFactory());
 
-                    using (var socket = await InboundSocket.Connect(destinationAddress, 8021, "ClueCon"))
+                    using (var socket = await InboundSocket.Connect(destinationAddress, 8021, Startup.AppSettings.FreeSwitchPassword))
                     {
                         _logger.LogInformation($"originate {defaultGateway}{destinationNumber} & txfax({freeswitch_path + filename})");
                         var response = await socket.SendApi($"originate {defaultGateway}{destinationNumber} &txfax({freeswitch_path + filename})");
                         _logger.LogInformation(response.BodyText);
+                        if (response.BodyText.Contains("ERR"))
+                        {
+                            _logger.LogError(JsonSerializer.Serialize(response));
+                            throw new Exception(response.BodyText);
+                        }
                     }
                 }
             }
@@ -152,8 +157,8 @@ public class SendFax
 				// Configure logger for EventSocket
 				NEventSocket.Logging.Logger.Configure(new Microsoft.Extensions.Logging.LoggerFactory());
 
-				// Connect with EventSocket connection credentials (this is the defaults)
-				using (var socket = await InboundSocket.Connect($"{destinationAddress}", 8021, "ClueCon"))
+				// Connect with EventSocket connection credentials (the settings, the defaults unless set)
+				using (var socket = await InboundSocket.Connect($"{destinationAddress}", 8021, Startup.AppSettings.FreeSwitchPassword))
 				{
 					_logger.LogInformation($"originate {defaultGateway}{destinationNumber} & txfax({freeswitch_path + filename})");
 					var response = await socket.SendApi($"originate {defaultGateway}{destinationNumber} &txfax({freeswitch_path + filename})");

@@ -81,7 +81,7 @@ namespace Lantelin.Cloud.Lib.Job.Models
             PhoneNumber from = Parse(record.PhoneNumberStripped), to = Parse(record.OtherPartyNumberStripped);
             var debit = string.IsNullOrEmpty(roamingCountry)
                 ? Calculator().GetPrice(from, to, record.Duration, 0, account.CustomerId).GetAwaiter().GetResult()
-                : Calculator().GetRoamingPrice(from, to, new BillingCall { RoamingSubType = "MOC", RoamingCountry = roamingCountry, RoamingRegion = roamingCost?.Region, B_Party_Number = record.OtherPartyNumberStripped.TrimStart('+'), Duration = record.Duration }).GetAwaiter().GetResult();
+                : Calculator().GetRoamingPrice(from, to, new BillingCall { RoamingSubType = "MOC", RoamingCountry = roamingCountry, RoamingRegion = roamingCost?.Region, B_Party_Number = record.OtherPartyNumberStripped?.TrimStart('+'), Duration = record.Duration }).GetAwaiter().GetResult();
             return (debit.StartFee, debit.Fee, debit.Product);
         }
     }

@@ -1,3 +1,4 @@
+using Lantelin.Cloud.Core;
 using NEventSocket;
 using NEventSocket.FreeSwitch;
 
@@ -16,7 +17,7 @@ namespace Lantelin.Cloud.Lib.Job.NEventSocketTools
 
         async Task<ApiResponse> SendApi(IEnumerable<string> commands)
         {
-            using var socket = await InboundSocket.Connect(_host, 8021, "ClueCon");
+            using var socket = await InboundSocket.Connect(_host, 8021, Startup.AppSettings.FreeSwitchPassword);
             ApiResponse response = null;
             foreach (string command in commands)
                 response = await socket.SendApi(command);

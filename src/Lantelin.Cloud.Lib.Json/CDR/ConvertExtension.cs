@@ -4,11 +4,11 @@ namespace Lantelin.Cloud.Lib.Job.CDR;
 
 public static class ConvertExtension {
     public static double ConvertBytesToMegabytes(this long bytes){
-         return (bytes / 1024f) / 1024f;
+         return (bytes / 1024d) / 1024d;
     }
 
     public static double ConvertKilobytesToMegabytes(this long kilobytes){
-         return (kilobytes / 1024f);
+         return (kilobytes / 1024d);
     }
 
    public static double ConvertMegabytesToGigabytes(this double megabytes)

@@ -51,7 +51,7 @@ public class User : BaseDataStore
 
                    
                     entity.SetNewFieldValue(field.FieldIndex,
-                        Convert.ChangeType(
+                        ChangeType(
                         Audit.Changes.FirstOrDefault(a => a.Name == field.Name).NewValue,
                         Type.GetType(field.RealDataType.FullName)
                         ));

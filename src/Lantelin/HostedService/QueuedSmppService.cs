@@ -42,14 +42,21 @@ namespace Lantelin.Cloud.Lib.Job.Smpp.Service
 
         private async void SmppClient_MessageReceived(object sender, MessageEventArgs e)
         {
-            var message = e.ShortMessage as TextMessage;
-            var messageText = message.Text;
-            _logger.LogInformation($"SMPP - Message Received: messageText: {messageText}");
-            _mqttClientService.PublishAsync("smpp/messagereceived", JsonSerializer.Serialize(e));
-            // 331011
-            if (e.ShortMessage.DestinationAddress == "331011")
+            try
             {
-                await _messageReceived.ReceivedOrder(e);
+                var message = e.ShortMessage as TextMessage;
+                var messageText = message.Text;
+                _logger.LogInformation($"SMPP - Message Received: messageText: {messageText}");
+                _mqttClientService.PublishAsync("smpp/messagereceived", JsonSerializer.Serialize(e));
+                // 331011
+                if (e.ShortMessage.DestinationAddress == "331011")
+                {
+                    await _messageReceived.ReceivedOrder(e);
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, $"SmppClient_MessageReceived");
             }
         }
 
@@ -95,7 +102,7 @@ namespace Lantelin.Cloud.Lib.Job.Smpp.Service
                 {
                     _logger.LogInformation($"smppClient != SmppConnectionState.Connected");
                     var task = new TaskCompletionSource<bool>();
-                    smppClient.ConnectionStateChanged += (s, e) =>
+                    EventHandler<ConnectionStateChangedEventArgs> connected = (s, e) =>
                     {
                         _logger.LogTrace("ConnectionStateChanged {0}", e.CurrentState.ToString());
 
@@ -112,8 +119,10 @@ namespace Lantelin.Cloud.Lib.Job.Smpp.Service
                                 break;
                         }
                     };
+                    smppClient.ConnectionStateChanged += connected;
                     smppClient.Start();
                     await task.Task.ConfigureAwait(false);
+                    smppClient.ConnectionStateChanged -= connected;
                 }
                 try
                 {

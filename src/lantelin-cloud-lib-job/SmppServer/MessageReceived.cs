@@ -100,7 +100,7 @@ namespace Lantelin.Cloud.Lib.Job.Smpp.Service
                     case "mersurf":
                         var serviceDefault = (await _unitiService.Get<ServiceDefaultEntity>(_ =>
                             _.UserId == service.UserId))?.Data;
-                        if (serviceDefault.BlockAllType == null)
+                        if (serviceDefault?.BlockAllType == null)
                         {
                             BackgroundJob.Enqueue<Provisioning>(_ => _.RoamingResPS(service.ServiceId,false, BlockingType.NoBlock));
                             BackgroundJob.Enqueue<Provisioning>(_ => _.RoamingAreaLTE(service.ServiceId,false, BlockingType.NoBlock));
@@ -113,6 +113,7 @@ namespace Lantelin.Cloud.Lib.Job.Smpp.Service
                                 BackgroundJob.Enqueue<Provisioning>(_ => _.RoamingAreaLTE(service.ServiceId,true, blockingType));
                             }
                         }
+                        usageEntity ??= new ServiceUsageEntity { ServiceId = service.ServiceId, UserId = service.UserId, Year = DateTime.Now.Year, Month = DateTime.Now.Month, BillshockReset = 0 };
                         usageEntity.BillshockReset += 1;
                         usageEntity.BillShockLastReset = DateTime.Now;
                         usageEntity.BillshockBlocked = false;
@@ -169,7 +170,7 @@ namespace Lantelin.Cloud.Lib.Job.Smpp.Service
                             };
                             await _unitiService.Save(agreement,false, false, true, "System");
                             
-                            await CalculateUsage(usageEntity, service);
+                            usageEntity = await CalculateUsage(usageEntity, service);
                             await AddState($"User order '{agreementProduct.StartText}' by SMS ({messageText})",usageEntity.ServiceId.GetValueOrDefault());
                             try
                             {
@@ -229,7 +230,7 @@ namespace Lantelin.Cloud.Lib.Job.Smpp.Service
                         });
                         break;
                     case "spec":
-                        await CalculateUsage(usageEntity, service);
+                        usageEntity = await CalculateUsage(usageEntity, service);
                         var specUsages = (await _unitiService.GetAll<ServiceUsageEntity>(_ =>
                             _.UserId == service.UserId &&
                             _.Year == DateTime.Now.Year && _.Month == DateTime.Now.Month))?.Data;
@@ -265,7 +266,7 @@ namespace Lantelin.Cloud.Lib.Job.Smpp.Service
                 DataAllowed
             }
 
-            private async Task CalculateUsage(ServiceUsageEntity usageEntity,ServiceEntity service)
+            private async Task<ServiceUsageEntity> CalculateUsage(ServiceUsageEntity usageEntity,ServiceEntity service)
             {
                 if (usageEntity == null)
                 {
@@ -349,7 +350,7 @@ namespace Lantelin.Cloud.Lib.Job.Smpp.Service
                         _.CustomerId == sharedDatas.User.CustomerId))
                         ?.Data;
 
-                    if (!string.IsNullOrEmpty(customerLicense.LicenseRows))
+                    if (!string.IsNullOrEmpty(customerLicense?.LicenseRows))
                     {
                         List<License> licenses =
                             JsonSerializer.Deserialize<List<License>>(customerLicense.LicenseRows);
@@ -360,7 +361,7 @@ namespace Lantelin.Cloud.Lib.Job.Smpp.Service
                                 .FirstOrDefault(_ => _.Name == LicenseProduct.Data);
                             if (data != null)
                             {
-                                percUsageExtra = data.Count.ConvertGigabytesToMegabytes();
+                                percUsageExtra += data.Count.ConvertGigabytesToMegabytes();
                             }
                         }
                     }
@@ -490,7 +491,7 @@ namespace Lantelin.Cloud.Lib.Job.Smpp.Service
                     if (service.DataLimitedProfile != LTEService.TemplateType.HalfSpeed.ToString())
                     {
                         BackgroundJob.Enqueue<Provisioning>(_ => 
-                            _.SetLTE(service.ServiceId,LTEService.TemplateType.FullSpeed));
+                            _.SetLTE(service.ServiceId,LTEService.TemplateType.HalfSpeed));
                     }
                 }
                 else if (totalUsed >= percBlockThreshold && totalUsed < percFileSharingThreshold)
@@ -515,6 +516,7 @@ namespace Lantelin.Cloud.Lib.Job.Smpp.Service
                 }
                 
                 await _unitiService.Save(usageEntity, false,false, true,"System");
+                return usageEntity;
             }
         }
 

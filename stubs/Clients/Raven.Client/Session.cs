@@ -1,4 +1,4 @@
-// Stand-in for Raven.Client.Documents.Session: a unit of work over the document table; queries run in memory on the loaded collection, streamed documents are tracked.
+// Stand-in for Raven.Client.Documents.Session: a unit of work over the document table; queries run in memory on the loaded collection; streamed documents are not tracked, so SaveChanges writes only what was stored.
 using System.Linq.Expressions;
 using Raven.Client.Documents.Indexes;
 using Raven.Client.Documents.Linq;
@@ -24,26 +24,17 @@ namespace Raven.Client.Documents.Session
         {
             var documents = query.ToList();
             streamQueryStats = new StreamQueryStatistics { TotalResults = documents.Count };
-            return Tracked(documents);
+            return Results(documents);
         }
 
         public IEnumerator<StreamResult<T>> Stream<T>(IQueryable<T> query)
         {
             var documents = query.ToList();
             (query as RavenQueryable<T>)?.Statistics.ForEach(s => s.TotalResults = documents.Count);
-            return Tracked(documents);
+            return Results(documents);
         }
 
-        // A streamed document is tracked when it is read, so that SaveChanges writes what was changed in it.
-        IEnumerator<StreamResult<T>> Tracked<T>(List<T> documents) => documents.Select(d =>
-        {
-            if (d.GetType().GetProperty("Id")?.GetValue(d) is string id)
-            {
-                _stored.TryAdd(d, (id, new()));
-                _unsaved.Add(d);
-            }
-            return new StreamResult<T> { Document = d };
-        }).GetEnumerator();
+        static IEnumerator<StreamResult<T>> Results<T>(List<T> documents) => documents.Select(d => new StreamResult<T> { Document = d }).GetEnumerator();
 
         public void Store(object entity)
         {

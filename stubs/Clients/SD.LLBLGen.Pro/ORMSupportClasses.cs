@@ -105,7 +105,9 @@ namespace SD.LLBLGen.Pro.ORMSupportClasses
 
         public void Dispose() => _connection.Dispose();
 
-        public Task<List<T>> FetchQueryAsync<T>(string sql) => Task.FromResult(Read<T>(sql, [], (row, column, value) =>
+        // The parameter values are the properties of an object, each named @Property in the query.
+        public Task<List<T>> FetchQueryAsync<T>(string sql, object parameterValues = null) => Task.FromResult(Read<T>(sql,
+            parameterValues?.GetType().GetProperties().Select(p => new NpgsqlParameter(p.Name, p.GetValue(parameterValues) ?? DBNull.Value)) ?? [], (row, column, value) =>
         {
             const BindingFlags flags = BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase;
             if (typeof(T).GetProperty(column, flags) is PropertyInfo property)
@@ -177,7 +179,7 @@ namespace SD.LLBLGen.Pro.ORMSupportClasses
                 _connection.Open();
             var command = new NpgsqlCommand(sql, _connection) { CommandTimeout = CommandTimeOut };
             foreach (var arg in args)
-                command.Parameters.Add(new NpgsqlParameter { Value = arg is Enum ? Convert.ToInt32(arg) : arg ?? DBNull.Value });
+                command.Parameters.Add(arg as NpgsqlParameter ?? new NpgsqlParameter { Value = arg is Enum ? Convert.ToInt32(arg) : arg ?? DBNull.Value });
             return command;
         }
 

@@ -61,7 +61,7 @@ public class ANr : BaseDataStore
                 {
                     var change = Audit.Changes.FirstOrDefault(a => a.Name == field.Name);
                     this._logger.LogInformation($"Change {field.Name} from {change.OldValue} to {change.NewValue}");
-                    entity.SetNewFieldValue(field.FieldIndex, Convert.ChangeType(
+                    entity.SetNewFieldValue(field.FieldIndex, ChangeType(
                         Audit.Changes.FirstOrDefault(a => a.Name == field.Name).NewValue,
                         Type.GetType(field.RealDataType.FullName)));                    
                 }

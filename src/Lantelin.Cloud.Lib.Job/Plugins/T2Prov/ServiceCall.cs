@@ -200,6 +200,7 @@ namespace Lantelin.Cloud.Lib.Job.T2Prov
             catch (Exception ex)
             {
                 DumpException(ex);
+                throw;
             }
             return default;
         }

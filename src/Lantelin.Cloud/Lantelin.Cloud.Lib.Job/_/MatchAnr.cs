@@ -228,10 +228,11 @@ namespace Lantelin.Cloud.Lib.Job.Billing
 
                 if (call == null)
                 {
-                    if (coreCdr.RecordType == "MSC")
+                    if (coreCdr.RecordType == "MSC" || coreCdr.RecordType == "TAPIN")
                     {
-                        MscEntity cdr = System.Text.Json.JsonSerializer.Deserialize<MscEntity>(coreCdr.Cdr);
-                        call = CDR.EntityToBilling.ToBilling(cdr, coreCdr);
+                        call = coreCdr.RecordType == "MSC"
+                            ? CDR.EntityToBilling.ToBilling(System.Text.Json.JsonSerializer.Deserialize<MscEntity>(coreCdr.Cdr), coreCdr)
+                            : (CloudDAL.Adapter54.EntityClasses.BillingCallEntity)CDR.EntityToBilling.ToBilling(System.Text.Json.JsonSerializer.Deserialize<TapinEntity>(coreCdr.Cdr), coreCdr);
 
                         await _unitiService.Save(call);
                         coreCdr.Status = Core.Types.CdrStatus.Ok.ToString();
@@ -559,6 +560,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
             catch (Exception ex)
             {
                 _logger.LogError(ex, "MatchSMS");
+                throw;
             }
 
             return false;
@@ -655,7 +657,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                                     {
                                         await _dataUsage.CalculateUsage((int)data.UserId);
                                     }
-                                    catch (Exception) { }
+                                    catch (Exception ex) { _logger.LogError(ex, "CalculateUsage UserId:" + data.UserId); }
                                 }
                             }
 

@@ -230,7 +230,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                     {
                         //Check if the call should be priced as an ordinary call
                         string number = util.Value.Format(toNumber, PhoneNumberFormat.E164).Replace("+", "");
-                        var NumberPricing = TrafficDestinationCodes.Value.FirstOrDefault(a => number.Substring(0, number.Length > a.Code.Length ? a.Code.Length : number.Length) == a.Code);
+                        var NumberPricing = TrafficDestinationCodes.Value.Where(a => number.Substring(0, number.Length > a.Code.Length ? a.Code.Length : number.Length) == a.Code).OrderByDescending(a => a.Code.Length).FirstOrDefault();
                         if (NumberPricing?.BillingZone?.Name == "EU" || NumberPricing?.BillingZone?.Name == "Norden")
                         {
                             var price = await GetPrice(fromNumber, toNumber, call.Duration, call.Cost ?? 0, call.CustomerId ?? 0);
@@ -379,7 +379,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                     {
                         //Check if the call should be priced as an ordinary call
                         string number = util.Value.Format(toNumber, PhoneNumberFormat.E164).Replace("+", "");
-                        var NumberPricing = TrafficDestinationCodes.Value.FirstOrDefault(a => number.Substring(0, number.Length > a.Code.Length ? a.Code.Length : number.Length) == a.Code);
+                        var NumberPricing = TrafficDestinationCodes.Value.Where(a => number.Substring(0, number.Length > a.Code.Length ? a.Code.Length : number.Length) == a.Code).OrderByDescending(a => a.Code.Length).FirstOrDefault();
                         if (NumberPricing?.BillingZone?.Name == "EU" || NumberPricing?.BillingZone?.Name == "Norden")
                         {
                             var price = await GetPrice(fromNumber, toNumber, call.Duration, call.Cost ?? 0, call.CustomerId ?? 0);

@@ -44,7 +44,13 @@ namespace Lantelin.Cloud.Lib.Job.T2Prov.Services
                                             Value = MSISDN
                                         },
                                         AddIMSIorICC(),
-                                        new ServiceInstanceCharacteristic()
+                                        string.IsNullOrEmpty(SLAVEIMSI)
+                                        ? new ServiceInstanceCharacteristic()
+                                        {
+                                            Name = "SLAVEICCID",
+                                            Value = SLAVEICCID
+                                        }
+                                        : new ServiceInstanceCharacteristic()
                                         {
                                             Name = "SLAVEIMSI",
                                             Value = SLAVEIMSI

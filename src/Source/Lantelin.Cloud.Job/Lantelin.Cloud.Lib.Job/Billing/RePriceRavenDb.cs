@@ -50,7 +50,7 @@ public partial class RePriceRavenDb
 				{
 					{ ServiceType.SMS, customer => GetPriceSmsListSessionAndSave(jobContext, logger, performContext, customer.CustomerId, Start, End, token) },
 					{ ServiceType.Voice, customer => GetPriceTrafficListSessionAndSave(jobContext, logger, performContext, customer.CustomerId, Start, End, token) },
-					{ ServiceType.Data, customer => GetPriceTrafficListSessionAndSave(jobContext, logger, performContext, customer.CustomerId, Start, End, token) },
+					{ ServiceType.Data, customer => GetPriceTrafficListSessionAndSave(jobContext, logger, performContext, customer.CustomerId, Start, End, token, ServiceType.Data) },
 				};
 
 				var relationPredicateBucket = new RelationPredicateBucket();
@@ -97,7 +97,7 @@ public partial class RePriceRavenDb
 		var iter = session
 			.Query(new RePriceRavenDbIndex())
 			.Statistics(out var smsCallStats)
-			.Where(userCallRecord => userCallRecord.StartTime >= Start && userCallRecord.Created < End && userCallRecord.Direction != CdrCallDirection.Unknown,
+			.Where(userCallRecord => userCallRecord.StartTime >= Start && userCallRecord.StartTime < End && userCallRecord.Direction != CdrCallDirection.Unknown,
 			exact: false)
 			.OrderBy(x => x.Created)
 			.Include(callRecord => callRecord.UserAccountId)
@@ -111,6 +111,7 @@ public partial class RePriceRavenDb
 		while (iterator.MoveNext())
 		{
 			var record = iterator.Current;
+			using var recordSession = RavenDb.DataStore.OpenSession();
 
 			logger.LogDebug("Clear pricings");
 
@@ -122,14 +123,14 @@ public partial class RePriceRavenDb
 				}
 				var createdDocument = record.Document;
 
-				var userAccount = session.Load<UserAccount>(createdDocument.UserAccountId);
+				var userAccount = recordSession.Load<UserAccount>(createdDocument.UserAccountId);
 
 				var originalCallId = createdDocument.OriginalCallId;
 				ClearNumberPrefix(createdDocument);
 
 				var originalCall = string.IsNullOrEmpty(originalCallId)
 				? null
-				: session.Load<BillingSMS>(originalCallId);
+				: recordSession.Load<BillingSMS>(originalCallId);
 
 				var smsService = GetSmsService(services, createdDocument.NetworkProviderId, createdDocument.UserAccountId);
 
@@ -149,7 +150,7 @@ public partial class RePriceRavenDb
 					? null
 					: smsCostRoamings.GetCountryDestination(roamingService.State, roamingService.Ico);
 
-				var priceSms = session.PriceSms(createdDocument, userAccount, smsService, roamingCountryCode, roamingMnc, roamingService, roamingCostByCountry);
+				var priceSms = recordSession.PriceSms(createdDocument, userAccount, smsService, roamingCountryCode, roamingMnc, roamingService, roamingCostByCountry);
 
 				record.Document.ClassificationId = priceSms.Item3;
 				record.Document.PriceCurrency = userAccount.Currency;
@@ -165,7 +166,8 @@ public partial class RePriceRavenDb
 					SmsService.PriceSmsException(record.Document.CdrId ?? "Ukn_CdrId"));
 			}
 
-			session.SaveChanges();
+			recordSession.Store(record.Document);
+			recordSession.SaveChanges();
 			progressBar?.SetValue(GetProgress(smsCallStats.TotalResults, record.Document.Id));
 		}
 	}
@@ -177,13 +179,14 @@ public partial class RePriceRavenDb
 		int? CustomerId = null,
 		DateTime? Start = null,
 		DateTime? End = null,
-		CancellationToken token = default)
+		CancellationToken token = default,
+		ServiceType serviceType = ServiceType.Voice)
 	{
-		var agreements = await Dao.FetchCustomerAgreementByCustomerIdAsync(CustomerId, ServiceType.Voice, Start, End, logger);
+		var agreements = await Dao.FetchCustomerAgreementByCustomerIdAsync(CustomerId, serviceType, Start, End, logger);
 		var services = await Dao.FetchServicesAsync();
 		var roamings = await Dao.FetchRoamingsAsync();
 		var billingTrafficZones = await Dao.FetchBillingTrafficZonesLineServiceAsync();
-		var trafficCostRoamings = await Dao.FetchBillingCostRoamingAsync(ServiceType.Voice);
+		var trafficCostRoamings = await Dao.FetchBillingCostRoamingAsync(serviceType);
 
 		var progressBar = performContext?.WriteProgressBar("0..fetching customers for Traffic pricing");
 
@@ -206,6 +209,7 @@ public partial class RePriceRavenDb
 		while (iterator.MoveNext())
 		{
 			var record = iterator.Current;
+			using var recordSession = RavenDb.DataStore.OpenSession();
 
 			logger.LogDebug("Clear pricings");
 
@@ -217,13 +221,13 @@ public partial class RePriceRavenDb
 				}
 				var createdDocument = record.Document;
 
-				var userAccount = session.Load<UserAccount>(createdDocument.UserAccountId);
+				var userAccount = recordSession.Load<UserAccount>(createdDocument.UserAccountId);
 
 				var originalCallId = createdDocument.OriginalCallId;
 
 				var originalCall = string.IsNullOrEmpty(originalCallId)
 				? null
-				: session.Load<BillingTraffic>(originalCallId);
+				: recordSession.Load<BillingTraffic>(originalCallId);
 
 				PhoneNumber? azFrom = !string.IsNullOrEmpty(createdDocument.PhoneNumberStripped)
 				 ? phoneNumberUtil.Parse(createdDocument.PhoneNumberStripped, string.Empty)
@@ -244,7 +248,7 @@ public partial class RePriceRavenDb
 					? string.Empty
 					: roamings.GetProviderMncByPlmnId(trafficService.State, createdDocument.DestinationProviderCountryCode);
 
-				var priceSms = session.PriceTraffic(
+				var priceSms = recordSession.PriceTraffic(
 					createdDocument,
 					userAccount,
 					trafficService,
@@ -266,9 +270,11 @@ public partial class RePriceRavenDb
 			}
 			catch (Exception exception)
 			{
+				logger.LogError(exception, $"Traffic {record.Document.CdrId ?? "Ukn_CdrId"} could not be priced");
 			}
 
-			session.SaveChanges();
+			recordSession.Store(record.Document);
+			recordSession.SaveChanges();
 			progressBar?.SetValue(GetProgress(trafficCallStats.TotalResults, record.Document.Id));
 		}
 

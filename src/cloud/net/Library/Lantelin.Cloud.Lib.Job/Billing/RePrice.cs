@@ -54,7 +54,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
             {
                 foreach (var serv in agreements.Where(a => (a.ServiceType == ServiceType.HostedVoice.ToString()
                     || a.ServiceType == ServiceType.MobileVoice.ToString())
-                                            && (a.TerminatedFrom == null || a.TerminatedFrom >= DateTime.Now)))
+                                            && (a.TerminatedFrom == null || a.TerminatedFrom >= start)))
                 {
                     maxMins.TryAdd(serv.UserId.GetValueOrDefault(), 0);
                     maxSms.TryAdd(serv.UserId.GetValueOrDefault(), 0);
