@@ -73,14 +73,20 @@ namespace Lantelin.Cloud.Tests
                 .Concat(offl.Select(o => RavenService.Get<BillingOffl>(d => d.Id == o.Id).IsPriced)), p => Assert.NotNull(p));
         }
 
+        // A roaming pool whose agreement's product counts the user's voice minutes; terminated two minutes on, so the nightly runs after the test leave it alone.
+        async Task<int> Pool(int user, bool bundled)
+        {
+            int pool = Id();
+            var product = await fixture.Insert(new AgreementProductEntity { Bundled = bundled, UserNum = user, ServiceType = "Voice" });
+            await fixture.Insert(new AgreementEntity { CustomerId = Id(), ServiceType = "G0RoamingPlus", UserGroupNumber = pool, AgreementProductId = product.AgreementProductId, TerminatedFrom = DateTime.Now.AddMinutes(2) });
+            return pool;
+        }
+
         [Fact]
         public async Task ReCountUsageAndRePricedResetAndRecountThePool()
         {
-            int pool = Id(), user = Id();
+            int user = Id(), pool = await Pool(user, true);
             var at = DateTime.Now.AddMinutes(-1);
-            var product = await fixture.Insert(new AgreementProductEntity { Bundled = true, UserNum = user, ServiceType = "Voice" });
-            // Active only while the test runs: a later run of the jobs must not meet a pool without buckets for its month.
-            await fixture.Insert(new AgreementEntity { CustomerId = Id(), ServiceType = "G0RoamingPlus", UserGroupNumber = pool, AgreementProductId = product.AgreementProductId, TerminatedFrom = DateTime.Now.AddMinutes(2) });
             var usage = await fixture.Insert(new BucketUsageEntity { PoolId = pool, UserId = user, Year = at.Year, Month = at.Month });
             foreach (var (type, used) in new[] { ("Voice", 5m), ("UDR", 4m) })
                 await fixture.Insert(new BucketAvalableEntity { BucketUsageId = usage.BucketUsageId, ServiceType = type, Year = at.Year, Month = at.Month, UsedQty = used });
@@ -100,10 +106,8 @@ namespace Lantelin.Cloud.Tests
         [Fact]
         public async Task ResyncOfAPastMonthKeepsToItsCallsAndACancelledRunFails()
         {
-            int pool = Id(), user = Id();
+            int user = Id(), pool = await Pool(user, false);
             var last = DateTime.Now.AddMonths(-1);
-            var product = await fixture.Insert(new AgreementProductEntity { Bundled = false, UserNum = user, ServiceType = "Voice" });
-            await fixture.Insert(new AgreementEntity { CustomerId = Id(), ServiceType = "G0RoamingPlus", UserGroupNumber = pool, AgreementProductId = product.AgreementProductId, TerminatedFrom = DateTime.Now.AddMinutes(2) });
             // The pool's bucket of last month, none of the product's user.
             await fixture.Insert(new BucketUsageEntity { PoolId = pool, UserId = Id(), Year = last.Year, Month = last.Month });
             var calls = new List<BillingCallLocalEntity>();
