@@ -43,17 +43,22 @@ namespace MuPDFCore
 
     public sealed class MuPDFDocument : IDisposable
     {
+        // PDFium is not thread-safe: pages rendered in parallel take it one at a time.
+        static readonly object PdfiumLock = new();
         readonly byte[] _data;
 
         public MuPDFDocument(MuPDFContext context, byte[] data, InputFileTypes fileType)
         {
             _data = data;
+            lock (PdfiumLock)
+            {
             using var reader = DocLib.Instance.GetDocReader(data, new PageDimensions(1.0));
             Pages = Enumerable.Range(0, reader.GetPageCount()).Select(i =>
             {
                 using var page = reader.GetPageReader(i);
                 return new MuPDFPage(new Rectangle(0, 0, page.GetPageWidth(), page.GetPageHeight()));
             }).ToList();
+            }
         }
 
         public IReadOnlyList<MuPDFPage> Pages { get; }
@@ -69,9 +74,15 @@ namespace MuPDFCore
 
         internal Image<Rgb24> Render(int pageNumber, double zoom, bool includeAnnotations)
         {
-            using var reader = DocLib.Instance.GetDocReader(_data, new PageDimensions(zoom));
-            using var page = reader.GetPageReader(pageNumber);
-            using var bgra = Image.LoadPixelData<Bgra32>(page.GetImage(includeAnnotations ? RenderFlags.RenderAnnotations : 0), page.GetPageWidth(), page.GetPageHeight());
+            byte[] pixels;
+            int width, height;
+            lock (PdfiumLock)
+            {
+                using var reader = DocLib.Instance.GetDocReader(_data, new PageDimensions(zoom));
+                using var page = reader.GetPageReader(pageNumber);
+                (pixels, width, height) = (page.GetImage(includeAnnotations ? RenderFlags.RenderAnnotations : 0), page.GetPageWidth(), page.GetPageHeight());
+            }
+            using var bgra = Image.LoadPixelData<Bgra32>(pixels, width, height);
             bgra.Mutate(x => x.BackgroundColor(Color.White));
             return bgra.CloneAs<Rgb24>();
         }
