@@ -62,13 +62,13 @@ public class SendFax
         string filename = $"/fax/tmp/FAX-{Guid.NewGuid()}.tif";
         try
         {
-            Result<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity> faxMessage = await _unitiService.Get<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity>((Expression<Func<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity, bool>>)((CloudDAL.Adapter54.EntityClasses.FaxMessageEntity _) => _.FaxMessageId == FaxMessageId), (Func<IPathEdgeRootParser<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity>, IPathEdgeRootParser<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity>>)((IPathEdgeRootParser<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity> p) => p.Prefetch<CloudDAL.Adapter54.EntityClasses.FaxAccountEntity>((Expression<Func<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity, object>>)((CloudDAL.Adapter54.EntityClasses.FaxMessageEntity s) => s.FaxAccount))));
+            Result<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity> faxMessage = await _unitiService.Get<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity>(_ => _.FaxMessageId == FaxMessageId, p => p.Prefetch<CloudDAL.Adapter54.EntityClasses.FaxAccountEntity>(s => s.FaxAccount));
             CloudDAL.Adapter54.EntityClasses.FaxMessageEntity entity = faxMessage?.Data;
             if (entity != null)
             {
                 _mqttClient.PublishAsync($"fax/{entity.FaxAccountId}/status/{entity.FaxMessageId}", JsonSerializer.Serialize(new d<string>("Sending")));
                 string defaultGateway = $"{{ignore_early_media=true,fax_header='{SanitizeChannelVariable(entity.FaxAccount.Header)}',fax_ident='{SanitizeChannelVariable(entity.FaxAccount.Ident)}',FaxMessageId={entity.FaxMessageId}}}sofia/gateway/system.Tele2Proxy/";
-                CloudDAL.Adapter54.EntityClasses.CustomerEntity customer = (await _unitiService.Get<CloudDAL.Adapter54.EntityClasses.CustomerEntity>((Expression<Func<CloudDAL.Adapter54.EntityClasses.CustomerEntity, bool>>)((CloudDAL.Adapter54.EntityClasses.CustomerEntity _) => _.CustomerId == entity.FaxAccount.CustomerId), (Func<IPathEdgeRootParser<CloudDAL.Adapter54.EntityClasses.CustomerEntity>, IPathEdgeRootParser<CloudDAL.Adapter54.EntityClasses.CustomerEntity>>)((IPathEdgeRootParser<CloudDAL.Adapter54.EntityClasses.CustomerEntity> p) => p.Prefetch((Expression<Func<CloudDAL.Adapter54.EntityClasses.CustomerEntity, object>>)((CloudDAL.Adapter54.EntityClasses.CustomerEntity s) => s.Server)))))?.Data;
+                CloudDAL.Adapter54.EntityClasses.CustomerEntity customer = (await _unitiService.Get<CloudDAL.Adapter54.EntityClasses.CustomerEntity>(_ => _.CustomerId == entity.FaxAccount.CustomerId, p => p.Prefetch(s => s.Server)))?.Data;
                 string destinationAddress = customer.Server.Ipaddress;
 
                 using (SftpClient sftp = new(Startup.AppSettings.NasHost, Startup.AppSettings.NasUser, Startup.AppSettings.NasPassword))
@@ -123,14 +123,14 @@ public class SendFax
 		try
 		{
 			PhoneNumberUtil instance = PhoneNumberUtil.GetInstance();
-			Result<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity> faxMessage = await _unitiService.Get<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity>((Expression<Func<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity, bool>>)((CloudDAL.Adapter54.EntityClasses.FaxMessageEntity _) => _.FaxMessageId == FaxMessageId), (Func<IPathEdgeRootParser<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity>, IPathEdgeRootParser<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity>>)((IPathEdgeRootParser<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity> p) => p.Prefetch<CloudDAL.Adapter54.EntityClasses.FaxAccountEntity>((Expression<Func<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity, object>>)((CloudDAL.Adapter54.EntityClasses.FaxMessageEntity s) => s.FaxAccount)).Prefetch((Expression<Func<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity, object>>)((CloudDAL.Adapter54.EntityClasses.FaxMessageEntity _) => _.BlobStorage))));
+			Result<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity> faxMessage = await _unitiService.Get<CloudDAL.Adapter54.EntityClasses.FaxMessageEntity>(_ => _.FaxMessageId == FaxMessageId, p => p.Prefetch<CloudDAL.Adapter54.EntityClasses.FaxAccountEntity>(s => s.FaxAccount).Prefetch(_ => _.BlobStorage));
 			CloudDAL.Adapter54.EntityClasses.FaxMessageEntity entity = faxMessage?.Data;
 			if (entity != null)
 			{
 				_mqttClient.PublishAsync($"fax/{entity.FaxAccountId}/status/{entity.FaxMessageId}", JsonSerializer.Serialize(new d<string>("Sending")));
 				PhoneNumber numberProto = instance.Parse(entity.FaxAccount.Ident, "SE");
 				string callerNumber = instance.Format(numberProto, PhoneNumberFormat.E164);
-				CloudDAL.Adapter54.EntityClasses.CustomerEntity CustomerEntity = (await _unitiService.Get<CloudDAL.Adapter54.EntityClasses.CustomerEntity>((Expression<Func<CloudDAL.Adapter54.EntityClasses.CustomerEntity, bool>>)((CloudDAL.Adapter54.EntityClasses.CustomerEntity _) => _.CustomerId == entity.FaxAccount.CustomerId), (Func<IPathEdgeRootParser<CloudDAL.Adapter54.EntityClasses.CustomerEntity>, IPathEdgeRootParser<CloudDAL.Adapter54.EntityClasses.CustomerEntity>>)((IPathEdgeRootParser<CloudDAL.Adapter54.EntityClasses.CustomerEntity> p) => p.Prefetch((Expression<Func<CloudDAL.Adapter54.EntityClasses.CustomerEntity, object>>)((CloudDAL.Adapter54.EntityClasses.CustomerEntity s) => s.Server)))))?.Data;
+				CloudDAL.Adapter54.EntityClasses.CustomerEntity CustomerEntity = (await _unitiService.Get<CloudDAL.Adapter54.EntityClasses.CustomerEntity>(_ => _.CustomerId == entity.FaxAccount.CustomerId, p => p.Prefetch(s => s.Server)))?.Data;
 				string defaultGateway = $"{{origination_caller_id_number={callerNumber},ignore_early_media=true,fax_header='{SanitizeChannelVariable(entity.FaxAccount.Header)}',fax_ident='{SanitizeChannelVariable(entity.FaxAccount.Ident)}',FaxMessageId={entity.FaxMessageId}}}sofia/gateway/system.Tele2Proxy/";
 				string destinationAddress = CustomerEntity.Server.Ipaddress;
                 using SftpClient sftp = new SftpClient(Startup.AppSettings.NasHost, Startup.AppSettings.NasUser, Startup.AppSettings.NasPassword);
@@ -235,7 +235,7 @@ public class SendFax
 
             for (int pagecounter = 0; pagecounter < doc.Pages.Count; pagecounter++)
             {
-                Renderers[pagecounter] = doc.GetMultiThreadedRenderer(pagecounter, (int)ThreadCount, ScalingEnabled);
+                Renderers[pagecounter] = doc.GetMultiThreadedRenderer(pagecounter, ThreadCount, ScalingEnabled);
                 var PageSize = doc.Pages[pagecounter].Bounds.Round(4);
                 RenderedPageSizes[pagecounter] = new RoundedSize(PageSize.Width, PageSize.Height);
 
