@@ -130,9 +130,9 @@ public class SendFax
 				_mqttClient.PublishAsync($"fax/{entity.FaxAccountId}/status/{entity.FaxMessageId}", JsonSerializer.Serialize(new d<string>("Sending")));
 				PhoneNumber numberProto = instance.Parse(entity.FaxAccount.Ident, "SE");
 				string callerNumber = instance.Format(numberProto, PhoneNumberFormat.E164);
-				CloudDAL.Adapter54.EntityClasses.CustomerEntity CustomerEntity = (await _unitiService.Get<CloudDAL.Adapter54.EntityClasses.CustomerEntity>(_ => _.CustomerId == entity.FaxAccount.CustomerId, p => p.Prefetch(s => s.Server)))?.Data;
+				CloudDAL.Adapter54.EntityClasses.CustomerEntity customer = (await _unitiService.Get<CloudDAL.Adapter54.EntityClasses.CustomerEntity>(_ => _.CustomerId == entity.FaxAccount.CustomerId, p => p.Prefetch(s => s.Server)))?.Data;
 				string defaultGateway = $"{{origination_caller_id_number={callerNumber},ignore_early_media=true,fax_header='{SanitizeChannelVariable(entity.FaxAccount.Header)}',fax_ident='{SanitizeChannelVariable(entity.FaxAccount.Ident)}',FaxMessageId={entity.FaxMessageId}}}sofia/gateway/system.Tele2Proxy/";
-				string destinationAddress = CustomerEntity.Server.Ipaddress;
+				string destinationAddress = customer.Server.Ipaddress;
                 using SftpClient sftp = new SftpClient(Startup.AppSettings.NasHost, Startup.AppSettings.NasUser, Startup.AppSettings.NasPassword);
                 sftp.Connect();
                 if (entity.BlobStorage.FileType == "PDF")
