@@ -45,9 +45,9 @@ public class User : BaseDataStore
                 if (field.IsPrimaryKey) continue;
                 if (Audit.Changes.Any(a => a.Name == field.Name))
                 {
-                    var test = Audit.Changes.FirstOrDefault(a => a.Name == field.Name);
+                    var change = Audit.Changes.FirstOrDefault(a => a.Name == field.Name);
 
-                    _logger.LogInformation($"Change {field.Name} from {test.OldValue} to {test.NewValue}");
+                    _logger.LogInformation($"Change {field.Name} from {change.OldValue} to {change.NewValue}");
 
                    
                     entity.SetNewFieldValue(field.FieldIndex,
