@@ -42,13 +42,13 @@ namespace Lantelin.Cloud.Lib.Job.Smpp.Service
                 _smppQueue = smppQueue;
                             }
 
-            private async Task AddState(string Data, int _ServiceId)
+            private async Task AddState(string Data, int serviceId)
             {
                 try
                 {
                     var stateEntity = new ServiceStateEntity()
                     {
-                        ServiceId = _ServiceId,
+                        ServiceId = serviceId,
                         Name = "Order",
                         Reason = "",
                         CreatedAt = DateTime.Now,
@@ -63,7 +63,7 @@ namespace Lantelin.Cloud.Lib.Job.Smpp.Service
                         "System");
 
                     var state = new MqttApplicationMessageBuilder()
-                        .WithTopic($"service/{_ServiceId}/servicestate/{stateEntity.StateId}")
+                        .WithTopic($"service/{serviceId}/servicestate/{stateEntity.StateId}")
                         .WithPayload("Created")
                         .Build();
 
