@@ -276,7 +276,7 @@ namespace Lantelin.Cloud.Lib.Job.Smpp.Service
                     usageEntity.Year = DateTime.Now.Year;
                     usageEntity.Month = DateTime.Now.Month;
                 }
-                const decimal percFileSharingThreshold = 100;
+                const decimal percAllUsedThreshold = 100;
                 const decimal percWarningThreshold = 80;
                 const decimal percBlockThreshold = 95;
                 
@@ -321,12 +321,12 @@ namespace Lantelin.Cloud.Lib.Job.Smpp.Service
               
                 if (poolData + devicePoolData == decimal.Zero)
                 {
-                    usageEntity.UsagePercentage = percFileSharingThreshold;
+                    usageEntity.UsagePercentage = percAllUsedThreshold;
                 }
                 else
                 {
                     usageEntity.UsagePercentage = (usageEntity.MegabytesUsage / (poolData + devicePoolData)) *
-                                                  percFileSharingThreshold;
+                                                  percAllUsedThreshold;
                 }
                 usageEntity.AvailableData = poolData + devicePoolData;
 
@@ -343,7 +343,7 @@ namespace Lantelin.Cloud.Lib.Job.Smpp.Service
                     _.Year == DateTime.Now.Year &&
                     _.Month == DateTime.Now.Month))?.Data.Sum(s => s.MegabytesUsage);
 
-                if (totalUsed > percFileSharingThreshold && sharedDatas!=null)
+                if (totalUsed > percAllUsedThreshold && sharedDatas!=null)
                 {
                     decimal percUsageExtra = default;
                     var customerLicense = (await _unitiService.Get<CustomerLicenseEntity>(_ =>
@@ -494,7 +494,7 @@ namespace Lantelin.Cloud.Lib.Job.Smpp.Service
                             _.SetLTE(service.ServiceId,LTEService.TemplateType.HalfSpeed));
                     }
                 }
-                else if (totalUsed >= percBlockThreshold && totalUsed < percFileSharingThreshold)
+                else if (totalUsed >= percBlockThreshold && totalUsed < percAllUsedThreshold)
                 {
                     if (usageEntity.BlockedSent.GetValueOrDefault())
                     {
@@ -506,7 +506,7 @@ namespace Lantelin.Cloud.Lib.Job.Smpp.Service
                             _.SetLTE(service.ServiceId,LTEService.TemplateType.HalfSpeed));
                     }
                 }
-                else if (totalUsed >= percFileSharingThreshold)
+                else if (totalUsed >= percAllUsedThreshold)
                 {
                     if (service.DataLimitedProfile != LTEService.TemplateType.BlockedTo64K.ToString())
                     {
