@@ -114,7 +114,7 @@ namespace Lantelin.Cloud.Lib.Job.DataProcess
                     ))?.Data;
                     var host = queue.Customer.Server.Ipaddress;
                     var queue_id = $"cc_{queue.CallCenterQueueId}@{queue.Customer.DomainName}";
-                    var agent_id = agent is object == true ? $"{agent.User.Extension}@{queue.Customer.DomainName}" : tier.CallCenterAgentId.ToString();
+                    var agent_id = agent is object ? $"{agent.User.Extension}@{queue.Customer.DomainName}" : tier.CallCenterAgentId.ToString();
 
                     _ = await _unitiService.Delete(tier, true, true, "System");
 
