@@ -120,9 +120,9 @@ namespace Lantelin.Cloud.Lib.Job.T2Prov
 
         static Enviroment UseEnviroment;
 
-        public static DeliverServiceResponse Invoke(string writer)
+        public static DeliverServiceResponse Invoke(string xml)
         {
-            string xmlRes = InvokeXML(writer);
+            string xmlRes = InvokeXML(xml);
 
             if (string.IsNullOrEmpty(xmlRes))
                 return null;
@@ -134,11 +134,11 @@ namespace Lantelin.Cloud.Lib.Job.T2Prov
             return null;
         }
 
-        public static string InvokeXML(string writer, bool RemoveEmptyNodes = true)
+        public static string InvokeXML(string xml, bool RemoveEmptyNodes = true)
         {
             try
             {
-                string result = Execute(writer);
+                string result = Execute(xml);
 
                 XDocument input = XDocument.Parse(result);
 
