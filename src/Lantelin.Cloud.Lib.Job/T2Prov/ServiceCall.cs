@@ -192,9 +192,7 @@ namespace Lantelin.Cloud.Lib.Job.T2Prov
             {
                 using (StringReader reader = new StringReader(xml))
                 {
-                    var res = (T)serializer.Deserialize(reader);
-
-                    return res;
+                    return (T)serializer.Deserialize(reader);
                 }
             }
             catch (Exception ex)
@@ -249,9 +247,7 @@ namespace Lantelin.Cloud.Lib.Job.T2Prov
                 {
                     using (StreamReader rd = new StreamReader(response.GetResponseStream()))
                     {
-                        var soapResult = rd.ReadToEnd();
-
-                        return soapResult;
+                        return rd.ReadToEnd();
                     }
                 }
             }
