@@ -45,14 +45,14 @@ namespace Lantelin.Cloud.Lib.Job.T2Prov.Services
                         Init(new()
                         {
                             ServiceSpecificationName = ServiceSpecificationName,
-                            ServiceCharacteristic = GetServiceInstances()
+                            ServiceCharacteristic = GetServiceCharacteristics()
                         });
                         break;
                     default:
                         Init(new()
                         {
                             ServiceSpecificationName = ServiceSpecificationName,
-                            ServiceCharacteristic = GetServiceInstances()
+                            ServiceCharacteristic = GetServiceCharacteristics()
                         });
                         break;
                 }
@@ -60,7 +60,7 @@ namespace Lantelin.Cloud.Lib.Job.T2Prov.Services
             }
         }
 
-        private ServiceInstanceCharacteristic[] GetServiceInstances()
+        private ServiceInstanceCharacteristic[] GetServiceCharacteristics()
         {
             var c = new List<ServiceInstanceCharacteristic>();
             c.Add(new ServiceInstanceCharacteristic()
