@@ -34,7 +34,7 @@ namespace Lantelin.Cloud.Lib.Job.T2Prov
                         MSISDN = this._MSISDN,
                         IMSI = this._IMSI,
                         ICCID = this._ICCID,
-                        HLTTemplarte = Template
+                        HLRTemplate = Template
                     }.GetRequest)).Body.ServiceOrderStatus;
                 case ServiceTypes.Cancel:
                 case ServiceTypes.Modify:

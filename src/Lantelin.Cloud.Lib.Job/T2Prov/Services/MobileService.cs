@@ -16,7 +16,7 @@ public class MobileService : BaseService
     public string MSISDN { get; set; }
 
     [XmlIgnore]
-    public TemplateType HLTTemplarte { get; set; }
+    public TemplateType HLRTemplate { get; set; }
     [XmlIgnore]
     public string NUMBERTYPE { get; set; } = "single";
 
@@ -51,7 +51,7 @@ public class MobileService : BaseService
                         new ServiceInstanceCharacteristic()
                         {
                             Name = "HLRTEMPLATE",
-                            Value = HLTTemplarte == TemplateType.IoT
+                            Value = HLRTemplate == TemplateType.IoT
                             ? TemplateString.IoT
                             : TemplateString.Mobile,
                         },
