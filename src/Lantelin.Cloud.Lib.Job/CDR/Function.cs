@@ -135,10 +135,10 @@ namespace Lantelin.Cloud.Lib.Job.CDR
                         }, false, true, true, "System");
                         CoreCdrId = coreCdr.Data.CoreCdrId;
 
-                        _serCdr = null;
+                        string RavenCodeId = null;
                         try
                         {
-                            _serCdr = Lantelin.Cloud.Lib.Database.RavenDb.RavenService.StoreEntity<CoreCdr>(new CoreCdr()
+                            RavenCodeId = Lantelin.Cloud.Lib.Database.RavenDb.RavenService.StoreEntity<CoreCdr>(new CoreCdr()
                             {
                                 Cdr = smsc,
                                 CdrCallId = UnicId,
@@ -162,12 +162,12 @@ namespace Lantelin.Cloud.Lib.Job.CDR
 
                         try
                         {
-                            if (!String.IsNullOrEmpty(_serCdr))
+                            if (!String.IsNullOrEmpty(RavenCodeId))
                             {
-                                var billing = EntityToRavenBilling.ToBilling(smsc, _serCdr);
+                                var billing = EntityToRavenBilling.ToBilling(smsc, RavenCodeId);
                                 var idBilling = await Database.RavenDb.RavenService.StoreEntityAsync<Lantelin.Cloud.Lib.Database.Model.CDR.BillingSMS>(billing);
-                                Database.RavenDb.RavenService.Patch<CoreCdr, string>(_serCdr, _ => _.BillingId, idBilling);
-                                Database.RavenDb.RavenService.Patch<CoreCdr, string>(_serCdr, _ => _.Status, CdrStatus.Parsed.ToString());
+                                Database.RavenDb.RavenService.Patch<CoreCdr, string>(RavenCodeId, _ => _.BillingId, idBilling);
+                                Database.RavenDb.RavenService.Patch<CoreCdr, string>(RavenCodeId, _ => _.Status, CdrStatus.Parsed.ToString());
                             }
 
                         }
@@ -261,10 +261,10 @@ namespace Lantelin.Cloud.Lib.Job.CDR
                         }, false, true, true, "System");
                         CoreCdrId = coreCdr.Data.CoreCdrId;
 
-                        _serCdr = null;
+                        string RavenCodeId = null;
                         try
                         {
-                            _serCdr = Lantelin.Cloud.Lib.Database.RavenDb.RavenService.StoreEntity<CoreCdr>(new CoreCdr()
+                            RavenCodeId = Lantelin.Cloud.Lib.Database.RavenDb.RavenService.StoreEntity<CoreCdr>(new CoreCdr()
                             {
                                 Cdr = msc,
                                 CdrCallId = UnicId,
@@ -289,17 +289,17 @@ namespace Lantelin.Cloud.Lib.Job.CDR
                         await _unitiService.Save<CloudDAL.Adapter54.EntityClasses.CoreCdrEntity>(coreCdr.Data, false, false, true, "System");
                         try
                         {
-                            if (!String.IsNullOrEmpty(_serCdr))
+                            if (!String.IsNullOrEmpty(RavenCodeId))
                             {
-                                var billingRaven = EntityToRavenBilling.ToBilling(msc, _serCdr);
+                                var billingRaven = EntityToRavenBilling.ToBilling(msc, RavenCodeId);
                                 string idBilling = string.Empty;
                                 if (billingRaven is Lantelin.Cloud.Lib.Database.Model.CDR.BillingSMS)
                                     idBilling = await Database.RavenDb.RavenService.StoreEntityAsync<Lantelin.Cloud.Lib.Database.Model.CDR.BillingSMS>(billingRaven as Lantelin.Cloud.Lib.Database.Model.CDR.BillingSMS);
                                 else if (billingRaven is Lantelin.Cloud.Lib.Database.Model.CDR.BillingOffl)
                                     idBilling = await Database.RavenDb.RavenService.StoreEntityAsync<Lantelin.Cloud.Lib.Database.Model.CDR.BillingOffl>(billingRaven as Lantelin.Cloud.Lib.Database.Model.CDR.BillingOffl);
 
-                                Database.RavenDb.RavenService.Patch<CoreCdr, string>(_serCdr, _ => _.BillingId, idBilling);
-                                Database.RavenDb.RavenService.Patch<CoreCdr, string>(_serCdr, _ => _.Status, CdrStatus.Parsed.ToString());
+                                Database.RavenDb.RavenService.Patch<CoreCdr, string>(RavenCodeId, _ => _.BillingId, idBilling);
+                                Database.RavenDb.RavenService.Patch<CoreCdr, string>(RavenCodeId, _ => _.Status, CdrStatus.Parsed.ToString());
                             }
                         }
                         catch (Exception ex)
@@ -411,10 +411,10 @@ namespace Lantelin.Cloud.Lib.Job.CDR
                     }, false, true, true, "System");
                     CoreCdrId = coreCdr.Data.CoreCdrId;
 
-                    _serCdr = null;
+                    string RavenCodeId = null;
                     try
                     {
-                        _serCdr = Lantelin.Cloud.Lib.Database.RavenDb.RavenService.StoreEntity<CoreCdr>(new CoreCdr()
+                        RavenCodeId = Lantelin.Cloud.Lib.Database.RavenDb.RavenService.StoreEntity<CoreCdr>(new CoreCdr()
                         {
                             Cdr = msc,
                             CdrCallId = UnicId,
@@ -439,16 +439,16 @@ namespace Lantelin.Cloud.Lib.Job.CDR
                     await _unitiService.Save<CloudDAL.Adapter54.EntityClasses.CoreCdrEntity>(coreCdr.Data, false, false, true, "System");
                     try
                     {
-                        if (!String.IsNullOrEmpty(_serCdr))
+                        if (!String.IsNullOrEmpty(RavenCodeId))
                         {
-                            var billingRaven = EntityToRavenBilling.ToBilling(msc, _serCdr);
+                            var billingRaven = EntityToRavenBilling.ToBilling(msc, RavenCodeId);
                             string idBilling = string.Empty;
                             if (billingRaven is Lantelin.Cloud.Lib.Database.Model.CDR.BillingCall)
                                 idBilling = await Database.RavenDb.RavenService.StoreEntityAsync<Lantelin.Cloud.Lib.Database.Model.CDR.BillingCall>(billingRaven as Lantelin.Cloud.Lib.Database.Model.CDR.BillingCall);
                             else if (billingRaven is Lantelin.Cloud.Lib.Database.Model.CDR.BillingOffl)
                                 idBilling = await Database.RavenDb.RavenService.StoreEntityAsync<Lantelin.Cloud.Lib.Database.Model.CDR.BillingOffl>(billingRaven as Lantelin.Cloud.Lib.Database.Model.CDR.BillingOffl);
-                            Database.RavenDb.RavenService.Patch<CoreCdr, string>(_serCdr, _ => _.BillingId, idBilling);
-                            Database.RavenDb.RavenService.Patch<CoreCdr, string>(_serCdr, _ => _.Status, CdrStatus.Parsed.ToString());
+                            Database.RavenDb.RavenService.Patch<CoreCdr, string>(RavenCodeId, _ => _.BillingId, idBilling);
+                            Database.RavenDb.RavenService.Patch<CoreCdr, string>(RavenCodeId, _ => _.Status, CdrStatus.Parsed.ToString());
                         }
                     }
                     catch (Exception ex)
