@@ -241,22 +241,22 @@ namespace Lantelin.Cloud.Lib.Job.CDR
                     }
                     else if (line.StartsWith("OFFL"))
                     {
-                        OfflEntity msc = line.ConvertToEntity<OfflEntity>();
-                        string UnicId = String.Join('-', msc.CDR_CALL_ID, msc.CDR_SEQ_NUMBER, msc.OFFL_PROVIDER_TRANS_ID, msc.CALL_DATE, msc.CALL_TIME);
+                        OfflEntity offl = line.ConvertToEntity<OfflEntity>();
+                        string UnicId = String.Join('-', offl.CDR_CALL_ID, offl.CDR_SEQ_NUMBER, offl.OFFL_PROVIDER_TRANS_ID, offl.CALL_DATE, offl.CALL_TIME);
 
-                        string _serCdr = JsonSerializer.Serialize(msc);
+                        string _serCdr = JsonSerializer.Serialize(offl);
 
                         if (String.IsNullOrEmpty(UnicId)) return new NotFoundCommand<bool>();
 
-                        if ((await _unitiService.Any<CloudDAL.Adapter54.EntityClasses.CoreCdrEntity>(_ => _.CdrCallId == UnicId && _.RecordType == msc.RECORD_TYPE))?.Data ?? false) return new SuccessResult<bool>(false);
+                        if ((await _unitiService.Any<CloudDAL.Adapter54.EntityClasses.CoreCdrEntity>(_ => _.CdrCallId == UnicId && _.RecordType == offl.RECORD_TYPE))?.Data ?? false) return new SuccessResult<bool>(false);
 
                         Result<CloudDAL.Adapter54.EntityClasses.CoreCdrEntity> coreCdr = await _unitiService.Save<CloudDAL.Adapter54.EntityClasses.CoreCdrEntity>(new CloudDAL.Adapter54.EntityClasses.CoreCdrEntity()
                         {
                             Cdr = _serCdr,
                             CdrCallId = UnicId,
                             Status = null,
-                            RecordType = msc.RECORD_TYPE,
-                            SubRecordType = msc.SUB_RECORD_TYPE,
+                            RecordType = offl.RECORD_TYPE,
+                            SubRecordType = offl.SUB_RECORD_TYPE,
                             Created = DateTime.Now
                         }, false, true, true, "System");
                         CoreCdrId = coreCdr.Data.CoreCdrId;
@@ -266,11 +266,11 @@ namespace Lantelin.Cloud.Lib.Job.CDR
                         {
                             RavenCodeId = Lantelin.Cloud.Lib.Database.RavenDb.RavenService.StoreEntity<CoreCdr>(new CoreCdr()
                             {
-                                Cdr = msc,
+                                Cdr = offl,
                                 CdrCallId = UnicId,
                                 Status = null,
-                                RecordType = msc.RECORD_TYPE,
-                                SubRecordType = msc.SUB_RECORD_TYPE,
+                                RecordType = offl.RECORD_TYPE,
+                                SubRecordType = offl.SUB_RECORD_TYPE,
                                 Created = DateTime.Now
                             }, DateTime.Now.AddDays(14));
                         }
@@ -279,7 +279,7 @@ namespace Lantelin.Cloud.Lib.Job.CDR
                             _logger.LogError(ex, "Store to Raven");
                         }
 
-                        var billing = EntityToBilling.ToBilling(msc, coreCdr.Data);
+                        var billing = EntityToBilling.ToBilling(offl, coreCdr.Data);
                         if (billing is CloudDAL.Adapter54.EntityClasses.BillingSmsEntity)
                             await _unitiService.Save<CloudDAL.Adapter54.EntityClasses.BillingSmsEntity>((billing as CloudDAL.Adapter54.EntityClasses.BillingSmsEntity), false, false, true, "System");
                         else if (billing is CloudDAL.Adapter54.EntityClasses.BillingOfflEntity)
@@ -291,7 +291,7 @@ namespace Lantelin.Cloud.Lib.Job.CDR
                         {
                             if (!String.IsNullOrEmpty(RavenCodeId))
                             {
-                                var billingRaven = EntityToRavenBilling.ToBilling(msc, RavenCodeId);
+                                var billingRaven = EntityToRavenBilling.ToBilling(offl, RavenCodeId);
                                 string idBilling = string.Empty;
                                 if (billingRaven is Lantelin.Cloud.Lib.Database.Model.CDR.BillingSMS)
                                     idBilling = await Database.RavenDb.RavenService.StoreEntityAsync<Lantelin.Cloud.Lib.Database.Model.CDR.BillingSMS>(billingRaven as Lantelin.Cloud.Lib.Database.Model.CDR.BillingSMS);
@@ -390,11 +390,11 @@ namespace Lantelin.Cloud.Lib.Job.CDR
                 }
                 else if (lineSource == LineSource.SIP)
                 {
-                    SipEntity msc = line.ConvertToEntity<SipEntity>(';');
+                    SipEntity sip = line.ConvertToEntity<SipEntity>(';');
 
-                    string _serCdr = JsonSerializer.Serialize(msc);
+                    string _serCdr = JsonSerializer.Serialize(sip);
 
-                    string UnicId = String.Join('-', msc.Entry_No, msc.CALL_DATE, msc.A_PARTY_NUMBER);
+                    string UnicId = String.Join('-', sip.Entry_No, sip.CALL_DATE, sip.A_PARTY_NUMBER);
 
                     if (String.IsNullOrEmpty(UnicId)) return new NotFoundCommand<bool>();
 
@@ -406,7 +406,7 @@ namespace Lantelin.Cloud.Lib.Job.CDR
                         CdrCallId = UnicId,
                         Status = null,
                         RecordType = "SIP",
-                        SubRecordType = msc.SUB_RECORD_TYPE,
+                        SubRecordType = sip.SUB_RECORD_TYPE,
                         Created = DateTime.Now
                     }, false, true, true, "System");
                     CoreCdrId = coreCdr.Data.CoreCdrId;
@@ -416,11 +416,11 @@ namespace Lantelin.Cloud.Lib.Job.CDR
                     {
                         RavenCodeId = Lantelin.Cloud.Lib.Database.RavenDb.RavenService.StoreEntity<CoreCdr>(new CoreCdr()
                         {
-                            Cdr = msc,
+                            Cdr = sip,
                             CdrCallId = UnicId,
                             Status = null,
                             RecordType = "SIP",
-                            SubRecordType = msc.SUB_RECORD_TYPE,
+                            SubRecordType = sip.SUB_RECORD_TYPE,
                             Created = DateTime.Now
                         }, DateTime.Now.AddDays(14));
                     }
@@ -429,7 +429,7 @@ namespace Lantelin.Cloud.Lib.Job.CDR
                         _logger.LogError(ex, "Store to Raven");
                     }
 
-                    var billing = EntityToBilling.ToBilling(msc, coreCdr.Data);
+                    var billing = EntityToBilling.ToBilling(sip, coreCdr.Data);
                     if (billing is CloudDAL.Adapter54.EntityClasses.BillingCallEntity)
                         await _unitiService.Save<CloudDAL.Adapter54.EntityClasses.BillingCallEntity>((billing as CloudDAL.Adapter54.EntityClasses.BillingCallEntity), false, false, true, "System");
                     else if (billing is CloudDAL.Adapter54.EntityClasses.BillingOfflEntity)
@@ -441,7 +441,7 @@ namespace Lantelin.Cloud.Lib.Job.CDR
                     {
                         if (!String.IsNullOrEmpty(RavenCodeId))
                         {
-                            var billingRaven = EntityToRavenBilling.ToBilling(msc, RavenCodeId);
+                            var billingRaven = EntityToRavenBilling.ToBilling(sip, RavenCodeId);
                             string idBilling = string.Empty;
                             if (billingRaven is Lantelin.Cloud.Lib.Database.Model.CDR.BillingCall)
                                 idBilling = await Database.RavenDb.RavenService.StoreEntityAsync<Lantelin.Cloud.Lib.Database.Model.CDR.BillingCall>(billingRaven as Lantelin.Cloud.Lib.Database.Model.CDR.BillingCall);
@@ -582,8 +582,8 @@ namespace Lantelin.Cloud.Lib.Job.CDR
                 }
                 else if (coreCdr.RecordType == "OFFL")
                 {
-                    OfflEntity? msc = JsonSerializer.Deserialize<OfflEntity>(coreCdr.Cdr);
-                    string UnicId = String.Join('-', msc.CDR_CALL_ID, msc.CDR_SEQ_NUMBER, msc.OFFL_PROVIDER_TRANS_ID, msc.CALL_DATE, msc.CALL_TIME);
+                    OfflEntity? offl = JsonSerializer.Deserialize<OfflEntity>(coreCdr.Cdr);
+                    string UnicId = String.Join('-', offl.CDR_CALL_ID, offl.CDR_SEQ_NUMBER, offl.OFFL_PROVIDER_TRANS_ID, offl.CALL_DATE, offl.CALL_TIME);
 
                     if (String.IsNullOrEmpty(UnicId)) return new NotFoundCommand<bool>();
 
@@ -595,7 +595,7 @@ namespace Lantelin.Cloud.Lib.Job.CDR
 
                     if (check)
                     {
-                        var billing = EntityToBilling.ToBilling(msc, coreCdr);
+                        var billing = EntityToBilling.ToBilling(offl, coreCdr);
                         if (billing is CloudDAL.Adapter54.EntityClasses.BillingSmsEntity)
                         {
                             if ((await _unitiService.Any<CloudDAL.Adapter54.EntityClasses.BillingSmsEntity>(_ => _.CoreCdrId == coreCdr.CoreCdrId))?.Data == false)
@@ -660,8 +660,8 @@ namespace Lantelin.Cloud.Lib.Job.CDR
                 }
                 else if (coreCdr.RecordType == "SIP")
                 {
-                    SipEntity? msc = JsonSerializer.Deserialize<SipEntity>(coreCdr.Cdr);
-                    string UnicId = String.Join('-', msc.Entry_No, msc.CALL_DATE, msc.A_PARTY_NUMBER);
+                    SipEntity? sip = JsonSerializer.Deserialize<SipEntity>(coreCdr.Cdr);
+                    string UnicId = String.Join('-', sip.Entry_No, sip.CALL_DATE, sip.A_PARTY_NUMBER);
 
                     if (String.IsNullOrEmpty(UnicId)) return new NotFoundCommand<bool>();
 
@@ -673,7 +673,7 @@ namespace Lantelin.Cloud.Lib.Job.CDR
 
                     if (check)
                     {
-                        var billing = EntityToBilling.ToBilling(msc, coreCdr);
+                        var billing = EntityToBilling.ToBilling(sip, coreCdr);
                         if (billing is CloudDAL.Adapter54.EntityClasses.BillingCallEntity)
                         {
                             if ((await _unitiService.Any<CloudDAL.Adapter54.EntityClasses.BillingCallEntity>(_ => _.CoreCdrId == coreCdr.CoreCdrId))?.Data == false)
