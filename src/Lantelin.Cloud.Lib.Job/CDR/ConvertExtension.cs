@@ -37,15 +37,15 @@ public static class ConvertExtension {
                 {
                     var val = Convert.ToString(parts[attrs.Fieldindex - 1]);
                     var valparts = val.Split(attrs.separatedChar, StringSplitOptions.None);
-                    var DateRef = Activator.CreateInstance(prop.PropertyType);
-                    foreach (var DateProp in DateRef.GetType().GetProperties())
+                    var subEntity = Activator.CreateInstance(prop.PropertyType);
+                    foreach (var subProp in subEntity.GetType().GetProperties())
                     {
-                        var attrsDate = (RecordDetails)DateProp.GetCustomAttribute(typeof(RecordDetails));
-                        if (DateProp.CanWrite)
-                            DateProp.SetValue(DateRef, valparts[attrsDate.Fieldindex - 1]);
+                        var subAttrs = (RecordDetails)subProp.GetCustomAttribute(typeof(RecordDetails));
+                        if (subProp.CanWrite)
+                            subProp.SetValue(subEntity, valparts[subAttrs.Fieldindex - 1]);
                     }
                     if (prop.CanWrite)
-                        prop.SetValue(entity, DateRef);
+                        prop.SetValue(entity, subEntity);
                 }
             }
         }
