@@ -35,7 +35,7 @@ public static class ConvertExtension {
                 }
                 else
                 {
-                    var val = Convert.ToString(parts[attrs.Fieldindex - 1]);
+                    var val = parts[attrs.Fieldindex - 1];
                     var valparts = val.Split(attrs.separatedChar, StringSplitOptions.None);
                     var subEntity = Activator.CreateInstance(prop.PropertyType);
                     foreach (var subProp in subEntity.GetType().GetProperties())

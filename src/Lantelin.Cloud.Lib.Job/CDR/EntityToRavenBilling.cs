@@ -291,7 +291,7 @@ public static class EntityToRavenBilling
                     ChargeExclVat = chargeExclVat,
                     ChargeTotal = chargeExclVat + vatAmount,
                     ChargeVat = vatAmount,
-                    ChargeVatRate = Convert.ToDouble(Premium_VAT),
+                    ChargeVatRate = Premium_VAT,
                     ChargeStatus = "",
                     ChargeCurrency = "",
                     PartnerDesc = entity.Payable_content,
