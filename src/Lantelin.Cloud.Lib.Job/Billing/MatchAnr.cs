@@ -191,10 +191,10 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                         var dialplan = JsonConvert.DeserializeObject<DialplanItem>(foundInbound.Number);
                         if (dialplan != null)
                         {
-                            var check = (await _unitiService.Get<CloudDAL.Adapter54.EntityClasses.UserEntity>(_ => _.Extension == dialplan.Number && _.CustomerId == foundInbound.CustomerId))?.Data;
-                            if (check != null)
+                            var extensionUser = (await _unitiService.Get<CloudDAL.Adapter54.EntityClasses.UserEntity>(_ => _.Extension == dialplan.Number && _.CustomerId == foundInbound.CustomerId))?.Data;
+                            if (extensionUser != null)
                             {
-                                ids.UserId = check.UserId;
+                                ids.UserId = extensionUser.UserId;
                             }
                         }
                     }
