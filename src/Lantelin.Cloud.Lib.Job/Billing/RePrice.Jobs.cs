@@ -56,7 +56,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
         }
         public async Task RePriced(CancellationToken token, int? CustomerId, DateTime? Start = null, DateTime? End = null)
         {               
-            await MyInvoker(CustomerId, Start, End, token);
+            await RePriceCallsAndSms(CustomerId, Start, End, token);
         }
 
 

@@ -13,7 +13,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing;
 
 public partial class RePrice
 {
-	private async Task MyInvoker(int? CustomerId, DateTime? Start, DateTime? End, CancellationToken token)
+	private async Task RePriceCallsAndSms(int? CustomerId, DateTime? Start, DateTime? End, CancellationToken token)
 	{
 		token.ThrowIfCancellationRequested();
 
