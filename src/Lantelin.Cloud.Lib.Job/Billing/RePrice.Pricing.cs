@@ -99,7 +99,7 @@ public partial class RePrice
 						_.StartDate <= End.Value.EndOfMonth().EndOfDay() &&
 						_.UserId == serv.UserId &&
 						_.PriceIncludedInPackage == true &&
-						(_.ProductId != (short)30 && _.ProductId != (short)17 && _.ProductId != (short)23));
+						(_.ProductId != (short)PriceCalculator.CallType.MEX && _.ProductId != (short)PriceCalculator.CallType.SMS && _.ProductId != (short)PriceCalculator.CallType.MMS));
 
 				foreach (var call in calls?.Data)
 				{
@@ -115,7 +115,7 @@ public partial class RePrice
 				_.StartDate <= End.Value.EndOfMonth().EndOfDay() &&
 				_.UserId == serv.UserId &&
 				_.Price == (double)0 &&
-				(_.ProductId == (short)17 || _.ProductId == (short)23));
+				(_.ProductId == (short)PriceCalculator.CallType.SMS || _.ProductId == (short)PriceCalculator.CallType.MMS));
 
 				bucket.UsedSMS = smscount?.Data ?? 0;
 
@@ -359,7 +359,7 @@ public partial class RePrice
 											StartFee = 0,
 											Fee = 0,
 											Product = PriceCalculator.CallType.MEX.ToString(),
-											ProductId = 30,
+											ProductId = (short)PriceCalculator.CallType.MEX,
 											ProductType = PriceCalculator.CallType.MEX,
 											Destination = "MEX",
 											NationalCall = true
@@ -375,7 +375,7 @@ public partial class RePrice
 
 							bool priceIncludedInPackage = false;
 
-							if (call.UserId.HasValue && debit.ProductId != 30 && debit.NationalCall)
+							if (call.UserId.HasValue && debit.ProductId != (short)PriceCalculator.CallType.MEX && debit.NationalCall)
 							{
 								if (!call.Roaming || call.RoamingRegion == "EU/EES")
 								{
@@ -641,8 +641,8 @@ public partial class RePrice
 
 					if (!sms.Roaming || sms.RoamingRegion == "EU/EES")
 					{
-						if (debit.ProductId != 20 &&
-							debit.ProductId != 19 &&
+						if (debit.ProductId != (short)PriceCalculator.CallType.SMSI &&
+							debit.ProductId != (short)PriceCalculator.CallType.SMSRoamIn &&
 							maxVolym.ContainsKey(sms.UserId.GetValueOrDefault()) &&
 							maxVolym[sms.UserId.GetValueOrDefault()] > (decimal)Math.Ceiling(sms.MessageLength / 160.0d))
 						{

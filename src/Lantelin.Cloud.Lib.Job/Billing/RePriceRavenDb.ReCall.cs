@@ -264,7 +264,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                                         StartFee = 0,
                                         Fee = 0,
                                         Product = PriceCalculator.CallType.MEX.ToString(),
-                                        ProductId = 30,
+                                        ProductId = (short)PriceCalculator.CallType.MEX,
                                         ProductType = PriceCalculator.CallType.MEX,
                                         Destination = "MEX",
                                         NationalCall = true
@@ -284,7 +284,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                         {
                             packageInclude = true;
                         }
-                        else if (call.UserId != null && debit.ProductId != 30 && debit.NationalCall)
+                        else if (call.UserId != null && debit.ProductId != (short)PriceCalculator.CallType.MEX && debit.NationalCall)
                         {
                             if (call.Roaming == false || call.RoamingRegion == "EU/EES")
                             {
@@ -553,7 +553,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                         }
                         else if (sms.Roaming == false || sms.RoamingRegion == "EU/EES")
                         {
-                            if (debit.ProductId != 20 && debit.ProductId != 19) //SME700/MMS
+                            if (debit.ProductId != (short)PriceCalculator.CallType.SMSI && debit.ProductId != (short)PriceCalculator.CallType.SMSRoamIn) //SME700/MMS
                             {
                                 if (buckets.GetBucketUsage(sms.UserId.GetValueOrDefault()) != null)
                                 {
