@@ -13,18 +13,18 @@ namespace Lantelin.Cloud.Lib.Job.Billing;
 [Queue("billing")]
 public partial class DataUsage {
     public bool _processing;
-    private UnitiService _minetraService, _unitiService;
+    private UnitiService _unitiService;
     private readonly ILogger _logger;
 
-    public DataUsage(UnitiService minetraService, ILogger<DataUsage> logger) {
-        _minetraService = _unitiService = minetraService;
+    public DataUsage(UnitiService unitiService, ILogger<DataUsage> logger) {
+        _unitiService = unitiService;
         _logger = logger;
     }
 
     public async Task CalculateUsage(CancellationToken token) {
         token.ThrowIfCancellationRequested();
 
-        var data = await _minetraService.GetAll<BillingDataEntity>(
+        var data = await _unitiService.GetAll<BillingDataEntity>(
              _ => _.UserId != null && _.Created >= DateTime.Now.AddMinutes(-60));
 
         foreach (int? userId in data?.Data.DistinctBy(a => a.UserId).Select(a => a.UserId)) {
@@ -44,7 +44,7 @@ public partial class DataUsage {
     #region Calculate FUP data usage
 
     public async Task CalculateFupUsage(int UserId) {
-        var data = await _minetraService.GetAll<BillingDataEntity>(_ => _.UserId == UserId && _.Created >= DateTime.Now.AddMinutes(-60));
+        var data = await _unitiService.GetAll<BillingDataEntity>(_ => _.UserId == UserId && _.Created >= DateTime.Now.AddMinutes(-60));
         long DataUp = 0;
         long DataDown = 0;
         decimal RpsPrice = 0;
@@ -57,18 +57,18 @@ public partial class DataUsage {
         decimal CostFixAgreeget = 0; ///fakturacia
         /*FUP*/
         decimal resetFeeFup = 0;///fakturacia
-        Result<ServiceEntity> serviceResult = await _minetraService.Get<ServiceEntity>(_ => _.UserId == UserId,
+        Result<ServiceEntity> serviceResult = await _unitiService.Get<ServiceEntity>(_ => _.UserId == UserId,
             p => p.Prefetch(f => f.User));
 
         if (serviceResult.Data?.FupBilling == true) {
             /*BUSINIESS*/
             decimal? BillShockBusinessDefaultData = 0;
-             var serviceUsageResultBusiness = await _minetraService.Get<ServiceUsageEntity>(
+             var serviceUsageResultBusiness = await _unitiService.Get<ServiceUsageEntity>(
                 a => a.ServiceId == serviceResult.Data.ServiceId && a.Type == ServiceType.Business);
             if (serviceUsageResultBusiness.Data == null) {
-                var serviceDefaultBusiness = (await _minetraService.Get<ServiceDefaultEntity>(_ => _.Type == ServiceType.Business)).Data!;
+                var serviceDefaultBusiness = (await _unitiService.Get<ServiceDefaultEntity>(_ => _.Type == ServiceType.Business)).Data!;
 
-                var result = await _minetraService.Save(new ServiceUsageEntity {
+                var result = await _unitiService.Save(new ServiceUsageEntity {
                     MegabytesUsage = 0,
                     ServiceId = serviceResult.Data.ServiceId,
                     BillShockReduceLimit = serviceDefaultBusiness.SpeedReduction,
@@ -94,12 +94,12 @@ public partial class DataUsage {
 
             /*FUP*/
             if (serviceResult.Data?.UsagePercentage >= 100) {
-                var serviceUsageResultFup = await  _minetraService.GetOrInsert<ServiceUsageEntity>(
+                var serviceUsageResultFup = await  _unitiService.GetOrInsert<ServiceUsageEntity>(
                     a => a.ServiceId == serviceResult.Data.ServiceId && a.Type == ServiceType.Fup,
                     async SendResult => {
-                        var serviceDefaultFup = (await _minetraService.Get<ServiceDefaultEntity>(_ => _.Type == ServiceType.Fup)).Data!;
+                        var serviceDefaultFup = (await _unitiService.Get<ServiceDefaultEntity>(_ => _.Type == ServiceType.Fup)).Data!;
 
-                        var result = await _minetraService.Save(new ServiceUsageEntity {
+                        var result = await _unitiService.Save(new ServiceUsageEntity {
                             MegabytesUsage = 0,
                             ServiceId = serviceResult.Data.ServiceId,
                             BillShockReduceLimit = serviceDefaultFup.SpeedReduction,
@@ -122,7 +122,7 @@ public partial class DataUsage {
                     });
 
                 /*AGREGAT*/
-                var serviceAgreements = await _minetraService.GetAllAsPaging<AgreementEntity>(
+                var serviceAgreements = await _unitiService.GetAllAsPaging<AgreementEntity>(
                     a => a.ServiceId == serviceResult.Data.ServiceId &&
                          a.Running && a.ServiceType == ServiceType.Fup.ToString(),
                     p => p.Prefetch(a => a.AgreementProduct));
@@ -182,7 +182,7 @@ public partial class DataUsage {
 
 
                 var serviceUsageResult =
-                    await _minetraService.Get<ServiceUsageEntity>(a =>
+                    await _unitiService.Get<ServiceUsageEntity>(a =>
                             a.ServiceId == serviceResult.Data.ServiceId &&
                             a.Created == MaxDate,
                         p => p.Prefetch<UserEntity>(s => s.User)
@@ -190,7 +190,7 @@ public partial class DataUsage {
 
                 /* preplasanie nevyuzitych dat */
 
-                var sharedDatas = (await _minetraService.Get<SharedDataEntity>(
+                var sharedDatas = (await _unitiService.Get<SharedDataEntity>(
                     s => s.Roaming == item.Roaming && s.UserId == item.UserId,
                     p => p.Prefetch(f => f.User))).Data;
 
@@ -198,7 +198,7 @@ public partial class DataUsage {
 
 
                 decimal monthlyFee = 0;
-                var serviceDefault = (await _minetraService.Get<ServiceDefaultEntity>(_ => _.Type == ServiceType.Fup)).Data!;
+                var serviceDefault = (await _unitiService.Get<ServiceDefaultEntity>(_ => _.Type == ServiceType.Fup)).Data!;
                 if (reserved > 0 && DateTime.Now.Day == 1) {
                     monthlyFee = serviceResult.Data.License
                         .FirstOrDefault(l => l.BillingEnd == null && l.ProductName == LicenseProduct.ReservedGb)?
@@ -211,7 +211,7 @@ public partial class DataUsage {
                 // Kontrola resetu na zaciatku obdobia
                 if (usageEntity.BillShockLastReset == null || MaxDate >= usageEntity.BillShockLastReset.Value.AddMonths(1)) {
                     if (usageEntity.BillShockReduceLimit != serviceDefault.SpeedReduction) {
-                        var result = await _minetraService.Save(new ServiceUsageEntity() { IsNew = false,
+                        var result = await _unitiService.Save(new ServiceUsageEntity() { IsNew = false,
                             ServiceUsageId = usageEntity.ServiceUsageId,
                             BillShockReduceLimitRequest = serviceDefault.SpeedReduction,
                         });
@@ -249,11 +249,11 @@ public partial class DataUsage {
                 if (item.RoamingCountry == null && item.B_Party_Mcc != null) {
                     short mcc = Convert.ToInt16(item.B_Party_Mcc);
                     var RoamingPlmnid =
-                        (await _minetraService.Get<RoamingPlmnidEntity>(a => a.RoamingPlmnidCode == mcc)).Data;
+                        (await _unitiService.Get<RoamingPlmnidEntity>(a => a.RoamingPlmnidCode == mcc)).Data;
                     if (RoamingPlmnid != null) {
                         item.RoamingCountry = RoamingPlmnid.Country;
                         item.RoamingRegion = RoamingPlmnid.RoamingRegion?.Name;
-                        await _minetraService.Save(item);
+                        await _unitiService.Save(item);
                     }
                 }
 
@@ -264,7 +264,7 @@ public partial class DataUsage {
                     item.A_Party_Imsi.StartsWith("31038") ||
                     item.A_Party_Imsi.StartsWith("31064")) {
                     var priceRpsCountry =
-                        (await _minetraService.Get<BillingRpsCountryPriceEntity>(a => a.Country == item.RoamingCountry))
+                        (await _unitiService.Get<BillingRpsCountryPriceEntity>(a => a.Country == item.RoamingCountry))
                         .Data;
                     foreach (RPSPriceType type in new[] { RPSPriceType.Sms, RPSPriceType.Call, RPSPriceType.Internet }) {
                         if (type == RPSPriceType.Internet && (item.DataDown > 0 || item.DataUp > 0)) {
@@ -278,7 +278,7 @@ public partial class DataUsage {
                     }
                 } else {
                     var priceRpsZones =
-                        (await _minetraService.Get<BillingRpsZonesPriceEntity>(a => a.Region == item.RoamingRegion))
+                        (await _unitiService.Get<BillingRpsZonesPriceEntity>(a => a.Region == item.RoamingRegion))
                         .Data!;
                     foreach (RPSPriceType type in new[] { RPSPriceType.Sms, RPSPriceType.Call, RPSPriceType.Internet }) {
                         if (type == RPSPriceType.Internet && (item.DataDown > 0 || item.DataUp > 0)) {

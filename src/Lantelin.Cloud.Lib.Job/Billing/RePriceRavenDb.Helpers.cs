@@ -8,7 +8,6 @@ namespace Lantelin.Cloud.Lib.Job.Billing
 {
     public partial class RePriceRavenDb
     {
-        private UnitiService _minetraService => _unitiService;
         private int _progressed;
 
         // Numbers dialled with the international prefix 00 are written with + instead.

@@ -45,7 +45,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
             _logger.LogInformation($"Repriceing for CustomerId: {CustomerId}");
             _processing = true;
 
-            var customerNotifications = (await _minetraService.GetAll<AgreementEntity>(_ =>
+            var customerNotifications = (await _unitiService.GetAll<AgreementEntity>(_ =>
                 (_.CustomerId == CustomerId || CustomerId == null) && (_.FromDate <= End) &&
                 (_.ToDate == null || _.ToDate > Start),
                 a => a.Prefetch<AgreementProductEntity>(p => p.AgreementProduct)))?.Data.ToList();
@@ -60,9 +60,9 @@ namespace Lantelin.Cloud.Lib.Job.Billing
             
             _logger.LogInformation("Stating Loading Cache");
 
-            var services = (await _minetraService.GetAll<ServiceEntity>(_ =>_.FromDate < End && (_.ToDate == null || _.ToDate > End)))?.Data;
-            var RoamingPlmnids = (await _minetraService.GetAll<RoamingPlmnidEntity>())?.Data;
-            var Roamings = (await _minetraService.GetAll<BillingCostRoamingEntity>())?.Data;
+            var services = (await _unitiService.GetAll<ServiceEntity>(_ =>_.FromDate < End && (_.ToDate == null || _.ToDate > End)))?.Data;
+            var RoamingPlmnids = (await _unitiService.GetAll<RoamingPlmnidEntity>())?.Data;
+            var Roamings = (await _unitiService.GetAll<BillingCostRoamingEntity>())?.Data;
 
             
             _logger.LogInformation("Done Loading Cache");
@@ -424,7 +424,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
 
                     if (string.IsNullOrEmpty(sms.SrcNumber.Replace("46", "")) && !string.IsNullOrEmpty(sms.A_Party_Imsi))
                     {
-                        var service = await _minetraService.Get<ServiceEntity>(_ =>
+                        var service = await _unitiService.Get<ServiceEntity>(_ =>
                             _.Imsi == sms.A_Party_Imsi && _.FromDate < sms.CallDate &&
                             (_.ToDate == null || _.ToDate > sms.CallDate));
                         
@@ -437,7 +437,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
 
                     if (string.IsNullOrEmpty(sms.DstNumber.Replace("46", "")) && !string.IsNullOrEmpty(sms.B_Party_Imsi))
                     {
-                        var service = await _minetraService.Get<ServiceEntity>(_ =>
+                        var service = await _unitiService.Get<ServiceEntity>(_ =>
                             _.Imsi == sms.B_Party_Imsi && _.FromDate < sms.CallDate &&
                             (_.ToDate == null || _.ToDate > sms.CallDate));
                         if (service?.Data is not null)
@@ -449,13 +449,13 @@ namespace Lantelin.Cloud.Lib.Job.Billing
 
                     if (sms.Roaming && sms.RoamingRegion == null)
                     {
-                        var RoamingPlmnid = (await _minetraService.Get<RoamingPlmnidEntity>(_ => _.Plmnid == sms.FromCarrier))?
+                        var RoamingPlmnid = (await _unitiService.Get<RoamingPlmnidEntity>(_ => _.Plmnid == sms.FromCarrier))?
                             .Data;
 
                         if (RoamingPlmnid is not null)
                         {
                             sms.RoamingCountry = RoamingPlmnid.Country;
-                            var Roaming = (await _minetraService.Get<BillingCostRoamingEntity>(a => a.Country == RoamingPlmnid.Country))?
+                            var Roaming = (await _unitiService.Get<BillingCostRoamingEntity>(a => a.Country == RoamingPlmnid.Country))?
                                 .Data;
 
                             if (Roaming is not null)
