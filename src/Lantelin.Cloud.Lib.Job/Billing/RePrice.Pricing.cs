@@ -42,9 +42,9 @@ public partial class RePrice
 				maxVolym.TryAdd(serv.UserId!.GetValueOrDefault(), 0);
 				maxMinutesVolym.TryAdd(serv.UserId!.GetValueOrDefault(), 0);
 
-				var bucketIsLList = await _unitiService.GetAll<BucketItemEntity>(_ => _.BucketId == serv.AgreementProduct!.BucketId);
+				var bucketItems = await _unitiService.GetAll<BucketItemEntity>(_ => _.BucketId == serv.AgreementProduct!.BucketId);
 
-				foreach (var item in bucketIsLList?.Data)
+				foreach (var item in bucketItems?.Data)
 				{
 					if (item.ItemType == ServiceType.Vol.ToString())
 					{

@@ -78,20 +78,20 @@ namespace Lantelin.Cloud.Lib.Job.Billing
 
 
 
-                    var bucksage = RavenService.Get<BucketUsage>(bucket => bucket.UserId == serv.UserId);
-                    if (bucksage == null)
+                    var bucketUsage = RavenService.Get<BucketUsage>(bucket => bucket.UserId == serv.UserId);
+                    if (bucketUsage == null)
                     {
-                        bucksage = new Lib.Database.Model.CDR.BucketUsage()
+                        bucketUsage = new Lib.Database.Model.CDR.BucketUsage()
                         {
                             Id = $"BucketUsages/{serv.UserId}",
                             CustomerId = serv.CustomerId,
                             UserId = serv.UserId.GetValueOrDefault()
                         };
-                        RavenService.StoreEntity(bucksage);
+                        RavenService.StoreEntity(bucketUsage);
                     }
-                    if (bucksage.BucketAvalables == null)
-                        bucksage.BucketAvalables = new();
-                    var currentUsage = bucksage.BucketAvalables.FirstOrDefault(b => b.IsDataFromMonth(start));
+                    if (bucketUsage.BucketAvalables == null)
+                        bucketUsage.BucketAvalables = new();
+                    var currentUsage = bucketUsage.BucketAvalables.FirstOrDefault(b => b.IsDataFromMonth(start));
                     if (currentUsage == null)
                     {
                         currentUsage = new BucketAvalable()
@@ -101,7 +101,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                             MaxCallMinutes = (int)maxMins[serv.UserId.GetValueOrDefault()],
                             MaxSMS = (int)maxSms[serv.UserId.GetValueOrDefault()]
                         };
-                        bucksage.BucketAvalables.Add(currentUsage);
+                        bucketUsage.BucketAvalables.Add(currentUsage);
                     }
                     else
                     {
@@ -133,7 +133,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
 
 
 
-                    RavenService.Upsert(bucksage);
+                    RavenService.Upsert(bucketUsage);
                     if (token.IsCancellationRequested)
                     {
                         _logger.LogInformation("IsCancellationRequested");
