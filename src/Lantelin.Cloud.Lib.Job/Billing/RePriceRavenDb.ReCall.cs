@@ -45,7 +45,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
             _logger.LogInformation($"Repriceing for CustomerId: {CustomerId}");
             _processing = true;
 
-            var customerNotifications = (await _unitiService.GetAll<AgreementEntity>(_ =>
+            var agreements = (await _unitiService.GetAll<AgreementEntity>(_ =>
                 (_.CustomerId == CustomerId || CustomerId == null) && (_.FromDate <= End) &&
                 (_.ToDate == null || _.ToDate > Start),
                 a => a.Prefetch<AgreementProductEntity>(p => p.AgreementProduct)))?.Data.ToList();
@@ -70,7 +70,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
             try
             {
                 var progressBar = progressBarFactory.Create("Calls", 0, null);
-                var xx = 0;
+                var processed = 0;
                 using var session = RavenService.OpenSession();
                 IRavenQueryable<BillingCall> query;
                 if (CustomerId == null && ReSync != null)
@@ -363,17 +363,17 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                         _logger.LogError(ex, Debug);
                     }
 
-                    xx++;
+                    processed++;
                     RavenService.Upsert(call);
 
-                    if(xx % 100 == 0)
-                        _logger.LogInformation($"Bearbetat {xx} samtal av TotalResults: {stats.TotalResults}");
+                    if(processed % 100 == 0)
+                        _logger.LogInformation($"Bearbetat {processed} samtal av TotalResults: {stats.TotalResults}");
 
                     if (token.IsCancellationRequested)
                         break;
                 }
 
-                _logger.LogInformation($"Behandlat {xx} samtal");
+                _logger.LogInformation($"Behandlat {processed} samtal");
             }
             catch (OperationCanceledException)
             {
@@ -388,7 +388,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
             try
             {
                 _logger.LogInformation($"Start SMS Repriceing");
-                var xx = 0; 
+                var processed = 0; 
                 using var session = RavenService.OpenSession();
                 IRavenQueryable<BillingSMS> query;
                 if (CustomerId == null)
@@ -625,11 +625,11 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                         _logger.LogError(ex.Message);
                     }
 
-                    xx++;
+                    processed++;
                     RavenService.Upsert(sms);
                 }
 
-                _logger.LogInformation($"Behandlat {xx} SMS");
+                _logger.LogInformation($"Behandlat {processed} SMS");
             }
             catch (OperationCanceledException)
             {
@@ -645,7 +645,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
             try
             {
                 _logger.LogInformation($"Start Offl Repriceing");
-                int offlXx = 0;
+                int offlProcessed = 0;
                 using var session = RavenService.OpenSession();
                 IRavenQueryable<BillingOffl> query;
                 if (CustomerId == null)
@@ -741,11 +741,11 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                         _logger.LogError(ex.Message);
                     }
 
-                    offlXx++;
+                    offlProcessed++;
                     RavenService.Upsert(offl);
                 }
 
-                _logger.LogInformation($"Behandlat {offlXx} SMS");
+                _logger.LogInformation($"Behandlat {offlProcessed} SMS");
             }
             catch (OperationCanceledException)
             {
@@ -760,7 +760,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
             try
             {
                 _logger.LogInformation($"Start Add service Repriceing");
-                int offlXx = 0;
+                int offlProcessed = 0;
                 using var session = RavenService.OpenSession();
                 IRavenQueryable<BillingOffl> query;
                 if (CustomerId == null)
@@ -857,11 +857,11 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                        _logger.LogError(ex.Message);
                     }
 
-                    offlXx++;
+                    offlProcessed++;
                     RavenService.Upsert(offl);
                 }
 
-               _logger.LogInformation($"Behandlat {offlXx} ADD");
+               _logger.LogInformation($"Behandlat {offlProcessed} ADD");
             }
             catch (OperationCanceledException)
             {
