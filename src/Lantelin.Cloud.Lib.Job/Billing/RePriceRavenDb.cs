@@ -52,13 +52,13 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                     {
                         var user = r_bucket.Data.Where(a => a.UserId == s.UserNum).FirstOrDefault();
 
-                        var out_ = user?.BucketAvalables.Where(a => a.ServiceType == s.ServiceType && a.Year == user.Year && a.Month == user.Month).FirstOrDefault();
-                        if (out_ == null)
+                        var available = user?.BucketAvalables.Where(a => a.ServiceType == s.ServiceType && a.Year == user.Year && a.Month == user.Month).FirstOrDefault();
+                        if (available == null)
                             continue;
 
-                        out_.UsedQty = 0;
+                        available.UsedQty = 0;
 
-                        await _unitiService.BucketAvalable.Update(out_, token);
+                        await _unitiService.BucketAvalable.Update(available, token);
 
                     }
                     else
@@ -171,7 +171,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
 
                     process.Prepare(callsLocalSorted.Count(), $"Callc-pal: ({dateRange.ToShortDateString()} - {endrange.ToShortDateString()})");
 
-                    var out_ = 0;
+                    var counted = 0;
 
                     foreach (var call in callsLocalSorted)
                     {
@@ -182,27 +182,27 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                         if (product.AgreementProduct.Bundled == false)
                             user = r_bucket.Data.Where(a => a.PoolId == call.PoolId).FirstOrDefault();
 
-                        var proces_out = call.Price != null && !reprocess ? ProcessPriceResult.DuplicateSkipped : await priceCalculator.ProcessPrice(call, r_bucket, user, product.AgreementProduct, token, process);
-                        switch (proces_out)
+                        var result = call.Price != null && !reprocess ? ProcessPriceResult.DuplicateSkipped : await priceCalculator.ProcessPrice(call, r_bucket, user, product.AgreementProduct, token, process);
+                        switch (result)
                         {
                             case ProcessPriceResult.Bundled:
                                 process.Processed++;
-                                out_++;
+                                counted++;
                                 _bundle++;
                                 break;
                             case ProcessPriceResult.Priced:
                                 process.Processed++;
-                                out_++;
+                                counted++;
                                 _priced++;
                                 break;
                             case ProcessPriceResult.Unpriced:
                                 process.Processed++;
-                                out_++;
+                                counted++;
                                 _unprice++;
                                 break;
                             case ProcessPriceResult.Duplicate:
                                 process.Processed++;
-                                out_++;
+                                counted++;
                                 _duplicitate++;
                                 break;
                             case ProcessPriceResult.ServiceNotFound:
@@ -225,7 +225,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                         }
                     }
 
-                    _logger.LogInformation($"Reprocess price - state {out_}/{callsLocalSorted.Count}, missingPrice({_unprice}) , dupliction({_duplicitate}), priced({_priced}), used bundle({_bundle})");
+                    _logger.LogInformation($"Reprocess price - state {counted}/{callsLocalSorted.Count}, missingPrice({_unprice}) , dupliction({_duplicitate}), priced({_priced}), used bundle({_bundle})");
 
                 }
             }
