@@ -229,11 +229,11 @@ public partial class RePriceRavenDb
 				? null
 				: recordSession.Load<BillingTraffic>(originalCallId);
 
-				PhoneNumber? azFrom = !string.IsNullOrEmpty(createdDocument.PhoneNumberStripped)
+				PhoneNumber? fromNumber = !string.IsNullOrEmpty(createdDocument.PhoneNumberStripped)
 				 ? phoneNumberUtil.Parse(createdDocument.PhoneNumberStripped, string.Empty)
 				 : null;
 
-				PhoneNumber? azTo = !string.IsNullOrEmpty(createdDocument.OtherPartyNumberStripped)
+				PhoneNumber? toNumber = !string.IsNullOrEmpty(createdDocument.OtherPartyNumberStripped)
 					? phoneNumberUtil.Parse(createdDocument.OtherPartyNumberStripped, string.Empty)
 					: null;
 
@@ -248,7 +248,7 @@ public partial class RePriceRavenDb
 					? string.Empty
 					: roamings.GetProviderMncByPlmnId(trafficService.State, createdDocument.DestinationProviderCountryCode);
 
-				var priceSms = recordSession.PriceTraffic(
+				var priceTraffic = recordSession.PriceTraffic(
 					createdDocument,
 					userAccount,
 					trafficService,
@@ -257,16 +257,16 @@ public partial class RePriceRavenDb
 					trafficService,
 					null,
 					agreements.Value.Where(item => item.CustomerId == userAccount.CustomerId).ToList(),
-					GetCallTypeFromCache(azFrom),
-					GetCallTypeFromCache(azTo),
-					GetClassificationFromCache(azFrom),
-					GetClassificationFromCache(azTo));
+					GetCallTypeFromCache(fromNumber),
+					GetCallTypeFromCache(toNumber),
+					GetClassificationFromCache(fromNumber),
+					GetClassificationFromCache(toNumber));
 
 
-				record.Document.ClassificationId = priceSms.Item3;
+				record.Document.ClassificationId = priceTraffic.Item3;
 				record.Document.PriceCurrency = userAccount.Currency;
-				record.Document.PriceRevenueSession = priceSms.Item1;
-				record.Document.PriceRevenueOutbound = priceSms.Item2;
+				record.Document.PriceRevenueSession = priceTraffic.Item1;
+				record.Document.PriceRevenueOutbound = priceTraffic.Item2;
 			}
 			catch (Exception exception)
 			{
