@@ -47,9 +47,9 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                         string minDate = imsidatas.Min(_ => _.Created).ToShortDateString();
 
                         var MaxDate = imsidatas.Max(_ => _.Created);
-                        var first = imsidatas.Where(_ => _.Created.Date.Equals(DateTime.Now.BeginningOfDay())).ToList();
-                        var second = imsidatas.Where(_ => _.Created >= DateTime.Now.FirstDayOfMonth().BeginningOfDay()).ToList();
-                        var thrid = imsidatas.Where(_ => _.Created >= DateTime.UtcNow.FirstDayOfMonth().AddHours(-1)).ToList(); //Summertime fix
+                        var today = imsidatas.Where(_ => _.Created.Date.Equals(DateTime.Now.BeginningOfDay())).ToList();
+                        var thisMonth = imsidatas.Where(_ => _.Created >= DateTime.Now.FirstDayOfMonth().BeginningOfDay()).ToList();
+                        var thisMonthUtc = imsidatas.Where(_ => _.Created >= DateTime.UtcNow.FirstDayOfMonth().AddHours(-1)).ToList(); //Summertime fix
 
                         Result<ServiceEntity?> Service = await _unitiService.Get<ServiceEntity>(_ => _.Imsi == imsi.A_Party_Imsi && _.UserId == UserId && _.FromDate <= MaxDate && (_.ToDate == null || _.ToDate >= MaxDate));
 
@@ -69,9 +69,9 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                                 updateEntity.Month = DateTime.Now.Month;
                             }
 
-                            double ReturnBytes = Math.Round(thrid.Sum(_ => _.PsBytesReturn).ConvertBytesToMegabytes(), 2);
-                            double RomingBytes = Math.Round(first.Sum(_ => _.PsBytesReturn).ConvertBytesToMegabytes(), 2);
-                            double WarningBytes = Math.Round(second.Sum(_ => _.PsBytesReturn).ConvertBytesToMegabytes(), 2);
+                            double ReturnBytes = Math.Round(thisMonthUtc.Sum(_ => _.PsBytesReturn).ConvertBytesToMegabytes(), 2);
+                            double RomingBytes = Math.Round(today.Sum(_ => _.PsBytesReturn).ConvertBytesToMegabytes(), 2);
+                            double WarningBytes = Math.Round(thisMonth.Sum(_ => _.PsBytesReturn).ConvertBytesToMegabytes(), 2);
 
                             updateEntity.MegabytesUsage = (decimal)ReturnBytes;
                             updateEntity.EuRoaming = (decimal) RomingBytes;
@@ -393,7 +393,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
 
                             if (WarningBytes > 0)
                             {
-                                updateEntity.BillshockAmount = await GetRpsPrice([.. second.Where(_ => _.A_Party_Imsi == Service.Data.Imsi)]);
+                                updateEntity.BillshockAmount = await GetRpsPrice([.. thisMonth.Where(_ => _.A_Party_Imsi == Service.Data.Imsi)]);
                             }
                             else
                                 updateEntity.BillshockAmount = 0;
