@@ -22,8 +22,8 @@ namespace Lantelin.Cloud.Lib.Job.Billing
     {
         public async Task CalculateUsage(int UserId)
         {
-            int DownSpeed = 100;
-            int FullSpeed = 1000;
+            int AllUsedProcent = 100;
+            int ProcentCap = 1000;
             int ToWarning = 80;
             int ToBlock64k = 10;
             int UsedMaxProcent = 95;
@@ -111,11 +111,11 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                             }
 
                             if (BucketMB + SharedDataMB == 0)
-                                updateEntity.UsagePercentage = DownSpeed;
+                                updateEntity.UsagePercentage = AllUsedProcent;
                             else
                             {
-                                var Procent = (updateEntity.MegabytesUsage / (BucketMB + SharedDataMB)) * DownSpeed;
-                                updateEntity.UsagePercentage = Procent >= FullSpeed ? FullSpeed - 0.01M : Procent;
+                                var Procent = (updateEntity.MegabytesUsage / (BucketMB + SharedDataMB)) * AllUsedProcent;
+                                updateEntity.UsagePercentage = Procent >= ProcentCap ? ProcentCap - 0.01M : Procent;
                             }
                             updateEntity.AvailableData = BucketMB + SharedDataMB;
 
@@ -137,7 +137,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                                 UserTotalAvailable = Usages2.Data.Sum(_ => _.AvailableData);
 
 
-                            if (UserTotalUsage > DownSpeed && SharedData?.Data != null)
+                            if (UserTotalUsage > AllUsedProcent && SharedData?.Data != null)
                             {
                                 decimal CustomerTotalReserved = 0;
 
@@ -242,7 +242,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                                             updateEntity.WarningSent = true;
                                         }
                                     }
-                                    else if (UserTotalUsage >= DownSpeed)
+                                    else if (UserTotalUsage >= AllUsedProcent)
                                     {
                                         if (updateEntity.BlockedSent != true)
                                         {
@@ -260,7 +260,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                                 else
                                 {
                                     _logger.LogDebug("UserId: " + imsidatas.First().UserId + " Imsi: " + imsi.A_Party_Imsi + " No AvailableData");
-                                    if (UserTotalUsage >= DownSpeed)
+                                    if (UserTotalUsage >= AllUsedProcent)
                                     {
                                         if (updateEntity.MegabytesUsage > ToBlock64k)
                                         {
@@ -340,7 +340,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                                         }
                                     }
                                 }
-                                else if (UserTotalUsage >= UsedMaxProcent && UserTotalUsage < DownSpeed)
+                                else if (UserTotalUsage >= UsedMaxProcent && UserTotalUsage < AllUsedProcent)
                                 {
                                     _logger.LogDebug("UserId: " + imsidatas.First().UserId + " Imsi: " + imsi.A_Party_Imsi + " Used: " + UserTotalUsage + "%, " + Service.Data.DataLimitedProfile + " > set HalfSpeed");
                                     if (updateEntity.BlockedSent == true)
@@ -351,7 +351,7 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                                         BackgroundJob.Enqueue<Provisioning>(_ => _.SetLTE(ServiceId, TemplateType.HalfSpeed));
                                     }
                                 }
-                                else if (UserTotalUsage >= DownSpeed)
+                                else if (UserTotalUsage >= AllUsedProcent)
                                 {
                                     _logger.LogDebug("UserId: " + imsidatas.First().UserId + " Imsi: " + imsi.A_Party_Imsi + " Used: " + UserTotalUsage + "%, " + Service.Data.DataLimitedProfile + " > set BlockedTo64K");
 
