@@ -99,7 +99,7 @@ public partial class DataUsage {
                     async SendResult => {
                         var serviceDefaultFup = (await _unitiService.Get<ServiceDefaultEntity>(_ => _.Type == ServiceType.Fup)).Data!;
 
-                        var result = await _unitiService.Save(new ServiceUsageEntity {
+                        return await _unitiService.Save(new ServiceUsageEntity {
                             MegabytesUsage = 0,
                             ServiceId = serviceResult.Data.ServiceId,
                             BillShockReduceLimit = serviceDefaultFup.SpeedReduction,
@@ -117,8 +117,6 @@ public partial class DataUsage {
                             AcceptableMaxLimit = serviceDefaultFup.AcceptableMaxLimit,
                             Type = ServiceType.Fup,
                         });
-
-                        return result;
                     });
 
                 /*AGREGAT*/
