@@ -96,7 +96,7 @@ public partial class DataUsage {
             if (serviceResult.Data?.UsagePercentage >= 100) {
                 var serviceUsageResultFup = await  _unitiService.GetOrInsert<ServiceUsageEntity>(
                     a => a.ServiceId == serviceResult.Data.ServiceId && a.Type == ServiceType.Fup,
-                    async SendResult => {
+                    async predicate => {
                         var serviceDefaultFup = (await _unitiService.Get<ServiceDefaultEntity>(_ => _.Type == ServiceType.Fup)).Data!;
 
                         return await _unitiService.Save(new ServiceUsageEntity {
