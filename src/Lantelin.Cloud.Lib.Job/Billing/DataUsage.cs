@@ -77,16 +77,16 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                             updateEntity.EuRoaming = (decimal) RomingBytes;
                             updateEntity.BillshockUsedMb = (decimal)WarningBytes;
 
-                            Result<List<AgreementEntity>?> Product = await _unitiService.GetAll<AgreementEntity>(_ => _.UserId == UserId && _.ServiceType == ServiceType.Mobil.ToString() && _.FromDate <= DateTime.Now && (_.ToDate == null ||_.ToDate > DateTime.Now));
+                            Result<List<AgreementEntity>?> MobileAgreements = await _unitiService.GetAll<AgreementEntity>(_ => _.UserId == UserId && _.ServiceType == ServiceType.Mobil.ToString() && _.FromDate <= DateTime.Now && (_.ToDate == null ||_.ToDate > DateTime.Now));
 
-                            List<AgreementEntity> agreements = Product.Data;
+                            List<AgreementEntity> agreements = MobileAgreements.Data;
                             Dictionary<string, decimal> bucketList = new Dictionary<string, decimal>();
 
                             foreach (var agr in agreements)
                             {
-                                Result<List<BucketItemEntity>?> bix = await _unitiService.GetAll<BucketItemEntity>(_ => _.BucketId == agr.AgreementProduct.BucketId);
+                                Result<List<BucketItemEntity>?> bucketItems = await _unitiService.GetAll<BucketItemEntity>(_ => _.BucketId == agr.AgreementProduct.BucketId);
 
-                                foreach (BucketItemEntity item in bix.Data)
+                                foreach (BucketItemEntity item in bucketItems.Data)
                                 {
                                     if (bucketList.ContainsKey(item.ItemType))
                                         bucketList[item.ItemType] += item.MaxVolym.Value;
