@@ -174,9 +174,9 @@ namespace Lantelin.Cloud.Lib.Job.Billing
                                 {
                                     decimal OtherUsersReserved = 0;
 
-                                    Result<List<ServiceUsageEntity>?> Usages3 = await _unitiService.GetAll<ServiceUsageEntity>(_ => _.User.CustomerId == SharedData.Data.User.CustomerId && _.User.SharedData != null && _.User.SharedData.Enabled == true && _.Year == DateTime.Now.Year && _.Month == DateTime.Now.Month);
+                                    Result<List<ServiceUsageEntity>?> OtherUsersUsages = await _unitiService.GetAll<ServiceUsageEntity>(_ => _.User.CustomerId == SharedData.Data.User.CustomerId && _.User.SharedData != null && _.User.SharedData.Enabled == true && _.Year == DateTime.Now.Year && _.Month == DateTime.Now.Month);
 
-                                    foreach (ServiceUsageEntity item in Usages3?.Data)
+                                    foreach (ServiceUsageEntity item in OtherUsersUsages?.Data)
                                     {
                                         decimal? OtherUsersUsed = item.MegabytesUsage - (decimal)item.User.SharedData.Reserved.ConvertGigabytesToMegabytes();
 
